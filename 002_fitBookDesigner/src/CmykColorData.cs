@@ -1,0 +1,7 @@
+namespace fit.BookDesigner
+{
+    public class CmykColorData{
+        public string Cmyk;
+        public string Rgb;
+    }
+}
