@@ -3,7 +3,7 @@
 # under Mono. Exit code 0 when the builds succeed and all tests pass.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-for p in 004_fitPDFLib/fitPDFLib.csproj 003_PDFController32/PDFController32.csproj stubs/C1.WPF/C1.WPF.csproj \
+for p in 004_fitPDFLib/fitPDFLib.csproj 001_BackIllustMake/BackIllustMake.csproj 003_PDFController32/PDFController32.csproj stubs/C1.WPF/C1.WPF.csproj \
          stubs/WaterTrans.TypeLoader/WaterTrans.TypeLoader.csproj tests/Tests/Tests.csproj; do
   dotnet build "$p" -nologo -v:q
 done
