@@ -67,11 +67,11 @@ namespace BackIllustMake
 
             WinColorSys.GetStandardColorSpaceProfile(0, WinColorSys.LogicalColorSpace.sRGB, profileName, ref nSize);
             WinColorSys.ProfileFilename sInProfile = new WinColorSys.ProfileFilename(profileName.ToString());
-            IntPtr handleIn = WinColorSys.OpenColorProfile(sInProfile, (uint)WinColorSys.AccessMode.READ,
+            IntPtr handleIn = WinColorSys.OpenColorProfile(sInProfile, (uint)WinColorSys.AccessMode.Read,
                                                              WinColorSys.FileShare.Read, WinColorSys.CreateDisposition.OpenExisting);
 
             WinColorSys.ProfileFilename sOutProfile = new WinColorSys.ProfileFilename(strIccFile);
-            IntPtr handleOut = WinColorSys.OpenColorProfile(sOutProfile, (uint)WinColorSys.AccessMode.READ,
+            IntPtr handleOut = WinColorSys.OpenColorProfile(sOutProfile, (uint)WinColorSys.AccessMode.Read,
                                                              WinColorSys.FileShare.Read, WinColorSys.CreateDisposition.OpenExisting);
 
             IntPtr[] lphProfiles = { handleIn, handleOut };

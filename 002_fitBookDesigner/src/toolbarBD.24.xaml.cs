@@ -9,13 +9,10 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using C1.WPF.FlexGrid;
-using fit.BookDesigner.Dialogs;
 using fit.PDFLib;
 using Ionic.Zip;
 using System.IO;
 using System.Xml.Serialization;
-using fit.BookDesigner.Dialogs.ide;
 using WinForm = System.Windows.Forms;
 using IO = System.IO;
 
@@ -485,18 +482,18 @@ namespace fit.BookDesigner
             double fntSize;
             //文字属性の設定
             mstrFmt = new List<PDFTextAttr>();
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.BOLD, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.ITALIC, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.UNDERLINE, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.OUTLINE, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Bold, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Italic, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Underline, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Outline, false));
             // The labels are set in 5 pt, which matches the (pitch - 5) / 2 centring used by the
             // callers.
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.SIZE, fntSize = 5.0));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FONT_NAME_J, "ＭＳ ゴシック"));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FONT_NAME_LATIN, "ＭＳ ゴシック"));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.RUBY_SIZE, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.DIRECTION, true));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.COLOR, strColor));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontSize, fntSize = 5.0));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontName_J, "ＭＳ ゴシック"));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontName_E, "ＭＳ ゴシック"));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.RubySize, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Dir, true));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Color, strColor));
             pt = new PDFText(mstrFmt);
             list = new List<PDFTextAttr>();
         }
@@ -514,16 +511,16 @@ namespace fit.BookDesigner
             List<PDFTextAttr> list;
             double charSpace = 12;
             mstrFmt = new List<PDFTextAttr>();
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.BOLD, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.ITALIC, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.UNDERLINE, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.OUTLINE, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.SIZE, charSpace));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FONT_NAME_J, "ＭＳ ゴシック"));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FONT_NAME_LATIN, "ＭＳ ゴシック"));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.RUBY_SIZE, false));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.DIRECTION, true));
-            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.COLOR, "0,0,0,100"));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Bold, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Italic, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Underline, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Outline, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontSize, charSpace));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontName_J, "ＭＳ ゴシック"));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.FontName_E, "ＭＳ ゴシック"));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.RubySize, false));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Dir, true));
+            mstrFmt.Add(new PDFTextAttr(PDFTextAttr.Attribute.Color, "0,0,0,100"));
             PDFText pt = new PDFText(mstrFmt);
             list = new List<PDFTextAttr>();
             //余白の値はmm値でもらうことにする。

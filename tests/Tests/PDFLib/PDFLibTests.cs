@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using fit.PDFLib;
+using fit.PDFLib.FontLib;
+using Ionic.Zlib;
+using Xunit;
+
+namespace Tests.PDFLib
+{
+    // fitPDFLib as the editor's print code drives it (ToolbarBD.25/24): init, createPage, append, then
+    // each page's output into the object store. PDFLibrary.output itself needs WPF (PDFImage), so the
+    // tests call page.output(i) the way output() does, after numbering the page as output() does.
+    public class PDFLibTests
+    {
+        const string DejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+
+        static PDFLibrary NewPdf()
+        {
+            PDFLibrary pdf = new PDFLibrary();
+            Assert.Equal(0, pdf.init(Path.Combine(Path.GetTempPath(), "pdflib" + Guid.NewGuid().ToString("N") + ".pdf")));
+            return pdf;
+        }
+
+        // what output() does for page 0 before page.output(0): number its content stream
+        static string OutputPage(PDFLibrary pdf, PDFPage page)
+        {
+            pdf.global.pageObjList.Add(0, 5);
+            page.output(0);
+            string obj = Encoding.GetEncoding("ISO-8859-1").GetString(pdf.global.getDicOutPutData(5));
+            Assert.StartsWith("5 0 obj\r\n<< /Length ", obj);
+            int start = obj.IndexOf("stream\r\n") + 8, end = obj.LastIndexOf("\r\nendstream");
+            byte[] raw = pdf.global.getDicOutPutData(5);
+            byte[] body = new byte[end - start];
+            Array.Copy(raw, start, body, 0, body.Length);
+            return Encoding.ASCII.GetString(ZlibStream.UncompressBuffer(body));
+        }
+
+        static List<PDFTextAttr> Attrs(string load)
+        {
+            return new List<PDFTextAttr> {
+                new PDFTextAttr(PDFTextAttr.Attribute.FontName_E, "DejaVu Sans"),
+                new PDFTextAttr(PDFTextAttr.Attribute.FontLoadName_E, load),
+                new PDFTextAttr(PDFTextAttr.Attribute.FontSize, 12.0),
+                new PDFTextAttr(PDFTextAttr.Attribute.Color, "0,0,0,100") };
+        }
+
+        [Fact]
+        public void InitWithoutIccGivesTheAreaBoxesAroundTheTrim()
+        {
+            PDFLibrary pdf = NewPdf();
+            Assert.True(File.Exists(pdf.global.PdfFileName));
+            pdf.createPage();
+            pdf.global.UseTombo = true;
+            pdf.global.TrimLeft = pdf.global.TrimRight = pdf.global.TrimTop = pdf.global.TrimBottom = 3;
+            string boxes = pdf.GetSomeAreaBoxTexts(0);
+            pdf.close();
+            Assert.StartsWith("/MediaBox [0 0 " + PDFLibrary.MMtoPoint(236).ToString("F3").TrimEnd('0') + " ", boxes);
+            Assert.Contains("/TrimBox [" + PDFLibrary.MMtoPoint(13).ToString("F3").TrimEnd('0') + " ", boxes);
+            Assert.Equal(PDFLibrary.MMtoPoint(13), pdf.global.TrimPosX, 6);
+            Assert.Equal(PDFLibrary.MMtoPoint(297), pdf.global.PaperSizePtY, 6);
+        }
+
+        [Fact]
+        public void PageWritesLinesBoxesEllipsesAndTextInPageCoordinates()
+        {
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            page.append(new PDFLine(10, 20, 110, 20, 2, 1.5, 0, 0, "0,0,0,100"));
+            page.append(new PDFBox(0, 0, 50, 40, -1, 0, "0,0,0,0", 1, "0,100,0,0", 0));
+            page.append(new PDFBox(0, 0, 50, 40, 0, 2, "100,0,0,0", 0, "", 5));
+            PDFEllipse ellipse = new PDFEllipse(30, 30, 10, 5, 0, 1, "0,0,100,0", 1, "0,0,0,50");
+            ellipse.SetOpacity(0.5);
+            page.append(ellipse);
+            PDFText text = new PDFText(new List<PDFTextAttr> {
+                new PDFTextAttr(PDFTextAttr.Attribute.FontName_J, "MS-Gothic"),
+                new PDFTextAttr(PDFTextAttr.Attribute.FontSize, 9.0) });
+            text.Append("あ", 40, 80, new List<PDFTextAttr>());
+            text.Append("い", 40, 92, new List<PDFTextAttr> { new PDFTextAttr(PDFTextAttr.Attribute.Dir, true) });
+            page.append(text);
+            string s = OutputPage(pdf, page);
+            pdf.close();
+
+            // shapes: 96 dpi, y down, origin at the trim's top left
+            Assert.Contains("q\r\n0.75 0 0 -0.75 0.000 841.890 cm\r\n", s);
+            Assert.Contains("[3 3] 0 d\r\n1.50 w\r\n0 0 0 1 K\r\n10.00 20.00 m 110.00 20.00 l S", s);
+            Assert.Contains("0 1 0 0 k\r\n0.00 0.00 50.00 40.00 re f", s);
+            Assert.Contains("h S\r\n", s);
+            Assert.Contains("/EGS1 gs\r\n[] 0 d\r\n1.00 w\r\n0 0 1 0 K\r\n0 0 0 0.5 k\r\n20.00 30.00 m", s);
+            Assert.Same(ellipse, pdf.global.ExtGSObjs[0]);
+            // text: not embedded, Unicode codes; horizontal on the baseline, vertical from the top centre
+            Assert.Equal("UniJIS-UCS2-H", pdf.global.pdfPR.getFontData(0).EncodingName);
+            Assert.Equal("UniJIS-UCS2-V", pdf.global.pdfPR.getFontData(1).EncodingName);
+            Assert.Contains("/F1 9 Tf\r\n0 0 0 1 k\r\n0 Tr\r\n1 0 0 1 30.00 773.97 Tm\r\n<3042> Tj", s);
+            Assert.Contains("/F2 9 Tf\r\n1 0 0 1 34.50 772.89 Tm\r\n<3044> Tj", s);
+        }
+
+        [Fact]
+        public void RealFontGivesMetricsWidthsAndAChecksummedSubset()
+        {
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Attrs(DejaVu));
+            text.Append("A", 0, 0, null);
+            text.Append("\u00C4", 20, 0, null);     // composite: A + dieresis
+            page.append(text);
+            string s = OutputPage(pdf, page);
+            pdf.close();
+
+            FontData font = pdf.global.pdfPR.getFontData(0);
+            Assert.True(pdf.global.pdfPR.getIsEmbed(0));
+            Assert.Equal("DejaVuSans", font.baseFontName);
+            Assert.Equal("Identity-H", font.EncodingName);
+            Assert.Equal(36, font.fGlyphTable['A']);
+            Assert.Contains("/F1 12 Tf", s);
+            Assert.Contains("<0024> Tj", s);
+            Assert.True(font.ascent > 700 && font.descent < -200 && font.CapHeight > 600, font.ascent + " " + font.descent);
+            Assert.Equal(4, font.FontBBox.Split(' ').Length);
+            int aumlaut = font.fGlyphTable['\u00C4'];
+            Assert.Equal("36 [684] " + aumlaut + " [684]", font.createWidth());
+
+            byte[] sub = font.getFontFile2(font.fGlyphTable);
+            Assert.Equal(0xB1B0AFBA, SumWords(sub, 0, sub.Length));
+            var tables = new Dictionary<string, int[]>();
+            int n = BE(sub, 4, 2);
+            for (int i = 0; i < n; i++)
+            {
+                int rec = 12 + 16 * i;
+                int off = BE(sub, rec + 8, 4), len = BE(sub, rec + 12, 4);
+                tables[Encoding.ASCII.GetString(sub, rec, 4)] = new[] { off, len };
+                if (Encoding.ASCII.GetString(sub, rec, 4) != "head")
+                    Assert.Equal((uint)BE(sub, rec + 4, 4), SumWords(sub, off, (len + 3) & ~3));
+            }
+            Assert.Equal(new[] { "cvt ", "fpgm", "glyf", "head", "hhea", "hmtx", "loca", "maxp", "prep" }, new List<string>(tables.Keys).ToArray());
+            int loca = tables["loca"][0], glyf = tables["glyf"][0];
+            Func<int, int> glyphLength = g => BE(sub, loca + 4 * (g + 1), 4) - BE(sub, loca + 4 * g, 4);
+            Assert.True(glyphLength(36) > 0);
+            Assert.Equal(0, glyphLength(37));       // 'B' is not used
+            Assert.True(BE(sub, glyf + BE(sub, loca + 4 * aumlaut, 4), 2) >= 0x8000);    // composite kept
+            // its first component is 'A'; the second (the dieresis, used by no character) is kept too
+            int first = glyf + BE(sub, loca + 4 * aumlaut, 4) + 10;
+            Assert.Equal(36, BE(sub, first + 2, 2));
+            int second = first + ((BE(sub, first, 2) & 1) != 0 ? 8 : 6);
+            Assert.True(glyphLength(BE(sub, second + 2, 2)) > 0);
+        }
+
+        [Fact]
+        public void MissingFontFileStopsThePageWithFontFileNotFound()
+        {
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Attrs(Path.Combine(Path.GetTempPath(), "no-such-font.ttf")));
+            text.Append("A", 0, 0, null);
+            page.append(text);
+            pdf.global.pageObjList.Add(0, 5);
+            Assert.Throws<FontFileNotFoundException>(() => page.output(0));
+            pdf.close();
+        }
+
+        [Fact]
+        public void FileThatIsNoFontStopsThePageWithFontFileError()
+        {
+            string notFont = Path.GetTempFileName();
+            File.WriteAllText(notFont, "this is not a TrueType font");
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Attrs(notFont));
+            text.Append("A", 0, 0, null);
+            page.append(text);
+            pdf.global.pageObjList.Add(0, 5);
+            Assert.Throws<FontFileErrorException>(() => page.output(0));
+            pdf.close();
+        }
+
+        static int BE(byte[] b, int pos, int len)
+        {
+            int v = 0;
+            for (int i = 0; i < len; i++) v = (v << 8) | b[pos + i];
+            return v;
+        }
+
+        static uint SumWords(byte[] b, int pos, int len)
+        {
+            uint sum = 0;
+            for (int i = pos; i < pos + len; i += 4) sum = unchecked(sum + (uint)BE(b, i, 4));
+            return sum;
+        }
+    }
+}
