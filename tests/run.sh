@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 for p in 004_fitPDFLib/fitPDFLib.csproj 001_BackIllustMake/BackIllustMake.csproj 003_PDFController32/PDFController32.csproj stubs/C1.WPF/C1.WPF.csproj \
-         stubs/WaterTrans.TypeLoader/WaterTrans.TypeLoader.csproj tests/Tests/Tests.csproj; do
+         stubs/WaterTrans.TypeLoader/WaterTrans.TypeLoader.csproj stubs/Xceed.Wpf.Toolkit/Xceed.Wpf.Toolkit.csproj tests/Tests/Tests.csproj; do
   dotnet build "$p" -nologo -v:q
 done
 echo "BookEditor does not compile yet; its remaining errors:"
