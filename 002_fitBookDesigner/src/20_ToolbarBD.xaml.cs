@@ -1,7 +1,5 @@
 #define DEBUG
 using C1.WPF;
-using C1.WPF.Extended;
-using fit.BookEditor.ini;
 using fit.PDFLib;
 using Ionic.Zip;
 using MyOpenDialogLibrary;

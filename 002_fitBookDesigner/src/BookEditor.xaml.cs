@@ -8,8 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using fit.AnnotationWPF;
-using fit.AVolutionWPF;
 using Path = System.Windows.Shapes.Path;
 
 namespace fit.BookDesigner {

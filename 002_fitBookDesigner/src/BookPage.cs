@@ -9,7 +9,6 @@ namespace fit.BookDesigner
     using System.Windows.Media.Effects;
     using System.Windows.Media.Imaging;
     using C1.WPF;
-    using C1.WPF.FlexGrid;
 
     /// <summary>
     /// 書籍の現在のデータをあつかうクラス

@@ -1,5 +1,4 @@
 using C1.WPF;
-using C1.WPF.FlexGrid;
 using Ionic.Zip;
 using Microsoft.Win32;
 using System.Windows;

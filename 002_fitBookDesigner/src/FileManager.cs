@@ -1,5 +1,4 @@
 using fit.BookDesigner;
-using fit.TTF;
 using Ionic.Zip;
 using Microsoft.Win32;
 using System;

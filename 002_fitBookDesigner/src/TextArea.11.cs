@@ -281,6 +281,7 @@ namespace fit.BookDesigner
                     sb.Append(',');
                 sb.Append(SpacePercentages[i]);
             }
+            SpaceValues = sb.ToString();
         }
 
         /// <summary>

@@ -10,9 +10,7 @@ namespace fit.BookDesigner {
 	using System.Windows.Media.Animation;
 	using System.Windows.Shapes;
 	using C1.WPF;
-	using C1.WPF.FlexGrid;
 	using MyOpenDialogLibrary;
-	using BookDesigner;
 	using System.Globalization;
 
 	public partial class TextArea : Control, IWeakEventListener,IServiceProvider, ItemExtendProperty {

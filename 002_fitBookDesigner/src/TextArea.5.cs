@@ -1,8 +1,5 @@
-using C1.WPF.Documents;
-using fit.BookDesigner.CharFormat;
 using Microsoft.Win32;
 using MyOpenDialogLibrary;
-using PDFLibrary;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using FontFamily = System.Windows.Media.FontFamily;
-using TypeFace = C1.WPF.Documents.TypeFace;
 using fit.BookDesigner;
 
 namespace fit.BookDesigner

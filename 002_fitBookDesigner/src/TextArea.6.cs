@@ -8,11 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using fit.BookEditor;
-using FitLibrary;
-using ScaleTrans;
 using System.Timers;
-using MasterOfYi;
 
 namespace fit.BookDesigner {
   public partial class TextArea : Control, IWeakEventListener, IServiceProvider, ItemExtendProperty {

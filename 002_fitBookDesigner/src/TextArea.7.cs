@@ -16,11 +16,6 @@ using System;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Windows.Documents.Serialization;
-using PDFLibrary;
-using Xceed.Wpf.Toolkit;
-using fit.MyTextBox;
-using BinaryCorp.JapaneseLanguage;
-using Vexed;
 
 namespace fit.BookDesigner
 {

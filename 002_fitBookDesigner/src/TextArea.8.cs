@@ -4,14 +4,9 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Timers;
-using Xceed.Wpf.Toolkit;
 using C1.WPF;
-using C1.WPF.Extended;
 using System.Xml.Serialization;
 
-using MessageBox = C1.WPF.C1MessageBox;
-using MessageBoxButton = C1.WPF.C1MessageBoxButton;
-using MessageBoxResult = C1.WPF.C1MessageBoxResult;
 
 namespace fit.BookDesigner
 {

@@ -1,4 +1,3 @@
-using C1.WPF.FlexGrid;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

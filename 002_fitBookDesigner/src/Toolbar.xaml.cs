@@ -16,10 +16,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
-using Xceed.Wpf.Toolkit.Primitives;
-using BookuMaExternal;
-using O2Print20;
-using PDFController;
 using System.Windows.Threading;
 
 namespace fit.BookDesigner

@@ -7,117 +7,9 @@ namespace fit.BookDesigner {
     /// ToolbarBD
     /// </summary>
     public partial class ToolbarBD : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
-        public TypeSetting typeSetting;
-        
-        internal C1.WPF.C1NumericBox TCornerRadiusSpinner;
-        
-        internal System.Windows.Controls.Border FillColorBorder;
-        
-        internal System.Windows.Controls.Border TE_FillColorBorder;
-        
-        internal C1.WPF.C1NumericBox TE_CornerR;
-        
-        internal System.Windows.Shapes.Line CropLineH1;
-        
-        internal System.Windows.Shapes.Line CropLineH2;
-        
-        internal System.Windows.Shapes.Line CropLineV1;
-        
-        internal System.Windows.Shapes.Line CropLineV2;
-        
-        internal System.Windows.Shapes.Line CropLineHR1;
-        
-        internal System.Windows.Shapes.Line CropLineHR2;
-        
-        internal System.Windows.Shapes.Line CropLineVR1;
-        
-        internal System.Windows.Shapes.Line CropLineVR2;
-        
-        internal System.Windows.Shapes.Rectangle CanvasFrame;
-        
-        public System.Windows.Shapes.Shape selectedShape;
-        
-        public System.Windows.Controls.Image selectedImage;
-        
-        public TextArea currentTA;
+        public static double[] PaperSizeXs = { 210.0, 182.0, 105.0 };  // PAPER_TYPES順(A4,B5,A6)[mm]
 
-        public TextArea selectedTA;
-
-        public MainWindow mainWin;
-
-        public System.Windows.Controls.Canvas CanvasAreaX;
-
-        public double PaperSizeX;
-
-        public double PaperSizeY;
-
-        public PAPER_TYPES TemplateSize;
-
-        public System.Windows.Shapes.Rectangle MarginRect;
-
-        public System.Windows.Shapes.Rectangle MarginRect2;
-
-        public double PaperTop;
-
-        public double PaperCenter;
-
-        public double PaperOuter;
-
-        public double PaperBottom;
-
-        public bool SpreadTwoPage;
-
-        public bool TemplateEditMode;
-
-        public int PageAttrib;
-
-        public string CategoryName;
-
-        public string PageColor;
-
-        public bool ViewSpreadTwoPage;
-
-        public bool UseCustomTemplate;
-
-        public System.Collections.Generic.List<string> CategoryList;
-
-        public double MarginTop;
-
-        public double MarginOuter;
-
-        public double MarginCenter;
-
-        public double MarginBottom;
-
-        private System.Windows.Controls.ComboBox CBoxFillCombo;
-
-        private C1.WPF.C1NumericBox CCornerRadiusSpinner;
-
-        public int CurrentPageIdx;
-
-        public BookPage PageDatas;
-
-        public bool[] UsedGrayFlags4Image;
-
-        private bool NotChangeImageAttr;
-
-        public bool PageThumbOpositeDir;
-
-        private System.Windows.Point GaugeOffset;
-
-        private ColorPickerCmykView FillColorPicker;
-
-        private char FillCmykColorType;
-
-        private int FillSelectedCmykIndex;
-
-        private bool CornerRadiusProcessing;
-
-        private string TemplateFileName;
-
-        public static double[] PaperSizeXs;
-
-        public static double[] PaperSizeYs;
+        public static double[] PaperSizeYs = { 297.0, 257.0, 148.0 };
 
         public static string ITEM_UID_DATE_FORMAT;
 
@@ -169,7 +61,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "CornerRadiusSpinner_ValueChanged", "");
+                DispExceptionMessage(ex, null, "CornerRadiusSpinner_ValueChanged", "");
                 // The flag is cleared here too. If it stayed set after an exception, every later
                 // spinner change would be ignored.
                 this.CornerRadiusProcessing = false;
@@ -190,7 +82,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "BoxLineWidthSpinner_ValueChanged", "");
+                DispExceptionMessage(ex, null, "BoxLineWidthSpinner_ValueChanged", "");
             }
         }
         private void TCornerRadiusSpinner_ValueChanged(object sender, object e)
@@ -247,7 +139,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "TCornerRadiusSpinner_ValueChanged", "");
+                DispExceptionMessage(ex, null, "TCornerRadiusSpinner_ValueChanged", "");
             }
         }
         private void BoxFillCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -265,7 +157,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "BoxFillCombo_SelectionChanged", "");
+                DispExceptionMessage(ex, null, "BoxFillCombo_SelectionChanged", "");
             }
         }
         /// <summary>
@@ -319,7 +211,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "BoxFillColor_SelectedColorChanged", "");
+                DispExceptionMessage(ex, null, "BoxFillColor_SelectedColorChanged", "");
             }
         }
         private void LineWrapSetting_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -354,7 +246,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "LineWrapSetting_Click", "");
+                DispExceptionMessage(ex, null, "LineWrapSetting_Click", "");
             }
         }
         private void Menu_BaseSettings_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -445,7 +337,7 @@ namespace fit.BookDesigner {
             }
             catch (System.Exception ex)
             {
-                this.DispExceptionMessage(ex, null, "Menu_BaseSettings_Click", "");
+                DispExceptionMessage(ex, null, "Menu_BaseSettings_Click", "");
             }
         }
         public void SetCropMaskAreaBackground(int PageIndex)

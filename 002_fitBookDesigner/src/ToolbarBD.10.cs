@@ -1,5 +1,4 @@
 using C1.WPF.Toolbar;
-using fit.myATDialog;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -28,17 +28,11 @@ using System.Security.Permissions;
 using Ionic.Zip;
 using System.Windows.Threading;
 
-using Xceed.Wpf.Toolkit;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 
 using C1.WPF;
-using C1.WPF.Extended;
 using C1.WPF.Docking;
-using C1.WPF.FlexGrid;
-using fit.BookDesigner.Colors;
 using System.Collections.Concurrent;
 using C1.WPF.Toolbar;
-using PDFLibrary;
 using System.Windows.Markup;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing.Text;

@@ -16,11 +16,8 @@ using System.Windows.Shell;
 using System.Windows.Interop;
 using System.Security.Cryptography;
 using C1.WPF;
-using C1.WPF.C1Input;
 using System.Web;
 using Ionic.Zip;
-using PDFLibrary;
-using ImageInfo;
 using WaterTrans.TypeLoader;
 
 namespace fit.BookDesigner

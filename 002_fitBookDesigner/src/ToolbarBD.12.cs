@@ -1,11 +1,8 @@
-using C1.WPF.Extended;
-using PDFLibrary;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using MyOpenDialogLibrary;

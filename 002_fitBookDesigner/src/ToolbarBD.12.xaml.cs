@@ -15,7 +15,6 @@ using System.Xml.XPath;
 using WaterTrans.TypeLoader;
 using System.Threading;
 using Ionic.Zip;
-using PDFLibrary;
 
 namespace fit.BookDesigner
 {

@@ -19,7 +19,7 @@ namespace fit.BookDesigner
 {
     public partial class ToolbarBD : UserControl
     {
-        public enum CustomCursors { None, SpuitBack, SpuitWhite};
+        public enum CustomCursors { None, SpuitBack, SpuitWhite, IBeamVert, AddText, AddLine, AddBox, AddCircle, AddImage, AddIllust, GuideHLine, GuideVLine, DesignItem, Locked, Unlock, ZoomIn };
 
         /// <summary>
         /// 横に縦の設定を行うボタンが押された際に、該当と開始と終了文字の間に「横に縦」属性が含まれているかを取得する

@@ -16,9 +16,6 @@ using System.Windows.Media.Animation; // GirdLabel用Animation
 using System.Runtime.Remoting.Channels;
 using System.Windows.Markup;
 using C1.WPF;
-using C1.C1Zip;
-using fit.Common;
-using PDFLibrary.Dao;
 using System.Windows.Shapes;
 using System.Windows.Resources;
 using C1.WPF.Docking;

@@ -8,30 +8,15 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.IO;
-using System.Windows.Interactivity;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using ComponentFactory.PDFLibraryNet;
-using Alert;
-using WPFLocalizeExtension.Engine;
-using C1.WPF.FlexGrid;
-using PgInfo;
 using Ionic.Zip;
-using ShinbaYon;
-using fit.CloudServiceClient;
-using PANFractals;
-using C1.WPF.Extended;
 using System.Windows.Documents.Serialization;
 using System.Printing;
 using System.Windows.Xps.Serialization;
 using System.Windows.Xps.Packaging;
-using C1.C1Preview;
-using C1.WPF.PdfViewer;
 using fit.BookDesigner.Properties;
-using fit.command;
 
-using Xceed.Wpf.Toolkit;
-using fit.GlobalFont;
 using static fit.BookDesigner.ColorPickerCmykView;
 using System.Windows.Media.TextFormatting;
 
@@ -254,7 +239,6 @@ namespace fit.BookDesigner
             }
         }
 
-        private ColorPickerCmykView FillColorPicker;
         /// <summary>
         /// Opens a temporary fill colour picker only on the click that checks the button. The click
         /// that unchecks it does nothing, and the popup's Closed handler does the cleanup.
@@ -345,7 +329,6 @@ namespace fit.BookDesigner
             }
         }
 
-        private ColorPickerCmykView StrokeColorPicker;
         /// <summary>
         /// Stroke colour picker. It follows the same open and close pattern as the fill picker, and
         /// colour changes go to ImageLineColor_SelectedColorChanged.

@@ -5,9 +5,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using C1.WPF;
-using C1.WPF.FlexGrid;
-using fit.BookDesigner.RefObj;
-using fit.BookDesigner.SVG;
 
 namespace fit.BookDesigner
 {

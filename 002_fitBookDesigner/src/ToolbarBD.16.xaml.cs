@@ -1,4 +1,3 @@
-using C1.Util.Licensing;
 using Microsoft.Win32;
 using Ionic.Zlib;
 using System;
@@ -12,18 +11,13 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml.Serialization;
 
-using Xceed.Wpf.Toolkit;
 
 using C1.WPF.Docking;
-using C1.WPF.Extended;
-using C1.WPF.FlexGrid;
 
 using Forms = System.Windows.Forms;
 using System.Windows.Threading;
 using System.Security.Policy;
-using static fit.BookDesigner.Majiors;
 using static fit.BookDesigner.FileManager;
-using static fit.BookDesigner.Program;
 
 namespace fit.BookDesigner
     {

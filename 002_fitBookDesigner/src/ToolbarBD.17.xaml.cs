@@ -18,15 +18,10 @@ using System.Windows.Documents;
 
 using System.Media;
 
-using fit.BookManager;
-using fit.MyCommon;
-using fit.Ipc;
 
 using C1.WPF;
-using C1.WPF.Core;
 
 using Ionic.Zip;
-using PDFLibrary;
 
 using Microsoft.Win32;
 using System.Windows.Interop;

@@ -14,20 +14,15 @@ using System.Windows.Markup;
 using System.Windows.Forms.Integration;
 using System.Globalization;
 using System.Threading;
-using MyLogger;
-using PDFLibrary;
 using WaterTrans.TypeLoader;
 
 using Ionic.Zip;
 using System.Xml.Serialization;
 using MyOpenDialogLibrary;
 
-using MyToolKits;
 
 using System.Resources;
 using C1.WPF;
-using C1.WPF.Viewer;
-using C1.WPF.Pdf;
 
 using System.Management;
 using System.Printing;

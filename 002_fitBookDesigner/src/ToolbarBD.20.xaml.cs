@@ -15,14 +15,8 @@ using System.Drawing.Imaging;
 
 using Ionic.Zip;
 
-using C1.WPF.Extended;
 using C1.WPF.Toolbar;
 using System.ComponentModel.DataAnnotations;
-using C1.WPF.FlexGrid;
-using C1.WPF.Core;
-using PDFLibrary;
-using fit.BookDesigner.Lib;
-using fit.BookDesigner.ImageColorChanger;
 using WaterTrans.TypeLoader;
 
 namespace fit.BookDesigner
@@ -249,7 +243,7 @@ namespace fit.BookDesigner
             }
             catch (Exception ex)
             {
-                this.DispExceptionMessage(ex, null, System.Reflection.MethodInfo.GetCurrentMethod().Name, "");
+                DispExceptionMessage(ex, null, System.Reflection.MethodInfo.GetCurrentMethod().Name, "");
             }
         }
         /// <summary>

@@ -1,4 +1,3 @@
-using C1.WPF.Extended;
 using C1.WPF.Toolbar;
 using System;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using System.Windows.Shell;
 using System.Web;
 using System.Xml.Serialization;
 using WaterTrans;
-using Xceed.Wpf.Toolkit;
 using System.Drawing;
 using System.IO.Compression;
 using System.Windows.Threading;

@@ -12,17 +12,12 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Ionic.Zip;
 using C1.WPF;
-using C1.WPF.Extended;
-using C1.WPF.FlexGrid;
 using C1.WPF.Docking;
 using WaterTrans.TypeLoader;
 using TempFileData = System.Collections.Generic.KeyValuePair<string, fit.BookDesigner.TemplateData>;
 using FileIdData = System.Collections.Generic.KeyValuePair<int, string>;
 using CriteriaVal = System.Collections.Generic.KeyValuePair<fit.BookDesigner.FileDataForGridView, fit.BookDesigner.Criteria>;
 using ImageFileAttribute = System.Collections.Generic.KeyValuePair<string, string>;
-using fit.Casumu.Common.Crypto;
-using fit.Casumu.Common.Preferences;
-using fit.Casumu.Common.License;
 using MyOpenDialogLibrary;
 
 namespace fit.BookDesigner

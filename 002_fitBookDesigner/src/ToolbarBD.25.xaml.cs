@@ -1,10 +1,7 @@
 #nullable disable
 #pragma warning disable 108, 1591
 
-using C1.WPF.FlexGrid;
-using fit.BookPropertyLibrary.Setting;
 using fit.PDFLib;
-using fit.PDFLib.BasicFunction;
 using MyOpenDialogLibrary;
 using System;
 using System.Collections.Generic;
@@ -902,7 +899,7 @@ namespace fit.BookDesigner
 								pdfImage.FileName = img1.FileName;
 								pdfImage.Monochrome = img1.Monochrome;
 								pdfImage.Rotation = img1.RotateAngle;
-								if (img1.ImageType == ImageRect.ImageTypes.Illust && img1.IllustType != ImageRect.IllustCategory.NONE)
+								if (img1.ImageType == ImageRect.ImageTypes.Illust && img1.IllustType != ImageRect.IllustTypes.Image)
 								{
 									illustIndex++;
 									//見開きで出力対象外のイラストは飛ばす
@@ -952,7 +949,7 @@ namespace fit.BookDesigner
 								pdfImage.SetMovePos = img1.SetMovePos;
 								pdfImage.JustifyMode = img1.JustifyMode;
 								pdfImage.MovePos = img1.MovePos;
-								pdfImage.DrawMode = img1.DrawMode;
+								pdfImage.DrawMode = (PDFImage.DrawModes)img1.DrawMode;
 								pdfImage.CornerR = img1.Frame.RadiusX;
 								pdfImage.GetImageFunction += new PDFImage.GetImageByteArray(GetImageFromFileForPDF);
 

@@ -16,7 +16,6 @@ using System.Windows.Threading;
 using System.Xml.Schema;
 using C1.WPF;
 using C1.WPF.Docking;
-using C1.WPF.FlexGrid;
 using Ionic.Zip;
 using Microsoft.Win32;
 using fit.PDFLib;

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using C1.WPF;
-using fit.GeneralLib;
 using Microsoft.Win32;
 
 namespace fit.BookDesigner

@@ -15,7 +15,6 @@ using System.Text;
 using System.Security.Cryptography;
 using Ionic.Zip;
 using System.ComponentModel;
-using PDFLibrary;
 
 namespace fit.BookDesigner
 {

@@ -1,9 +1,5 @@
 using C1.WPF;
-using MyLibrary;
-using ImageLibrary;
-using PDFLibrary;
 using MyOpenDialogLibrary;
-using StringLibrary;
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -12,24 +12,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using C1.WPF;
-using C1.WPF.FlexGrid;
-using C1.WPF.Extended;
 using C1.WPF.Docking;
-using fit.DrawItemWPF;
-using fit.ImageProcess;
-using fit.UtilityWPF;
-using fit.CommonClass;
-using fit.RaperOperation;
-using fit.Rapid;
-using fit.Rapid.Client;
-using Paragraph = fit.RaperOperation.Paragraph;
 using MyOpenDialog = MyOpenDialogLibrary.MyOpenDialog;
-using RectFIT = fit.CommonClass.RectF;
-using OrientationFIT = fit.CommonClass.Orientation;
-using FonDetailInfo = fit.UtilityWPF.TypeLoader.FonDetailInfo;
-using fit.PDF;
-using fit.ImageProcess.PDF;
-using fit.TypeSetting;
 using Path = System.Windows.Shapes.Path;
 
 namespace fit.BookDesigner
@@ -208,7 +192,7 @@ namespace fit.BookDesigner
                     double h = double.MinValue;
 
                     // Every canvas child is tested against the band. Hidden items, guide lines,
-                    // page numbers, page titles, and illustrations whose IllustType is not One are
+                    // page numbers, page titles, and illustrations whose IllustType is not Image are
                     // skipped.
                     GroupInfo currGr = new GroupInfo();
 
@@ -251,8 +235,8 @@ namespace fit.BookDesigner
                             //画像【20130130　イラストには当たり判定を行わない】
                             ImageRect curr = (ImageRect)CanvasAreaX.Children[mbm8];
                             // Illustrations are not hit-tested by the band unless their IllustType
-                            // is One.
-                            if ((curr.ImageType == ImageRect.ImageTypes.Illust) && (curr.IllustType != ImageRect.Kind.One)) continue;
+                            // is Image.
+                            if ((curr.ImageType == ImageRect.ImageTypes.Illust) && (curr.IllustType != ImageRect.IllustTypes.Image)) continue;
                             if (curr.Visibility == Visibility.Hidden) continue;
                             xLeftStart = Canvas.GetLeft(CanvasAreaX.Children[mbm8]);//この位置から
                             yTopStart = Canvas.GetTop(CanvasAreaX.Children[mbm8]);

@@ -1,5 +1,4 @@
 using C1.WPF.Toolbar;
-using fit.BookDesigner.UICommon;
 using System;
 using System.Linq;
 using System.Resources;
@@ -10,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
-using FormatConverter;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Threading;

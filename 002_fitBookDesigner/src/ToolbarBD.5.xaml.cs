@@ -13,10 +13,8 @@ using System.IO;
 using System.Windows.Media.Effects;
 using C1.WPF;
 
-using fit.DataUtility;
 using System.Diagnostics;
 using fit;
-using fit.lib;
 using System.Text;
 using Ionic.Zip;
 using C1.WPF.Docking;

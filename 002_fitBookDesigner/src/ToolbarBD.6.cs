@@ -7,7 +7,6 @@ namespace fit.BookDesigner
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Shapes;
-    using C1.WPF.Extended;
 
     public partial class ToolbarBD : UserControl
     {

@@ -8,10 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using BookEditor.Properties;
 using C1.WPF.Toolbar;
 using C1.WPF;
-using PDFLibrary;
 
 namespace fit.BookDesigner
 {

@@ -6,8 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using C1.WPF.Extended;
-using fit.BookDesigner.C1;
 using C1.WPF;
 using System.Collections.Generic;
 using C1.WPF.Toolbar;

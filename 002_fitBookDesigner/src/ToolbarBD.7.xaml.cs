@@ -7,13 +7,10 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using PDFLibrary.FileProcessing;
-using C1.WPF.Extended;
 using C1.WPF.Theming;
 using System.Windows.Controls.Primitives;
 using System.Diagnostics.Eventing;
 using System.Xml.Serialization;
-using Xceed.Wpf.Toolkit;
 
 namespace fit.BookDesigner
 {

@@ -24,7 +24,6 @@ using System.Windows.Markup;
 using C1.WPF.Toolbar;
 using MyOpenDialogLibrary;
 using C1.WPF.Docking;
-using Xceed.Wpf.Toolkit;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Windows.Media.Media3D;
@@ -424,7 +423,7 @@ namespace fit.BookDesigner
                 }
                 else if ((t == typeof(ImageRect)) && (fe != null))
                 {
-                    if ((((ImageRect)fe).IllustType == ImageRect.IllustTypeValue.OBJ) &&
+                    if ((((ImageRect)fe).IllustType == ImageRect.IllustTypes.Image) &&
                         (fe.Name.StartsWith(IMAGE_NAME_PREFIX) || fe.Name.StartsWith(ILLUST_NAME_PREFIX)))
                     {
                         if (ToSelectionMode)

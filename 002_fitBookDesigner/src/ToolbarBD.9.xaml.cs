@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WaterTrans.TypeLoader;
-using WSerials;
 namespace fit.BookDesigner
 {
 	/// <summary>

@@ -142,7 +142,7 @@ namespace fit.BookDesigner
         /// BaseLine marks a snap to a text baseline rather than to an edge, and Both marks snaps in
         /// both directions at once.
         /// </summary>
-        public enum SnapTypes { None, Vert, Horz, Both, BaseLine }; //スナップが行われた方向
+        public enum SnapTypes { None, SnapToVert, SnapToHorz, SnapToBoth, BaseLine }; //スナップが行われた方向
 
         private SnapTypes SnapType = SnapTypes.None;
 

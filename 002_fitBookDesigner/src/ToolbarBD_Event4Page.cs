@@ -1,6 +1,4 @@
 using C1.WPF;
-using C1.WPF.Extended;
-using C1.WPF.FlexGrid;
 using Ionic.Zip;
 using System;
 using System.Collections.Concurrent;
@@ -108,7 +106,7 @@ namespace fit.BookDesigner
 		/// <summary>
 		/// ハイパーリンクオープン
 		/// </summary>
-		private static void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+		private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
 		{
 			Process.Start(e.Uri.ToString());
 		}

@@ -36,6 +36,18 @@ namespace fit.BookDesigner
 
             DRAW_NONE2,             //テキスト枠
             DRAW_ILLUST,            //挿絵(見開き)
+            DRAW_MOVE_OP,           //アイテム移動中
+            DRAW_HANDLE_OP,         //ハンドル操作中
+            DRAW_IMAGE_MOVE,        //画像アイコンのドラッグ中
+            MOVE_IMAGE_PRE,         //クリック後、画像の移動モードに移行中
+            MOVE_IMAGE,             //アイコンドラッグ中
+            SET_ZOOM_RANGE,         //拡大/縮小枠選択
+
+            //未選択(選択ツール)の別名
+            NONE = DRAW_NONE,
+            MODE_NONE = DRAW_NONE,
+            DRAW_SELECT = DRAW_NONE,
+            DRAW_OBJ_SELECT = DRAW_NONE,
         }
 
         //*****************************************

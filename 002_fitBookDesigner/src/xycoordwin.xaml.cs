@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using C1.WPF;
-using C1.WPF.FlexGrid;
 
 namespace fit.BookDesigner {
     /// <summary>

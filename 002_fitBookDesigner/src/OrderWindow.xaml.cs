@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Windows.Input;
+using Ionic.Zip;
+
+namespace fit.BookDesigner
+{
+    /// <summary>
+    /// OrderWindow.xaml の相互作用ロジック
+    /// 注文用の印刷データ(PDFのzip)を作ってアップロードする。ブックデータのzip化(MakeBookDataZip)も受け持つ。
+    /// </summary>
+    public partial class OrderWindow : Window
+    {
+        public ToolbarBD myParent = null;
+        public string strUploadFileName = "";       //! アップロード先のファイル名(空ならzipのファイル名)
+        public string strUploadZipFile = "";        //! 作成するzip(空なら作業フォルダに自動命名)
+
+        public OrderWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            EMailBox.Text = myParent.OrderLastEmail;
+            NameBox.Text = myParent.OrderLastName;
+            CompanyBox.Text = myParent.OrderLastCompany;
+        }
+
+        private void OrderButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (EMailBox.Text.Trim() == "" || NameBox.Text.Trim() == "")
+            {
+                MessageBox2.ShowOK("メールアドレスとお名前を入力してください。", "注文", "確認(_O)", MessageBoxImage.Warning);
+                return;
+            }
+            myParent.OrderLastEmail = EMailBox.Text.Trim();
+            myParent.OrderLastName = NameBox.Text.Trim();
+            myParent.OrderLastCompany = CompanyBox.Text.Trim();
+
+            OrderButton.IsEnabled = false;
+            Cursor previous = Mouse.OverrideCursor;
+            Mouse.OverrideCursor = Cursors.Wait;
+            try
+            {
+                string zipFile = strUploadZipFile;
+                if (!myParent.MakeUploadPDF(ref zipFile))
+                {
+                    MessageBox2.ShowOK("印刷用データの作成に失敗しました。", "注文", "確認(_O)", MessageBoxImage.Error);
+                    return;
+                }
+                string upName = strUploadFileName != "" ? strUploadFileName : Path.GetFileName(zipFile);
+                using (WebClient client = new WebClient())
+                {
+                    client.Credentials = new NetworkCredential(myParent.UploadUserName, myParent.UploadPasswd);
+                    client.UploadFile(new Uri(new Uri(myParent.UploadURI), upName), zipFile);
+                }
+                MessageBox2.ShowOK("データのアップロードが完了しました。" + Environment.NewLine +
+                    "届いたメールに記載のURLから、印刷のご注文手続きをお願いいたします。", "注文", "確認(_O)", MessageBoxImage.Information);
+                DialogResult = true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.ShowOK("データのアップロードに失敗しました。" + Environment.NewLine + ex.Message, "注文", "確認(_O)", MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = previous;
+                OrderButton.IsEnabled = true;
+            }
+        }
+
+        /// <summary>
+        /// 保存済みのブックファイルと、その全ページで使っている画像を strUploadZipFile にまとめる
+        /// (ブックは先頭、画像は images\ の下)
+        /// </summary>
+        public bool MakeBookDataZip()
+        {
+            string book = myParent.strBookFileName;
+            if (string.IsNullOrEmpty(book) || !File.Exists(book))
+            {
+                MessageBox2.ShowOK("ブックを保存してから実行してください。", "ブックデータ作成", "確認(_O)", MessageBoxImage.Warning);
+                return false;
+            }
+            myParent.SavePageContents(myParent.CurrentPageIdx);
+            HashSet<string> images = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < myParent.PageDatas.GetPageCount(); i++)
+            {
+                PageData pd = myParent.PageDatas.GetPageData(i);
+                if (pd.ImageDataList == null) continue;
+                foreach (ImageData img in pd.ImageDataList)
+                    if (!string.IsNullOrEmpty(img.FileName) && File.Exists(img.FileName))
+                        images.Add(img.FileName);
+            }
+            using (ZipFile zip = new ZipFile(System.Text.Encoding.UTF8))
+            {
+                zip.AddFile(book, "");
+                foreach (string img in images)
+                    zip.AddFile(img, "images");
+                zip.Save(strUploadZipFile);
+            }
+            MessageBox2.ShowOK(string.Format("({0})を作成しました。", strUploadZipFile), "ブックデータ作成", "確認(_O)", MessageBoxImage.Information);
+            return true;
+        }
+    }
+}
