@@ -33,10 +33,13 @@ namespace fit.BookDesigner
 
         private void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
-            int count = ImageList.Items.Count;
+            int count = toolbarBD.PhotoFileList.Count;
             toolbarBD.DeletePhotoProcess(ImageList);
-            if (ImageList.Items.Count != count)
-                toolbarBD.SortPhotoList();      // 画像リストパレットを作り直す
+            if (toolbarBD.PhotoFileList.Count == count) return;     // 取り消された
+            // 画像リストパレットとこの一覧を作り直す
+            toolbarBD.SortPhotoList();
+            initImage();
+            toolbarBD.ReCalcPhotoListBoxItemSize(ImageList, true);
         }
     }
 }

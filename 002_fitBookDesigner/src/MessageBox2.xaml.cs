@@ -102,6 +102,7 @@ namespace fit.BookDesigner
             }
             box.AddButton(okText, MessageBoxResult.OK, true);
             box.AddButton(cancelText, MessageBoxResult.Cancel, false);
+            box.Loaded += (s, e) => { if (isPassword) box.EntryPassword.Focus(); else box.EntryText.Focus(); };
             MessageBoxResult ret = box.Run();
             if (ret == MessageBoxResult.OK)
                 text = isPassword ? box.EntryPassword.Password : box.EntryText.Text;

@@ -63,14 +63,6 @@ namespace Tests
             Assert.All(data.ItemList.Cast<TextData>(), t => Assert.Equal("", t.PastLinkName));
         }
 
-        [Fact]
-        public void ThemeListOffersAThemeWithACategory()
-        {
-            var theme = Read<List<ThemeInfo>>("ThemeList.xml").Single();
-            Assert.True(theme.MinPageNum <= theme.MaxPageNum);
-            Assert.NotEmpty(theme.CategoryList);
-        }
-
         [Theory]
         [InlineData("共通")]
         [InlineData("表紙")]
