@@ -103,7 +103,7 @@ namespace fit.BookDesigner {
                         if (newF * 2 > selectedShapeM.Width || newF * 2 > selectedShapeM.Height)
                         {
                             MessageBox2.ShowOK("BOXの「幅または高さ」の「二分の一以上」に角Rの数値は設定できません。角Rの設定値を自動補正しました。", "コーナーＲ指定警告", "確認(_O)", System.Windows.MessageBoxImage.Exclamation);
-                            this.TE_CornerR.Value = (double)((int)this.DotToMM(System.Math.Min(selectedShapeM.Width / 2, selectedShapeM.Height / 2)));
+                            this.TE_CornerR.Value = (double)((int)DotToMM(System.Math.Min(selectedShapeM.Width / 2, selectedShapeM.Height / 2)));
                         }
                     }
                     this.AddUndoDataForUpdation(this.selectedShape);

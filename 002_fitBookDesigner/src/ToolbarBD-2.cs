@@ -229,9 +229,9 @@ namespace fit.BookDesigner
             LoadPageContents(PageIndex, null, false, false, false, null, false, false, NoReplaceImageData);
         }
 
-        public void LoadPageContents(int PageIndex, System.Windows.Controls.Canvas SpecificCanvas, bool ForPrinting)
+        public void LoadPageContents(int PageIndex, System.Windows.Controls.Canvas SpecificCanvas, bool illustPrintOK)
         {
-            LoadPageContents(PageIndex, SpecificCanvas, ForPrinting, false);
+            LoadPageContents(PageIndex, SpecificCanvas, illustPrintOK, false);
         }
 
         public void LoadPageContents(int PageIndex, System.Windows.Controls.Canvas SpecificCanvas, bool ForPrinting, bool ForTemplateChange)

@@ -81,7 +81,7 @@ namespace fit.BookDesigner
         /// <summary>
         /// 移動・変形後に、そのハンドルが属するアイテムのハンドルを作り直す
         /// </summary>
-        private void ReCreateHandleChips(UIElement chip)
+        public void ReCreateHandleChips(UIElement chip)
         {
             object item = GetItemObjectFromHandleChip(chip as Path);
             resetHandleChip(true);
@@ -413,7 +413,8 @@ namespace fit.BookDesigner
                     ImageMoveOriginPos = GetImageMoveOffset(ir);
                     drawMode = DRAW_MODE.MOVE_IMAGE_PRE;
                 }
-                fe.CaptureMouse();
+                // MouseUp（キャプチャ解除）を登録しているアイテムだけキャプチャする
+                if (TemplateEditMode || UseCustomTemplate || fe is ImageRect) fe.CaptureMouse();
                 CanvasAreaX.Focus();
                 e.Handled = true;
             }
@@ -532,6 +533,9 @@ namespace fit.BookDesigner
                 if (IsSpuitMode)
                 {
                     EyeDropperOnMousePos(np, canvas);
+                    // 色を取ったらスポイトを終える
+                    Toolbar_Spuit.IsChecked = false;
+                    Toolbar_Spuit_Click(Toolbar_Spuit, null);
                     e.Handled = true;
                     return;
                 }
@@ -539,7 +543,7 @@ namespace fit.BookDesigner
                 // ズーム範囲はMouseMoveでラバーバンドを出す
                 if (drawMode == DRAW_MODE.SET_ZOOM_RANGE) return;
 
-                // 多角形：クリック毎に頂点を追加する（MouseMoveは最後の線分の終点を動かす）
+                // 多角形：最初の押下でパスを作る（MouseMoveが最後の線分の終点を動かし、MouseUpが次の線分を足す）
                 if (drawMode == DRAW_MODE.DRAW_PATH)
                 {
                     AdjustMousePos4SnapToGuide(ref np);
@@ -553,13 +557,11 @@ namespace fit.BookDesigner
                         currentPath.Data = pg;
                         string sel_stroke_color_str = GetSelectedCmykColor(StrokeCmykColorType, StrokeSelectedCmykIndex);
                         currentPath.Stroke = new SolidColorBrush(CmykStringToColor(sel_stroke_color_str));
-                        currentPath.StrokeThickness = mmToDot(CImageLineWidthSpinner != null ? CImageLineWidthSpinner.Value : TE_LineWidthSpinner.Value);
+                        currentPath.StrokeThickness = mmToDot(UseCustomTemplate ? TE_LineWidthSpinner.Value : CImageLineWidthSpinner.Value);
                         currentPath.Name = PATH_NAME_PREFIX + (++pathMaxNum).ToString();
                         Panel.SetZIndex(currentPath, LAYER_DESIGN_PARTS);
                         canvas.Children.Add(currentPath);
                     }
-                    else
-                        ((PathGeometry)currentPath.Data).Figures[0].Segments.Add(new LineSegment(np, true));
                     currentPath.Uid = DateTime.Now.ToString(ITEM_UID_DATE_FORMAT);
                     e.Handled = true;
                     return;
@@ -839,10 +841,8 @@ namespace fit.BookDesigner
                 groupList.Add(gInfo);
                 foreach (object item in gInfo.list)
                     if (item is ItemExtendProperty) ((ItemExtendProperty)item).GroupIndex = groupList.Count - 1;
-                List<object> items = new List<object>(gInfo.list);
                 resetSelectedItem();
                 SetAndApearSelectedGroup(gInfo);
-                AddToUndo(items.ToArray(), UndoManager.DataTypes.UPDATE, -1, -1);
                 TouchTemplateFlag = true;
             }
             catch (Exception ex)
