@@ -131,8 +131,8 @@ namespace fit.BookDesigner
 		}
 
 		public PageData(bool SpreadTwoPage, string TemplateName,
-						    List<string>? TextList, List<string>? AttrList,
-						    List<string>? ImageList, List<FrameworkElement>? ObjList) : this()
+						    List<string>? TextList = null, List<string>? AttrList = null,
+						    List<string>? ImageList = null, List<FrameworkElement>? ObjList = null) : this()
 		{
 			IsEmptyPage			= false;
 			this.SpreadTwoPage	= SpreadTwoPage;

@@ -65,6 +65,9 @@ namespace fit.BookDesigner
         /// <summary>表示サイズ（枠内の画像の幅・高さ、描画時に更新）</summary>
         public double ImageResizeX { get; set; }
         public double ImageResizeY { get; set; }
+        /// <summary>テキスト枠に挿入した画像の、枠からの相対位置</summary>
+        public double RelativeXPosFromText { get; set; }
+        public double RelativeYPosFromText { get; set; }
         public int Monochrome { get; set; }
         /// <summary>指定グレーの番号（-1 は自動）</summary>
         public int GrayIndex { get; set; } = -1;

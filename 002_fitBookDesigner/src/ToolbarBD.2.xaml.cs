@@ -111,7 +111,7 @@ namespace fit.BookDesigner {
     // グループ情報
     public List<GroupInfo> groupList = new List<GroupInfo>();
     public List<Canvas> GroupBoxList = new List<Canvas>();
-    public List<List<object>> GroupInnerObjects = new List<List<object>>();
+    public List<List<UIElement>> GroupInnerObjects = new List<List<UIElement>>();
     public List<List<GroupIndexInfo>> GroupInnerOrgIndexes = new List<List<GroupIndexInfo>>();
 
     // グループ編集時に選択された新グループボックスへのリンク

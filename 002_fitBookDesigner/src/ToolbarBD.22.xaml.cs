@@ -16,7 +16,6 @@ using C1.WPF.Docking;
 using WaterTrans.TypeLoader;
 using TempFileData = System.Collections.Generic.KeyValuePair<string, fit.BookDesigner.TemplateData>;
 using FileIdData = System.Collections.Generic.KeyValuePair<int, string>;
-using CriteriaVal = System.Collections.Generic.KeyValuePair<fit.BookDesigner.FileDataForGridView, fit.BookDesigner.Criteria>;
 using ImageFileAttribute = System.Collections.Generic.KeyValuePair<string, string>;
 using MyOpenDialogLibrary;
 

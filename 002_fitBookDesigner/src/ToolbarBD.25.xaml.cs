@@ -144,7 +144,7 @@ namespace fit.BookDesigner
 				{
 					canvas = new System.Windows.Controls.Canvas();
 					if (System.IO.File.Exists(pageInfo.TemplateName) || pageInfo.TemplateTextData != null)
-						fileMgr.ReadTemplateFile(pageInfo.TemplateName, canvas, illustPrintOK: true, pageInfo, nPage);
+						fileMgr.ReadTemplateFile(pageInfo.TemplateName, canvas, ReadForPrint: true, pageInfo, nPage);
 
 					// Page number and title are added only from index 2 onward, so indexes 0 and 1
 					// get neither.

@@ -865,10 +865,10 @@ namespace fit.BookDesigner
                 Canvas box = GroupBoxList[i];
                 double baseX = Canvas.GetLeft(box);
                 double baseY = Canvas.GetTop(box);
-                List<object> inner = i < GroupInnerObjects.Count ? GroupInnerObjects[i] : new List<object>();
+                List<UIElement> inner = i < GroupInnerObjects.Count ? GroupInnerObjects[i] : new List<UIElement>();
                 for (int k = 0; k < inner.Count; k++)
                 {
-                    UIElement item = (UIElement)inner[k];
+                    UIElement item = inner[k];
                     double x = baseX, y = baseY;
                     if (k + 1 < box.Children.Count)
                     {

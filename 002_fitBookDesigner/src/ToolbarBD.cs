@@ -594,9 +594,9 @@ namespace fit.BookDesigner {
             RMItextDatas1 = new TextData[ReadyMadeItems1.Length];
             RMItextDatas2 = new TextData[ReadyMadeItems2.Length];
             RMItextDatas1R = new TextData[ReadyMadeItems1R.Length];
-            for (int i = 0; i < ReadyMadeItems1.Length; i++) RMItextDatas1[i] = fileMgr.ConvertTextAreaToTextData(ReadyMadeItems1[i]);
-            for (int i = 0; i < ReadyMadeItems2.Length; i++) RMItextDatas2[i] = fileMgr.ConvertTextAreaToTextData(ReadyMadeItems2[i]);
-            for (int i = 0; i < ReadyMadeItems1R.Length; i++) RMItextDatas1R[i] = fileMgr.ConvertTextAreaToTextData(ReadyMadeItems1R[i]);
+            for (int i = 0; i < ReadyMadeItems1.Length; i++) RMItextDatas1[i] = fileMgr.ConvertTextAreaToTextData((TextArea)ReadyMadeItems1[i]);
+            for (int i = 0; i < ReadyMadeItems2.Length; i++) RMItextDatas2[i] = fileMgr.ConvertTextAreaToTextData((TextArea)ReadyMadeItems2[i]);
+            for (int i = 0; i < ReadyMadeItems1R.Length; i++) RMItextDatas1R[i] = fileMgr.ConvertTextAreaToTextData((TextArea)ReadyMadeItems1R[i]);
         }
     }
 }

@@ -1393,7 +1393,7 @@ namespace fit.BookDesigner
                         toolbarBD.ImageFileRemove.IsEnabled = (ir.FileName == "") ? false : true;
                         if (toolbarBD.selectedImage != null && ir.Name == toolbarBD.selectedImage.Name)
                         {
-                            ir.IsSelected = toolbarBD.selectedImage.IsSelected;
+                            ir.IsSelected = ((ImageRect)toolbarBD.selectedImage).IsSelected;
                             toolbarBD.selectedImage = ir;
                             toolbarBD.SetImageAttrToScreen(ir);
                         }
