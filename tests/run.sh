@@ -1,14 +1,9 @@
 #!/usr/bin/env bash
-# Builds every part that compiles, prints BookEditor's remaining compile errors, and runs the tests
-# under Mono. Exit code 0 when the builds succeed and all tests pass.
+# Builds every part and runs the tests under Mono. Exit code 0 when the build succeeds and all
+# tests pass.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-for p in 004_fitPDFLib/fitPDFLib.csproj 001_BackIllustMake/BackIllustMake.csproj 003_PDFController32/PDFController32.csproj stubs/C1.WPF/C1.WPF.csproj \
-         stubs/WaterTrans.TypeLoader/WaterTrans.TypeLoader.csproj stubs/Xceed.Wpf.Toolkit/Xceed.Wpf.Toolkit.csproj tests/Tests/Tests.csproj; do
-  dotnet build "$p" -nologo -v:q
-done
-echo "BookEditor does not compile yet; its remaining errors:"
-../shared/tools/all-errors 002_fitBookDesigner/BookEditor.csproj --summary | tail -n 25 || true
+dotnet build BookDesigner.sln -nologo -v:q
 runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 out=$(mktemp)
 status=0
