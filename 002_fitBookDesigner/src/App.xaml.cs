@@ -103,11 +103,16 @@ namespace fit.BookDesigner
             ToolbarBD toolbarBD = new ToolbarBD();
             toolbarBD.PrintModeFor32BitOs = true;
             toolbarBD.fileMgr.toolbarBD = toolbarBD;
+            // Menu1_Loaded・CanvasArea_Loaded・FontName_Loaded が走らないので、読込みとPDF作成が使う
+            // ページ番号・タイトルの既製品、フォントの位置調整表とフォント一覧をここで作る
+            toolbarBD.LoadPageNumbleAndTitleToReadyMadeItems();
+            toolbarBD.FontPosInfoInitialize();
+            toolbarBD.InitializeFontName(new System.Windows.Controls.ComboBox(), true);
             toolbarBD.fileMgr.ReadBookData(BookFileName, true);
             if (OrderModeFor32)
             {
                 string zipFileName = "";
-                toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, "", "", "");
+                toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, toolbarBD.OrderLastEmail, toolbarBD.OrderLastName, toolbarBD.OrderLastCompany);
             }
             else
             {

@@ -165,6 +165,8 @@ namespace fit.BookDesigner
         private void OrgSwatch_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (string.IsNullOrEmpty(orgCmykColor)) return;
+            // 呼び出し側は種別と位置(GetSelectedCmykColor(type,index))で色を引くので、どのリストにもない色は最近使った色に入れる
+            if (toolbarBD != null) AddRecentColor(ToBytes(orgCmykColor));
             SetSelectedCmyk(orgCmykColor);
             RaiseSelected();
         }

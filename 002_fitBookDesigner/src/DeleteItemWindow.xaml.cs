@@ -97,7 +97,7 @@ namespace fit.BookDesigner
             {
                 // The undo entry is recorded before removal while the row still refers to the
                 // shape.
-                toolbarBD.AddToUndo(new object[] { listItems[ItemList.SelectedIndex] }, UndoManager.DataTypes.DELETE, -1, -1);
+                toolbarBD.AddToUndo(new object[] { listItems[ItemList.SelectedIndex].Item }, UndoManager.DataTypes.DELETE, -1, -1);
 
                 toolbarBD.CanvasAreaX.Children.Remove((UIElement)listItems[ItemList.SelectedIndex].Item);
                 Close();

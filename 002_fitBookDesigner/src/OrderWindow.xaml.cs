@@ -40,6 +40,7 @@ namespace fit.BookDesigner
             myParent.OrderLastEmail = EMailBox.Text.Trim();
             myParent.OrderLastName = NameBox.Text.Trim();
             myParent.OrderLastCompany = CompanyBox.Text.Trim();
+            if (!myParent.IsOkToOrderStepTwo()) return;     // 未保存の変更・途中の空ページ
 
             OrderButton.IsEnabled = false;
             Cursor previous = Mouse.OverrideCursor;
@@ -58,6 +59,9 @@ namespace fit.BookDesigner
                     client.Credentials = new NetworkCredential(myParent.UploadUserName, myParent.UploadPasswd);
                     client.UploadFile(new Uri(new Uri(myParent.UploadURI), upName), zipFile);
                 }
+                // ブックに記録し(WriteBookData)、タイトルに【アップロード済み】を出す
+                myParent.IsUploaded = true;
+                myParent.SetCanvasTitle(ToolbarBD.CANVAS_EDIT_TYPE.BOOK, ToolbarBD.CANVAS_EDIT_MODE.OPEN, myParent.strBookFileName);
                 MessageBox2.ShowOK("データのアップロードが完了しました。" + Environment.NewLine +
                     "届いたメールに記載のURLから、印刷のご注文手続きをお願いいたします。", "注文", "確認(_O)", MessageBoxImage.Information);
                 DialogResult = true;
@@ -74,10 +78,10 @@ namespace fit.BookDesigner
         }
 
         /// <summary>
-        /// 保存済みのブックファイルと、その全ページで使っている画像を strUploadZipFile にまとめる
-        /// (ブックは先頭、画像は images\ の下)
+        /// ブックを FileManager のアップロード用書き出し(画像は連番名でブックと同じフォルダ、ForBackup でなければフォントも)で
+        /// 作業フォルダに書き出し、書き出したファイル(UploadBookFileNames)を strUploadZipFile にまとめる
         /// </summary>
-        public bool MakeBookDataZip()
+        public bool MakeBookDataZip(bool ForBackup)
         {
             string book = myParent.strBookFileName;
             if (string.IsNullOrEmpty(book) || !File.Exists(book))
@@ -85,21 +89,13 @@ namespace fit.BookDesigner
                 MessageBox2.ShowOK("ブックを保存してから実行してください。", "ブックデータ作成", "確認(_O)", MessageBoxImage.Warning);
                 return false;
             }
-            myParent.SavePageContents(myParent.CurrentPageIdx);
-            HashSet<string> images = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 0; i < myParent.PageDatas.GetPageCount(); i++)
-            {
-                PageData pd = myParent.PageDatas.GetPageData(i);
-                if (pd.ImageDataList == null) continue;
-                foreach (ImageData img in pd.ImageDataList)
-                    if (!string.IsNullOrEmpty(img.FileName) && File.Exists(img.FileName))
-                        images.Add(img.FileName);
-            }
+            string folder = Path.Combine(Path.GetTempPath(), DateTime.Now.ToString("yyyyMMddHHmmss") + "_Book");
+            Directory.CreateDirectory(folder);
+            myParent.fileMgr.WriteBookData(Path.Combine(folder, Path.GetFileName(book)), true, new List<string>(), book, ForBackup);
             using (ZipFile zip = new ZipFile(System.Text.Encoding.UTF8))
             {
-                zip.AddFile(book, "");
-                foreach (string img in images)
-                    zip.AddFile(img, "images");
+                foreach (string file in myParent.fileMgr.UploadBookFileNames)
+                    zip.AddFile(file, "");
                 zip.Save(strUploadZipFile);
             }
             MessageBox2.ShowOK(string.Format("({0})を作成しました。", strUploadZipFile), "ブックデータ作成", "確認(_O)", MessageBoxImage.Information);

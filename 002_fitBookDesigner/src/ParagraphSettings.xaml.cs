@@ -12,8 +12,8 @@ namespace fit.BookDesigner
     public partial class ParagraphSettings : Window
     {
         public ToolbarBD toolbarBD = null;
-        public int ParaFontIndexJ = 0;      //! 和文フォント(fontListJpn での位置)
-        public int ParaFontIndexE = 0;      //! 欧文フォント(fontListEng での位置)
+        public int ParaFontIndexJ = 0;      //! 和文フォント(fontNameList での位置)
+        public int ParaFontIndexE = 0;      //! 欧文フォント(fontNameListE での位置)
         public int ParaTextDir = 0;         //! 0:横書き 1:縦書き
         public int ParaLineSp = 100;        //! 行間(%)
         public double ParaFontSize = 10.5;  //! 文字サイズ(pt)
@@ -26,8 +26,8 @@ namespace fit.BookDesigner
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            if (toolbarBD.fontListJpn != null) FontJCombo.ItemsSource = toolbarBD.fontListJpn.Keys;
-            if (toolbarBD.fontListEng != null) FontECombo.ItemsSource = toolbarBD.fontListEng.Keys;
+            FontJCombo.ItemsSource = toolbarBD.fontNameList;
+            FontECombo.ItemsSource = toolbarBD.fontNameListE;
             FontJCombo.SelectedIndex = ParaFontIndexJ;
             FontECombo.SelectedIndex = ParaFontIndexE;
             DirHorz.IsChecked = ParaTextDir == 0;

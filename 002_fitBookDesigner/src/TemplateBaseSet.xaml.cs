@@ -18,7 +18,11 @@ namespace fit.BookDesigner
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // テンプレートフォルダにある、そのページ属性のカテゴリ(InitializeCategoryListFromFolderList)と、入力で追加したカテゴリ
+            System.Collections.Generic.List<string> categories = new System.Collections.Generic.List<string>(toolbarBD.dicPageAttr2Categories[PaperAttrib.SelectedIndex]);
             foreach (string category in toolbarBD.CategoryList)
+                if (!categories.Contains(category)) categories.Add(category);
+            foreach (string category in categories)
             {
                 ComboBoxItem item = new ComboBoxItem();
                 item.Content = category;
@@ -34,6 +38,8 @@ namespace fit.BookDesigner
                 MessageBox2.ShowOK("カテゴリを選択または入力してください。", "テンプレート基本設定", "確認(_O)", MessageBoxImage.Warning);
                 return;
             }
+            // 保存先フォルダ(MakeTemplateFileName)とテンプレートの用紙種別は TemplateSize から決まる
+            toolbarBD.TemplateSize = (ToolbarBD.PAPER_TYPES)PaperSize.SelectedIndex;
             DialogResult = true;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -137,7 +138,7 @@ namespace fit.BookDesigner
         #region ツールバー・ツールチップ
 
         /// <summary>
-        /// カーソル位置の文字属性をツールバーの文字装飾ボタンに反映する
+        /// カーソル位置の文字属性をツールバー（文字装飾ボタン・フォント・サイズ・色）に反映する
         /// 次に入力する文字の属性(CurPosAttrs)、カーソル直前の文字の属性、既定属性の順に参照する
         /// </summary>
         public void SetCurrentPosAttrToScreen()
@@ -145,20 +146,47 @@ namespace fit.BookDesigner
             if (myParent == null)
                 return;
             int pos = (currentPos > 0) ? currentPos - 1 : 0;
+            // 表示を変えるだけなので、ツールバーの変更イベントで属性を書き戻さない
+            bool cantUpd = myParent.CantUpdAttr2SelectText;
+            myParent.CantUpdAttr2SelectText = true;
             myParent.ToolbarTextBold.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_BOLD, pos);
             myParent.ToolbarTextItalic.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_ITALIC, pos);
             myParent.ToolbarTextUnderline.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_UNDERLINE, pos);
             myParent.ToolbarTextOutline.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_OUTLINE, pos);
             myParent.ToolbarTextSuperScript.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_SUPERSCRIPT, pos);
             myParent.ToolbarTextSubScript.IsChecked = GetCurPosBool(TEXTATTR.TEXTATTR_SUBSCRIPT, pos);
+            // フォント・サイズ・色
+            string nameJ = GetCurPosValue(TEXTATTR.TEXTATTR_FONT_J, pos) as string;
+            int idx = (nameJ == null) ? -1 : myParent.GetFontListIndexFromNameJ(nameJ);
+            if (idx != -1) myParent.FontName.SelectedIndex = idx;
+            // 欧文フォント：文字に欧文の指定があればその指定、なければ既定属性の「和文と同じ」
+            List<Attr> attrsE = DefAttr;
+            foreach (List<Attr> attrs in new List<Attr>[] { CurPosAttrs, (pos < AttrList.Count) ? AttrList[pos] : null })
+                if (attrs != null && attrsE == DefAttr && (IsExistAttr(TEXTATTR.TEXTATTR_FONTE_SAME_J, attrs) || IsExistAttr(TEXTATTR.TEXTATTR_FONT_E, attrs)))
+                    attrsE = attrs;
+            if (GetBooleanAttr(TEXTATTR.TEXTATTR_FONTE_SAME_J, attrsE) == true)
+                myParent.FontNameE.SelectedIndex = 0;
+            else
+            {
+                string nameE = GetCurPosValue(TEXTATTR.TEXTATTR_FONT_E, pos) as string;
+                idx = (nameE == null) ? -1 : myParent.GetFontListIndexFromNameE(nameE);
+                if (idx != -1) myParent.FontNameE.SelectedIndex = idx + 1;
+            }
+            object size = GetCurPosValue(TEXTATTR.TEXTATTR_SIZE, pos);
+            if (size != null) myParent.SetFontSizeToScreen((double)size);
+            string color = GetCurPosValue(TEXTATTR.TEXTATTR_COLOR, pos) as string;
+            if (color != null) myParent.FontColor.SetSelectedCmyk(color);
+            myParent.CantUpdAttr2SelectText = cantUpd;
         }
 
         private bool GetCurPosBool(TEXTATTR type, int pos)
         {
-            bool? value = GetBooleanAttr(type, CurPosAttrs);
-            if (value == null)
-                value = GetAttrValue4Pos(type, pos) as bool?;
-            return value == true;
+            return GetCurPosValue(type, pos) as bool? == true;
+        }
+
+        private object GetCurPosValue(TEXTATTR type, int pos)
+        {
+            return GetObjectAttr(type, CurPosAttrs) ?? GetAttrValue4Pos(type, pos);
         }
 
         /// <summary>

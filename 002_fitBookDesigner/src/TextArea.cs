@@ -439,6 +439,22 @@ namespace fit.BookDesigner
             // selection.
             SelectPosCandidate = -1;
         }
+        /// <summary>
+        /// A press inside the frame being typed in puts the caret on the pressed character and
+        /// makes it the anchor candidate of a drag selection (see OnMouseMove).
+        /// </summary>
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            if (myParent == null || myParent.currentTA != this || myParent.drawMode == ToolbarBD.DRAW_MODE.SET_ZOOM_RANGE)
+                return;
+            int pos = GetCharPosOnMousePos(e, null);
+            if (pos == -1) return;
+            resetSelectRange();
+            currentPos = pos;
+            SetCaretPos();
+            SetRubberBandMode(true);
+        }
         #endregion
         #region OnMouseMove
         protected override void OnMouseMove(MouseEventArgs e)

@@ -44,10 +44,14 @@ namespace fit.BookDesigner
             // lists are still filled.
             var DoNotSavePt = pageData.TemplateName == "" || (!File.Exists(pageData.TemplateName) && pageData.TemplateTextData == null);
 
+            pageData.IllustPath1 = null;
             for (int i = 0; i < CanvasAreaX.Children.Count; i++)
             {
                 if (CanvasAreaX.Children[i] is System.Windows.FrameworkElement)
                 {
+                    // EPS取り込みの背景パスは、ページ読み込み時に復元できるようページデータに残す
+                    if (((System.Windows.FrameworkElement)CanvasAreaX.Children[i]).Name == BACKILLUST_PATH1)
+                        pageData.IllustPath1 = fileMgr.ConvertPathToPath4Illust((System.Windows.Shapes.Path)CanvasAreaX.Children[i]);
                     // Children listed in OriginalItemList are left out of every list.
                     if (!OriginalItemList.ContainsKey(((System.Windows.FrameworkElement)CanvasAreaX.Children[i]).Name))
                     {

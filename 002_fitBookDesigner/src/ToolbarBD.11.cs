@@ -163,8 +163,11 @@ namespace fit.BookDesigner
                     }
                     else
                     {
-                        // テンプレートウィザードを起動する
-                        ExecWizardWindow();
+                        // テンプレートウィザードを起動する（タイマーから一度だけ WizardKickTimer_Tick）
+                        dispatcherTimerC = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);
+                        dispatcherTimerC.Interval = new TimeSpan(0, 0, 1);
+                        dispatcherTimerC.Tick += new EventHandler(WizardKickTimer_Tick);
+                        dispatcherTimerC.Start();
                     }
                 }
 
@@ -197,6 +200,15 @@ namespace fit.BookDesigner
                 strUser.Append(string.Format("物理メモリ使用量: {0}\n", h.WorkingSet64));
                 strUser.Append(string.Format("仮想メモリ使用量: {0}\n", h.VirtualMemorySize64));
                 SendMessageToServer(strUser.ToString());
+
+                // サーバの応答（strNewVer）が今のバージョンと違えば、新しいバージョンを通知する
+                if (strNewVer != "" && strNewVer != myVersion.ToString())
+                {
+                    dispatcherTimerNV = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);
+                    dispatcherTimerNV.Interval = new TimeSpan(0, 0, 1);
+                    dispatcherTimerNV.Tick += new EventHandler(NewVerIsExistTimer_Tick);
+                    dispatcherTimerNV.Start();
+                }
                 
                 // Event handlers check this flag and ignore events until startup has completed.
                 IsCanvasAreaLoaded = true; // 以後のイベント処理を実装
@@ -791,6 +803,16 @@ namespace fit.BookDesigner
             dispatcherTimerSV.Interval = new TimeSpan(0, 0, SaveWarningTimer); // SaveWarningTimersはSECOND
             dispatcherTimerSV.Tick += new EventHandler(SaveWarningDispTimer_Tick);
             dispatcherTimerSV.Start();
+
+            // 3-41 画像未取り込みの間、画像取り込みボタンを点滅させるタイマーを起動する
+            if (dispatcherTimerIMB == null && PhotoFileList.Count == 0)
+            {
+                dispatcherTimerIMB = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);
+                dispatcherTimerIMB.Interval = new TimeSpan(0, 0, 10);
+                dispatcherTimerIMB.Tick += new EventHandler(ImageButtonDispTimer_Tick);
+                dispatcherTimerIMB.Tick += new EventHandler(ImageButtonAlermOff_Tick);
+                dispatcherTimerIMB.Start();
+            }
         }
 
         // 3-41

@@ -686,7 +686,12 @@ namespace fit.BookDesigner
                 listBox.Items.Add(sp);
                 sp.ToolTip = lb.Content;
             }
-            else listBox.Items.Add(gItem);
+            else
+            {
+                // 画像一覧の項目にマウスが入ったら「配置」ボタンを出す
+                gItem.MouseEnter += new System.Windows.Input.MouseEventHandler(ImageListItem_MouseEnter);
+                listBox.Items.Add(gItem);
+            }
             return true;
         }
 

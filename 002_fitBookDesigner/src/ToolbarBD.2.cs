@@ -543,6 +543,42 @@ namespace fit.BookDesigner
 
         private void PageThumbnail_MouseEnter(object sender, MouseEventArgs e)
         {
+            try
+            {
+                // サムネイルの上に「左へ移動」「右へ移動」のボタンを出す（5秒で閉じる）
+                if (PageThumbPopup != null) PageThumbPopup.IsOpen = false;
+                MouseEnteredPageGrid = (Grid)sender;
+
+                StackPanel sp = new StackPanel();
+                sp.Orientation = Orientation.Horizontal;
+                sp.Background = new SolidColorBrush(System.Windows.Media.Colors.White);
+                Button butL = new Button();
+                butL.Content = "◀";
+                butL.ToolTip = "ページを左へ移動します";
+                butL.Click += PageThumbLeftMove_Click;
+                sp.Children.Add(butL);
+                Button butR = new Button();
+                butR.Content = "▶";
+                butR.ToolTip = "ページを右へ移動します";
+                butR.Click += PageThumbRightMove_Click;
+                sp.Children.Add(butR);
+
+                PageThumbPopup = new System.Windows.Controls.Primitives.Popup();
+                PageThumbPopup.Child = sp;
+                PageThumbPopup.Placement = System.Windows.Controls.Primitives.PlacementMode.Top;
+                PageThumbPopup.PlacementTarget = MouseEnteredPageGrid;
+                PageThumbPopup.IsOpen = true;
+
+                if (dispatcherTimerPTP != null) dispatcherTimerPTP.Stop();
+                dispatcherTimerPTP = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);
+                dispatcherTimerPTP.Interval = new TimeSpan(0, 0, 5);
+                dispatcherTimerPTP.Tick += new EventHandler(PageThumbPopupTimer_Tick);
+                dispatcherTimerPTP.Start();
+            }
+            catch (Exception exp)
+            {
+                DispExceptionMessage(exp, null, "PageThumbnail_MouseEnter", "");
+            }
         }
 
         // << Template編集/ book編集モード共通関係　ここまで >> ////

@@ -163,7 +163,7 @@ namespace fit.BookDesigner {
     public FileManager fileMgr = new FileManager();
 
     // Undo管理情報
-    private UndoManager UnDoMgrT = new UndoManager();
+    public UndoManager UnDoMgrT = new UndoManager();
     public UndoManager UnDoMgr = new UndoManager();
 
     // 用紙サイズ[mm]
@@ -664,7 +664,7 @@ namespace fit.BookDesigner {
     TextArea DroppedTextArea = null;
 
     // 太字にしたときの強制的なページ内レイアウト調整対象処理中フラグ
-    bool CantUpdAttr2SelectText = false;
+    internal bool CantUpdAttr2SelectText = false;
 
     // 画像縮小方法
     private System.Windows.Media.BitmapScalingMode ImageScalingModeCommon = BitmapScalingMode.HighQuality;

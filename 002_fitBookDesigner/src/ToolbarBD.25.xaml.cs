@@ -61,8 +61,8 @@ namespace fit.BookDesigner
 			// Crop marks are enabled when any mark type or the colour bar is requested.
 			if ((OuterTombo || InnerTombo || center != GlobalVariables.CenterTombo.NONE) || WithColorBar) pdf.global.UseTombo = true;
 
-			pdf.global.usePDFX = true;
-			// Any other version string leaves pdfXtype at None, while usePDFX is still true.
+			pdf.global.usePDFX = PdfX1a;
+			// Any other version string leaves pdfXtype at None.
 			if (Version == "PDF/X-1a:2001") pdf.global.pdfXtype = GlobalVariables.PDFX_TYPE.PDFX_1_2001;
 			else if (Version == "PDF/X-1a:2003") pdf.global.pdfXtype = GlobalVariables.PDFX_TYPE.PDFX_1_2003;
 

@@ -30,6 +30,11 @@ namespace fit.BookDesigner
             drWin.ShowDialog();
         }
 
+        private void Menu_DeleteItemWin_Click(object sender, EventArgs e)
+        {
+            OpenDeleteItemWin();
+        }
+
         #region 色変換初期化
         private void InitializeCmyk2RgbData()
         {

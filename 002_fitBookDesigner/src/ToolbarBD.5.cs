@@ -676,7 +676,7 @@ namespace fit.BookDesigner
             return idx;
         }
 
-        private void SetFontSizeToScreen(double fontSize)
+        internal void SetFontSizeToScreen(double fontSize)
         {
             bool finded = false;
             for (int i = 0; i < FontSizeCB.Items.Count; i++)

@@ -54,6 +54,19 @@ namespace fit.BookDesigner
 
 
         #region ■▼■■ Undo : コピー ■▼■■
+        // 元に戻す・やり直し（テンプレート作成中は UnDoMgrT の履歴）
+        private void Menu_UnDo_Click(object sender, EventArgs e)
+        {
+            try { (TemplateEditMode ? UnDoMgrT : UnDoMgr).UnDo(); }
+            catch (Exception ex) { DispExceptionMessage(ex, null, "Menu_UnDo_Click", "(元に戻す)"); }
+        }
+
+        private void Menu_ReDo_Click(object sender, EventArgs e)
+        {
+            try { (TemplateEditMode ? UnDoMgrT : UnDoMgr).ReDo(); }
+            catch (Exception ex) { DispExceptionMessage(ex, null, "Menu_ReDo_Click", "(やり直し)"); }
+        }
+
         private void EditCopyExecute(object sender, ExecutedRoutedEventArgs e)
         {
             Menu_Copy_Click(null, null);

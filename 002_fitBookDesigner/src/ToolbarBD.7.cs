@@ -174,6 +174,8 @@ namespace fit.BookDesigner
                             Image image2 = new Image();
                             image2.Source = new BitmapImage(new Uri("pack://application:,,,/Resources/cut16.png"));
                             mi2.Icon = image2;//アイコンをセット
+                            mi2.Click += new RoutedEventHandler(Copy_Click);     // カット＝コピーして削除
+                            mi2.Click += new RoutedEventHandler(Delete_Click);
                             cm.Items.Add(mi2);
                         }
                     }
@@ -661,9 +663,7 @@ namespace fit.BookDesigner
                 // The whole selection is saved to undo before any item leaves the canvas.
                 AddToUndo((object[])selectedList.ToArray(), UndoManager.DataTypes.DELETE, -1, -1);
                 int ix = selectedList.Count;
-                // Always works on index 0 and removes it from the canvas; this relies on removal
-                // from the canvas also dropping the item from selectedList, otherwise the same
-                // item is handled again each pass.
+                // Always works on index 0, removing it from the canvas and from selectedList.
                 for (int i = 0; i < ix; i++)
                 {
                     if (selectedList[0].GetType() == typeof(TextArea) && ((TextArea)selectedList[0]).PastLinkName != "")
@@ -695,6 +695,7 @@ namespace fit.BookDesigner
                     }
 
                     CanvasAreaX.Children.Remove((System.Windows.UIElement)selectedList[0]);
+                    selectedList.RemoveAt(0);
                 }
                 resetHandleChip();
                 selectedList.Clear();

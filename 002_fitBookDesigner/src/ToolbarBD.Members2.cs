@@ -377,6 +377,7 @@ namespace fit.BookDesigner
                     {
                         replaceSelectedList(selectedShape = (Shape)sender);
                         if (selectedShape is MShape) { ((MShape)selectedShape).IsSelected = true; selectedShape.InvalidateVisual(); }
+                        ChangeAttribute2AttrAreaByShape(selectedShape);     // 線・塗り・矢印・角丸を属性エリアへ
                     }
                     else if (t == typeof(ImageRect) && ((ImageRect)sender).ImageType == ImageRect.ImageTypes.Image)
                     {
@@ -540,8 +541,12 @@ namespace fit.BookDesigner
                     return;
                 }
 
-                // ズーム範囲はMouseMoveでラバーバンドを出す
-                if (drawMode == DRAW_MODE.SET_ZOOM_RANGE) return;
+                // ズーム範囲はMouseMoveでラバーバンドを出す（畳んだ状態から始めると、MouseMoveが始点を取り直す）
+                if (drawMode == DRAW_MODE.SET_ZOOM_RANGE)
+                {
+                    (canvas == CanvasArea2 ? RubberRect2 : canvas == CanvasArea1R ? RubberRect1R : RubberRect).Visibility = Visibility.Collapsed;
+                    return;
+                }
 
                 // 多角形：最初の押下でパスを作る（MouseMoveが最後の線分の終点を動かし、MouseUpが次の線分を足す）
                 if (drawMode == DRAW_MODE.DRAW_PATH)
@@ -572,6 +577,8 @@ namespace fit.BookDesigner
                     drawMode == DRAW_MODE.DRAW_TEXT_AREA || drawMode == DRAW_MODE.DRAW_IMAGE_AREA || drawMode == DRAW_MODE.DRAW_ILLUST)
                 {
                     startPoint = np;
+                    // テキスト枠のラバーバンドは畳んだ状態から始める（MouseMoveが出し、MouseUpが枠にして隠す）
+                    if (drawMode == DRAW_MODE.DRAW_TEXT_AREA) RubberRect.Visibility = Visibility.Collapsed;
                     canvas.CaptureMouse();
                     return;
                 }

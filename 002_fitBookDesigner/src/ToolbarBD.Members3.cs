@@ -481,9 +481,9 @@ namespace fit.BookDesigner
                 dlg.Filter = "PDFファイル (.pdf)|*.pdf";
                 if (strBookFileName != null) dlg.FileName = System.IO.Path.GetFileNameWithoutExtension(strBookFileName);
                 if (dlg.ShowDialog() != true) return;
-                // PrintToPDF は失敗の時 true を返す
+                // PrintToPDF は失敗の時 true を返す（トンボ・カラーバーなし、PDF/Xなし）
                 bool err = PrintToPDF(false, dlg.FileName, PaperTop, PaperOuter, PaperCenter, PaperBottom, false, false, 0.05,
-                                      GlobalVariables.CenterTombo.NORMAL, false, false, "", "", "", false, actSettings.PDFXVersion, false, false, false);
+                                      GlobalVariables.CenterTombo.NONE, false, false, "", "", "", false, actSettings.PDFXVersion, false, false, false);
                 if (!err && File.Exists(dlg.FileName)) System.Diagnostics.Process.Start(dlg.FileName);
             }
             catch (Exception ex)

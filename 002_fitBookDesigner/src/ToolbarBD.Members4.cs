@@ -463,7 +463,7 @@ namespace fit.BookDesigner
         /// <summary>
         /// フォントの位置調整情報（LocalFonts.xml）を読み込む
         /// </summary>
-        private void FontPosInfoInitialize()
+        internal void FontPosInfoInitialize()
         {
             listFontPosInfo.Clear();
             dicName2FontPosInfo.Clear();

@@ -97,6 +97,9 @@ namespace fit.BookDesigner
 			// passed through these fields.
 			ShiftIsRightCommon = ShiftIsRight;
 			selectIndexForPageShift = selectIndex;
+			// 移動処理はカレントページを動かすので、対象ページ（サムネイルのメニュー）へ先に切り替える
+			if (selectIndexForPageShift != CurrentPageIdx)
+				PageThumbnail_MouseLeftButtonDown(PageDatas.GetThumbnailGrid(selectIndexForPageShift), null);
 			WaitAlertWin wnd = new WaitAlertWin();
 			wnd.toolbarBD = this;
 			wnd.TypeOfProcess = WaitAlertWin.ProcessType.PAGE_SHIFT;

@@ -50,7 +50,7 @@ namespace fit.BookDesigner
         {
             try
             {
-                UndoManager undo = toolbarBD.UnDoMgr;
+                UndoManager undo = toolbarBD.TemplateEditMode ? toolbarBD.UnDoMgrT : toolbarBD.UnDoMgr;   // 履歴を記録した側
                 switch (TypeOfProcess)
                 {
                     case ProcessType.TEMPLATE_CHG: toolbarBD.TemplateChangeProcess(toolbarBD.ChangeTemplateName, toolbarBD.SelectedChgTemplateLBI, false); break;
@@ -83,7 +83,7 @@ namespace fit.BookDesigner
                     case ProcessType.FRAME_DELETE: toolbarBD.FrameDesignRemoveExecute(); break;
                     case ProcessType.ZIP_MAKE:
                     case ProcessType.ZIP_MAKE2:
-                        order.MakeBookDataZip();
+                        order.MakeBookDataZip(TypeOfProcess == ProcessType.ZIP_MAKE2);   // 移行用(ZIP_MAKE2)はフォントを入れない
                         break;
                 }
             }
