@@ -446,13 +446,15 @@ namespace fit.BookDesigner
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
-            if (myParent == null || myParent.currentTA != this || myParent.drawMode == ToolbarBD.DRAW_MODE.SET_ZOOM_RANGE)
+            if (myParent.currentTA != this || myParent.drawMode == ToolbarBD.DRAW_MODE.SET_ZOOM_RANGE)
                 return;
             int pos = GetCharPosOnMousePos(e, null);
             if (pos == -1) return;
             resetSelectRange();
+            if (pos != currentPos) CurPosAttrs.Clear();
             currentPos = pos;
             SetCaretPos();
+            SetCurrentPosAttrToScreen();
             SetRubberBandMode(true);
         }
         #endregion

@@ -368,8 +368,9 @@ namespace fit.BookDesigner
                 if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0)
                 {
                     // Shift-click with nothing selected falls through to the normal
-                    // single-selection path.
-                    if (selectedList.Count < 1)
+                    // single-selection path, and with a text area selected to the text-area
+                    // multiple selection further down (which offers the link buttons).
+                    if (selectedList.Count < 1 || selectedTA != null)
                     {
                         ;
                     }
