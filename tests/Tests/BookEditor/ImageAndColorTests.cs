@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using fit.BookDesigner;
 using Xunit;
@@ -20,6 +21,7 @@ namespace Tests
             Assert.NotEqual(png, pngx);
             Assert.Equal(png, EditorCrypt.DecryptBinary(pngx, ToolbarBD.ILLUST_PASSWORD));
             Assert.Equal(png, IllustMakeCrypt.DecryptBinary(pngx, "ILLUST_PASSWORD_PLACEHOLDER"));
+            Assert.ThrowsAny<CryptographicException>(() => IllustMakeCrypt.DecryptBinary(pngx, "another"));
         }
     }
 }
