@@ -3227,7 +3227,7 @@ namespace fit.BookDesigner
             if (dbl == null || dbl.Count == 0)
                 return 0;
             if (dbl.Count == 2)
-                if (dbl[0] == 5)
+                if (dbl[0] == 3)
                     intRet = (int)MShape.StrokeType.DASHED;
                 else
                     intRet = (int)MShape.StrokeType.DOTTED;

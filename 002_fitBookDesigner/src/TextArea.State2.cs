@@ -213,7 +213,8 @@ namespace fit.BookDesigner
         {
             if (!IsDisplayLinkMark)
                 return;
-            TextArea next = myParent.GetObjectFromCanvasByName(LinkName) as TextArea;
+            int index = -1;
+            TextArea next = myParent.GetObjectFromCanvasByName(LinkName, false, ref index, Parent as Canvas) as TextArea;
             if (next == null)
                 return;
             Pen pen = new Pen(Brushes.SteelBlue, 0.5);

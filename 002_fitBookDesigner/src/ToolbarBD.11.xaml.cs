@@ -616,9 +616,9 @@ namespace fit.BookDesigner
                 {
                     UpdateFontCheckmark(img1, img2);
 
-                    // The annotation font combo in the template editor gets the same mark, except
-                    // when the dock is tabbed.
-                    if (DockForTemplateEdit.DockMode != C1.WPF.Docking.DockMode.Tabbed)
+                    // The annotation font combo in the template editor gets the same mark while
+                    // that dock is shown (its items are copied in when template editing starts).
+                    if (DockForTemplateEdit.DockMode != C1.WPF.Docking.DockMode.Hidden)
                     {
                         //for 注釈のフォントcb
                         ComboBoxItem item2 = (ComboBoxItem)FontNameE_TemplateEdit.Items[0];

@@ -223,7 +223,7 @@ namespace fit.BookDesigner
             }
             RenderOptions.SetBitmapScalingMode(ir, BitmapScalingMode.HighQuality);
             Canvas.SetTop(ir, -mmToDot(PaperTop));
-            Canvas.SetLeft(ir, side == 1 ? -mmToDot(PaperOuter) : mmToDot(PaperSizeX - PaperOuter));
+            Canvas.SetLeft(ir, side == 1 ? -mmToDot(PaperOuter) : mmToDot(PaperSizeX - PaperCenter));
             double dspX = CanvasAreaX != null ? CanvasAreaX.Width : mmToDot(PaperSizeX);
             double dspY = CanvasAreaX != null ? CanvasAreaX.Height : mmToDot(PaperSizeY);
             ir.Width = dspX + mmToDot(PaperOuter + PaperCenter);

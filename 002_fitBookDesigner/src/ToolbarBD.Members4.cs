@@ -419,9 +419,9 @@ namespace fit.BookDesigner
                 }
 
                 fontComboBox.Items.Clear();
-                if (!IsJapanese) fontComboBox.Items.Add(new ComboBoxItem { Content = "（和文と同じ）" });
+                if (!IsJapanese) fontComboBox.Items.Add(CreateFontNameItem("（和文と同じ）", null));
                 foreach (string name in IsJapanese ? fontNameList : fontNameListE)
-                    fontComboBox.Items.Add(new ComboBoxItem { Content = name });
+                    fontComboBox.Items.Add(CreateFontNameItem(name, name + (IsJapanese ? "0" : "1")));
                 if (IsJapanese)
                 {
                     ComboBoxFNRealCount = fontNameList.Count;
@@ -440,6 +440,22 @@ namespace fit.BookDesigner
             {
                 DispExceptionMessage(ex, null, "InitializeFontName", "", true);
             }
+        }
+
+        /// <summary>
+        /// フォント名コンボBOXの項目（CheckJapanFontOkNgState・CloneComboBoxItem が読む形：StackPanel に
+        /// チェックマークの Image と名前の Label）。adjKey が PDF位置調整表にあれば動作確認済みの印を付ける
+        /// </summary>
+        private ComboBoxItem CreateFontNameItem(string name, string adjKey)
+        {
+            Image mark = new Image { Width = 16, Height = 16 };
+            bool check = adjKey != null && dicName2PdfAdjInfo.ContainsKey(adjKey);
+            mark.Source = new BitmapImage(new Uri("pack://application:,,,/Resources/" + (check ? "font-checkmark.png" : "Transparent16.png"), UriKind.RelativeOrAbsolute));
+            if (check) SetFontCheckMarkToolTipTexts(mark);
+            StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal };
+            panel.Children.Add(mark);
+            panel.Children.Add(new Label { Content = name, Padding = new Thickness(2, 0, 0, 0), VerticalContentAlignment = VerticalAlignment.Center });
+            return new ComboBoxItem { Content = panel };
         }
 
         /// <summary>

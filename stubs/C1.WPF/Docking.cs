@@ -271,17 +271,19 @@ namespace C1.WPF.Docking
             if (e.Property != DockWidthProperty && e.Property != DockHeightProperty) tc.DockControl?.OnViewChanged();
         }
 
-        /// <summary>Sizes the panel as its DockMode says: docked at its size, or a bare tab strip while sliding shut.
-        /// (A change of DockMode also shows or hides it.)</summary>
+        /// <summary>Sizes the panel as its DockMode says: docked at its size, or a bare tab strip while sliding shut;
+        /// the last panel of the dock control fills the rest whatever its size. (A change of DockMode also shows or hides it.)</summary>
         private void ApplyDockState()
         {
             DockPanel.SetDock(this, Dock);
             bool shut = DockMode == DockMode.Sliding && !slidOpen;
             if (contentHost != null) contentHost.Visibility = shut ? Visibility.Collapsed : Visibility.Visible;
+            C1DockControl dc = DockControl;
+            bool fills = dc != null && dc.Items.IndexOf(this) == dc.Items.Count - 1;
             if (Dock == Dock.Left || Dock == Dock.Right)
-                Width = shut ? double.NaN : DockWidth;
+                Width = shut || fills ? double.NaN : DockWidth;
             else
-                Height = shut ? double.NaN : DockHeight;
+                Height = shut || fills ? double.NaN : DockHeight;
         }
 
         private bool IsHorizontal

@@ -1,6 +1,7 @@
 // Stand-in for ComponentOne's C1.WPF.Toolbar ribbon: C1Toolbar (tabs of C1ToolbarTabItem), C1ToolbarGroup
 // (labelled group of tools), C1ToolbarStrip (row of tools), C1ToolbarButton, C1ToolbarToggleButton and
 // C1ToolbarCommand, each built on the matching WPF control.
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -8,8 +9,38 @@ using System.Windows.Input;
 
 namespace C1.WPF.Toolbar
 {
+    /// <summary>As a ribbon, the groups of every tab stay in the tree from the start (their Loaded handlers run
+    /// once, at start); the other tabs' groups are hidden, not collapsed, so that they are laid out as well.</summary>
     public partial class C1Toolbar : TabControl
     {
+        static C1Toolbar()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(C1Toolbar), new FrameworkPropertyMetadata(typeof(C1Toolbar)));
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            var pages = GetTemplateChild("PART_Pages") as Panel;
+            if (pages == null) return;
+            foreach (TabItem tab in Items.OfType<TabItem>())
+                pages.Children.Add(new ContentPresenter { Content = tab.Content, Tag = tab });
+            ShowSelectedPage();
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            ShowSelectedPage();
+        }
+
+        private void ShowSelectedPage()
+        {
+            var pages = GetTemplateChild("PART_Pages") as Panel;
+            if (pages == null) return;
+            foreach (ContentPresenter page in pages.Children)
+                page.Visibility = ((TabItem)page.Tag).IsSelected ? Visibility.Visible : Visibility.Hidden;
+        }
     }
 
     public partial class C1ToolbarTabItem : TabItem
