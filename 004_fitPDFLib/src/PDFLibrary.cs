@@ -712,7 +712,7 @@ namespace fit.PDFLib
                     s_Alpha = string.Format("/ExtGState << /GS0 {0} 0 R {1} >>\r\n", global.extGStateObj, s_ExtGState);
                 }
             }
-            else if (s_ExtGState.Length > 0) s_Alpha = string.Format("/ExtGState << {0} >>\r\n", s_ExtGState);
+            if (s_Alpha == "" && s_ExtGState.Length > 0) s_Alpha = string.Format("/ExtGState << {0} >>\r\n", s_ExtGState);
 
             if (global.usePDFX) {
                 //----- ColorSpaceObjとPropertiesObj

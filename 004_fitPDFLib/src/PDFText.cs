@@ -172,7 +172,8 @@ namespace fit.PDFLib
                 global.pdfPR.setFontInfo(new FontList());
             }
             PDFPageResources pr = global.pdfPR;
-            string key = (load != "" ? load : name) + (vertical ? ",V" : ",H");
+            // .ttcは1つのファイルに複数の書体があるので、ファイル名と書体名で区別する
+            string key = (load != "" ? load + "," + name : name) + (vertical ? ",V" : ",H");
             for (int i = 0; i < pr.getFontRefDataCount(); i++)
             {
                 if (pr.getFontRefDataName(i) == key) return i;

@@ -63,8 +63,8 @@ namespace fit.PDFLib.FontLib
         public double ItalicAngle;
         public int stemV;
         public string FontBBox;
-        // 使用した文字 → グリフID
-        public Dictionary<char, int> fGlyphTable = new Dictionary<char, int>();
+        // 使用したグリフID（テキストに書くコード）→ 文字。ToUnicodeはこの順に <コード> <文字> を書き、先頭と末尾をコード範囲にする
+        public SortedDictionary<char, int> fGlyphTable = new SortedDictionary<char, int>();
 
         public CMAPTable cmap;
         public HMTXTable hmtx;
@@ -292,21 +292,16 @@ namespace fit.PDFLib.FontLib
         public int AddChar(char c)
         {
             if (data == null) return c;
-            int gid;
-            if (!fGlyphTable.TryGetValue(c, out gid))
-            {
-                gid = cmap.getGlyphId((int)c);
-                fGlyphTable.Add(c, gid);
-            }
+            int gid = cmap.getGlyphId((int)c);
+            if (!fGlyphTable.ContainsKey((char)gid)) fGlyphTable.Add((char)gid, c);
             return gid;
         }
 
         // /W 配列の中身（"gid [幅]" の並び）
         public string createWidth()
         {
-            SortedSet<int> gids = new SortedSet<int>(fGlyphTable.Values);
             StringBuilder sb = new StringBuilder();
-            foreach (int gid in gids)
+            foreach (int gid in fGlyphTable.Keys)
                 sb.AppendFormat("{0} [{1}] ", gid, ToPdfUnit((int)hmtx.getAdvanceWidth(hmtx.numberOfHMetrics, gid)));
             return sb.ToString().TrimEnd();
         }
@@ -314,13 +309,13 @@ namespace fit.PDFLib.FontLib
         /// <summary>
         /// 使用グリフ（複合グリフの部品を含む）だけを残したサブセットフォント。グリフIDは元のまま
         /// </summary>
-        public byte[] getFontFile2(Dictionary<char, int> glyphTable)
+        public byte[] getFontFile2(SortedDictionary<char, int> glyphTable)
         {
             int numGlyphs = maxp.NumGlyphs;
             HashSet<int> used = new HashSet<int>();
             Queue<int> queue = new Queue<int>();
             queue.Enqueue(0);
-            foreach (int gid in glyphTable.Values) queue.Enqueue(gid);
+            foreach (int gid in glyphTable.Keys) queue.Enqueue(gid);
             while (queue.Count > 0)
             {
                 int gid = queue.Dequeue();

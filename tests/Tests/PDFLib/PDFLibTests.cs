@@ -112,12 +112,13 @@ namespace Tests.PDFLib
             Assert.True(pdf.global.pdfPR.getIsEmbed(0));
             Assert.Equal("DejaVuSans", font.baseFontName);
             Assert.Equal("Identity-H", font.EncodingName);
-            Assert.Equal(36, font.fGlyphTable['A']);
+            Assert.Equal('A', font.fGlyphTable[(char)36]);     // code (glyph ID) → character, as the ToUnicode map writes it
             Assert.Contains("/F1 12 Tf", s);
             Assert.Contains("<0024> Tj", s);
             Assert.True(font.ascent > 700 && font.descent < -200 && font.CapHeight > 600, font.ascent + " " + font.descent);
             Assert.Equal(4, font.FontBBox.Split(' ').Length);
-            int aumlaut = font.fGlyphTable['\u00C4'];
+            int aumlaut = font.AddChar('\u00C4');
+            Assert.Equal(new[] { (char)36, (char)aumlaut }, new List<char>(font.fGlyphTable.Keys).ToArray());
             Assert.Equal("36 [684] " + aumlaut + " [684]", font.createWidth());
 
             byte[] sub = font.getFontFile2(font.fGlyphTable);
@@ -143,6 +144,23 @@ namespace Tests.PDFLib
             Assert.Equal(36, BE(sub, first + 2, 2));
             int second = first + ((BE(sub, first, 2) & 1) != 0 ? 8 : 6);
             Assert.True(glyphLength(BE(sub, second + 2, 2)) > 0);
+        }
+
+        [Fact]
+        public void OneFontFileUnderTwoFaceNamesGivesTwoFonts()
+        {
+            // a .ttc holds several faces in one file, so the face name is part of the font's key
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Attrs(DejaVu));
+            text.Append("a", 0, 0, null);
+            text.Append("b", 20, 0, new List<PDFTextAttr> { new PDFTextAttr(PDFTextAttr.Attribute.FontName_E, "Other Face") });
+            text.Append("c", 40, 0, new List<PDFTextAttr> { new PDFTextAttr(PDFTextAttr.Attribute.FontName_E, "DejaVu Sans") });
+            page.append(text);
+            string s = OutputPage(pdf, page);
+            pdf.close();
+            Assert.Equal(2, pdf.global.pdfPR.getFontRefDataCount());
+            Assert.True(s.LastIndexOf("/F1 12 Tf") > s.IndexOf("/F2 12 Tf"), s);     // back to the first face
         }
 
         [Fact]
