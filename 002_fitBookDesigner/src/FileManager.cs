@@ -3217,7 +3217,7 @@ namespace fit.BookDesigner
         }
 
         /// <summary>
-        /// Maps a dash array back to a stroke type by its length. Two entries starting with 5 give
+        /// Maps a dash array back to a stroke type by its length. Two entries starting with 3 give
         /// dashed, other two-entry arrays dotted, four entries dash-dot, and any other non-empty
         /// length dash-double-dot. Null or empty gives 0.
         /// </summary>

@@ -82,11 +82,11 @@ namespace fit.BookDesigner
         public string AvailableStrs { get; set; } = "";
         public int BackColorIndex { get; set; } = -1;
         public Color BackColor { get; set; } = Colors.LightGray;
-        public bool IsSelected { get; set; }
         public int GroupIndex { get; set; } = -1;
 
         // フィールドは XamlWriter のコピーに含まれない
         public ToolbarBD myParent;
+        public bool IsSelected;
         public List<string> AvailableNames = new List<string>();
         public int RealPixelWidthTemp;
         public int RealPixelHeightTemp;
