@@ -25,7 +25,7 @@ namespace fit.BookDesigner
         {
             Image,
             Illust,
-            Normal,
+            Normal = Image,     // 写真枠（イラスト＝線画以外）
         }
 
         public enum IllustTypes

@@ -401,6 +401,7 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 								AttrList.Insert(currentPos, copyattrs);
 							}
 							if (!this.Dir && myParent.actSettings.TextDispTuning) listFT.Insert(currentPos, null);
+							if (this.Dir && myParent.actSettings.TextDispTuningV) listTextGeom.Insert(currentPos, null);
 						}
 						// This compares the element counter with the UTF-16 length. With surrogate
 						// pairs, the counter can stop short of the end.
@@ -424,6 +425,7 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 								copyattrs = new List<Attr>();
 								RootTextArea.AttrList.Insert(pos, copyattrs);
 							}
+							if (this.Dir && myParent.actSettings.TextDispTuningV) tmp.listTextGeom.Insert(tmp.currentPos, null);
 						}
 
 						tmp.setText(si.SubstringByTextElements(i, 1), tmp.currentPos++);

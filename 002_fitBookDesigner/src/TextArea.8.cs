@@ -133,6 +133,7 @@ namespace fit.BookDesigner
             if (listHorzInVertStIndex.Count > 0) listHorzInVertStIndex.Clear();
             if (listHorzInVertExIndex.Count > 0) listHorzInVertExIndex.Clear();
             listPosAdjustFlg.Clear();
+            listProportional.Clear(); listForceR270.Clear(); listFTv.Clear(); ListSuperScript.Clear(); ListSubScript.Clear();
             //テキスト描画装飾を利用する場合
             if (this.myParent.actSettings.TextDispTuning)
             {

@@ -91,6 +91,15 @@ namespace fit.BookDesigner
             bool sub = !super && GetAttrValue4Pos(TEXTATTR.TEXTATTR_SUBSCRIPT, pos) as bool? == true;
             SetFlag4Pos(ListSuperScript, pos, super);
             SetFlag4Pos(ListSubScript, pos, sub);
+            if (IsVert)
+            {
+                // 縦中横（開始・終了位置も記録する）。強制270度回転のフラグは行の組版で設定する
+                bool hinv = pos < AttrList.Count && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT, AttrList[pos]);
+                SetFlag4Pos(listHorzInVert, pos, hinv);
+                if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_ST, AttrList[pos])) listHorzInVertStIndex.Add(pos);
+                if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, AttrList[pos])) listHorzInVertExIndex.Add(pos);
+                SetFlag4Pos(listForceR270, pos, false);
+            }
             FontSizeEm = myParent.pointToScreen(sizePt);
             if (super || sub)
             {
@@ -117,6 +126,12 @@ namespace fit.BookDesigner
             FormattedText ft = new FormattedText(ch, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSizeEm, FontBrush);
             if (useCache)
                 listFT[pos] = ft;
+            if (IsVert)
+            {
+                // 縦組みで立てて描く欧文用
+                while (listFTv.Count < pos) listFTv.Add(null);
+                if (listFTv.Count == pos) listFTv.Add(ft); else listFTv[pos] = ft;
+            }
             return ft;
         }
 

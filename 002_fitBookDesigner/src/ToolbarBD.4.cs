@@ -226,8 +226,8 @@ namespace fit.BookDesigner {
 		// change mouse position to SnapPos mouse is in guidesnap area
 		private void AdjustMousePos4SnapToGuide(ref Point p) {
 			if (DuringSnapping) {
-				if (SnapType == SnapTypes.SnapToHorz) p = new Point(SnapPos.X, p.Y);				// if (SnapToHorz) then Ypos = fixed
-				else if (SnapType == SnapTypes.SnapToVert) p = new Point(p.X, SnapPos.Y);			// if (SnapToVert) then Xpos = fixed
+				if (SnapType == SnapTypes.SnapToHorz) p = new Point(p.X, SnapPos.Y);				// if (SnapToHorz) then Ypos = fixed
+				else if (SnapType == SnapTypes.SnapToVert) p = new Point(SnapPos.X, p.Y);			// if (SnapToVert) then Xpos = fixed
 				else p = new Point(SnapPos.X, SnapPos.Y);}}											// if (SnapToNothing) then Xpos + Ypos = fixed
 		// change mouse position to SnapPos mouse is in guidesnap area and return result whether snappped or not
 		private bool CheckAndAdjustPos4SnapToGuide(ref Point p) {

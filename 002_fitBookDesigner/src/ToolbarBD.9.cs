@@ -882,7 +882,7 @@ namespace fit.BookDesigner
             if (type == typeof(ImageRect))   // 元々の図形が部品以外の場合にアタッチするﾊﾝﾄﾞﾙ
             {
                 // This flag stops a move event from entering while the image handling below is
-                // running. It is cleared only at the end of the full resize path.
+                // running. It is cleared again on every way out of this branch.
                 if (ProcessInHangleOp) return;
                 ProcessInHangleOp = true;
 
@@ -923,6 +923,7 @@ namespace fit.BookDesigner
                     myImageRect.InvalidateVisual();
                     myImageRect.UpdateToolTip();
                     myImageRect.Uid = DateTime.Now.ToString(ITEM_UID_DATE_FORMAT);
+                    ProcessInHangleOp = false;
                     return;
                 }
                 // 移動ハンドル
@@ -939,6 +940,7 @@ namespace fit.BookDesigner
 
                     myImageRect.InvalidateVisual();
                     myImageRect.Uid = DateTime.Now.ToString(ITEM_UID_DATE_FORMAT);
+                    ProcessInHangleOp = false;
                     return;
                 }
 
@@ -969,7 +971,10 @@ namespace fit.BookDesigner
                     double testWidth = positionM.X - widthC;
                     double testHeight = positionM.Y - HeightC;
                     if (testWidth < 1 || testHeight < 1)
+                    {
+                        ProcessInHangleOp = false;
                         return;
+                    }
                     double testWidthAct = testWidth;
                     // Only the drag width is used, and the height follows the ratio. Example:
                     // ratio 0.75 and width 200 give a height of 150.
@@ -980,12 +985,16 @@ namespace fit.BookDesigner
                     // The content is never made larger than the bitmap's size converted from 300
                     // dpi to 96 dpi. A larger drag is ignored.
                     if (testWidthRbase < testWidthAct || testHeightRbase < testHeightAct)   // 原寸より大きくはしない
+                    {
+                        ProcessInHangleOp = false;
                         return;
+                    }
 
                     myImageRect.ImageResizeX = testWidthAct;
                     myImageRect.ImageResizeY = testHeightAct;
                     myImageRect.InvalidateVisual();
                     myImageRect.Uid = DateTime.Now.ToString(ITEM_UID_DATE_FORMAT);
+                    ProcessInHangleOp = false;
                     return;
                 }
                 // 左上
@@ -1240,7 +1249,6 @@ namespace fit.BookDesigner
                         PageAdditionalData.AddtionalTypes.FOUR_SIDE,
                         new Object[] { Canvas.GetLeft(myImageRect), Canvas.GetTop(myImageRect), myImageRect.Width, myImageRect.Height }
                         );
-                // The flag is cleared only here. The earlier returns in this branch leave it set.
                 ProcessInHangleOp = false;
             }
             //--------------

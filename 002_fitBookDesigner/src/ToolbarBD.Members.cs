@@ -180,6 +180,7 @@ namespace fit.BookDesigner
             if (AppDataDirStatic != null && System.IO.File.Exists(iccFile))
             {
                 Color clr = Color.FromValues(new float[] { c, m, y, k }, new Uri(iccFile));
+                dicCmyk2Rgb[cmyk] = new byte[] { clr.R, clr.G, clr.B };   // プロファイルの読込みは重いので、変換済みの色は次から辞書で引く
                 return Color.FromRgb(clr.R, clr.G, clr.B);
             }
             return Color.FromRgb((byte)Math.Round(255 * (1 - c) * (1 - k)), (byte)Math.Round(255 * (1 - m) * (1 - k)), (byte)Math.Round(255 * (1 - y) * (1 - k)));

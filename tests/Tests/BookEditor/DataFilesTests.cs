@@ -53,6 +53,13 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void CustomColorListShipsForTheStartToRead()
+        {
+            // LoadCustomColorList opens it without checking that it exists; a throw there skips the rest of Menu1_Loaded
+            Assert.NotNull(Read<List<CustomColorInfo>>("CustomColor.xml"));
+        }
+
         [Theory]
         [InlineData("ReadyMadeSingle.xml", new[] { "PTEXT_NUMBLE1", "PTEXT_TITLE1" })]
         [InlineData("ReadyMadeTwo.xml", new[] { "PTEXT_NUMBLE1", "PTEXT_TITLE1", "PTEXT_NUMBLE2", "PTEXT_TITLE2" })]
