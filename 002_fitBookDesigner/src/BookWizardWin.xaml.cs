@@ -74,7 +74,13 @@ namespace fit.BookDesigner
             // 開いていたブックを捨てて、選んだテーマの空のブックにする
             toolbarBD.NewBookInitialize();
             toolbarBD.BookThemeName = ThemeName;
+            // 空白ページの4ページ組で始め、先頭ページを表示する（用紙の大きさが決まり、編集画面の倍率が求まる）。
+            // テンプレートは各ページで一覧から選ぶので、画面を戻した後に先頭ページのカテゴリーの一覧を出す
+            toolbarBD.PageDatas.ForceAddEmpty4Page();
+            toolbarBD.SetPageThumbnailState(toolbarBD.PageDatas.GetThumbnailGrid(0), true);
+            toolbarBD.LoadPageContents(0);
             toolbarBD.ToBeCloseWizard();
+            toolbarBD.UpdateTemplateCategoryCB(false);
             Close();
         }
     }

@@ -102,8 +102,8 @@ namespace fit.BookDesigner
         }
 
         /// <summary>
-        /// 画像の 300dpi 原寸を 96dpi で表したサイズ。RealPixel は回転前の画素数なので 90/270 度では
-        /// 入れ替える（RealPixel が 0 なら読み込んだ＝回転済みのビットマップの画素数）
+        /// 画像の 300dpi 原寸を 96dpi で表したサイズ。RealPixel は回転済みのビットマップの画素数
+        /// （LoadImageFromFile が入れる、0 なら読み込んだビットマップの画素数）
         /// </summary>
         private Size GetOriginalSize()
         {
@@ -111,8 +111,6 @@ namespace fit.BookDesigner
             if (bs == null) return Size.Empty;
             if (RealPixelWidth == 0 || RealPixelHeight == 0)
                 return new Size(Convert300dpiTo96dpi(bs.PixelWidth), Convert300dpiTo96dpi(bs.PixelHeight));
-            if (RotateAngle == 90 || RotateAngle == 270)
-                return new Size(Convert300dpiTo96dpi(RealPixelHeight), Convert300dpiTo96dpi(RealPixelWidth));
             return new Size(Convert300dpiTo96dpi(RealPixelWidth), Convert300dpiTo96dpi(RealPixelHeight));
         }
 
@@ -186,6 +184,16 @@ namespace fit.BookDesigner
             }
         }
 
+        /// <summary>
+        /// 枠（Width×Height）全体に自分で描くので、配置の大きさを画像の縦横比（画像が無ければ 0）に縮めない
+        /// （縮めると枠の中で中央寄せされて描画がずれる）。背景イラストは Image の配置のまま
+        /// </summary>
+        protected override Size ArrangeOverride(Size finalSize)
+        {
+            if (ImageType == ImageTypes.Illust && IllustType != IllustTypes.Image) return base.ArrangeOverride(finalSize);
+            return finalSize;
+        }
+
         protected override void OnRender(DrawingContext dc)
         {
             double w = double.IsNaN(Width) ? ActualWidth : Width;
@@ -212,12 +220,14 @@ namespace fit.BookDesigner
                 ImageResizeY = size.Height;
                 MovePos = pos;
                 Rect imgRect = new Rect(pos, size);
-                dc.PushClip(new RectangleGeometry(frameRect));
-                dc.DrawImage(Source, imgRect);
-                dc.Pop();
                 // 枠は画像の見えている部分に描く
                 Rect visible = Rect.Intersect(frameRect, imgRect);
                 if (!visible.IsEmpty && visible.Width > 0 && visible.Height > 0) frameRect = visible;
+                // 見えている部分を角丸（Frame.RadiusX、辺の半分まで）で切り抜く（PDF 出力と同じ）
+                double cr = Frame != null ? Frame.RadiusX : 0;
+                dc.PushClip(new RectangleGeometry(frameRect, Math.Min(cr, frameRect.Width / 2), Math.Min(cr, frameRect.Height / 2)));
+                dc.DrawImage(Source, imgRect);
+                dc.Pop();
             }
 
             if (Frame != null && Frame.Stroke != null && Frame.StrokeThickness > 0)

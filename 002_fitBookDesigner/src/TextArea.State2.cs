@@ -91,15 +91,13 @@ namespace fit.BookDesigner
             bool sub = !super && GetAttrValue4Pos(TEXTATTR.TEXTATTR_SUBSCRIPT, pos) as bool? == true;
             SetFlag4Pos(ListSuperScript, pos, super);
             SetFlag4Pos(ListSubScript, pos, sub);
-            if (IsVert)
-            {
-                // 縦中横（開始・終了位置も記録する）。強制270度回転のフラグは行の組版で設定する
-                bool hinv = pos < AttrList.Count && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT, AttrList[pos]);
-                SetFlag4Pos(listHorzInVert, pos, hinv);
-                if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_ST, AttrList[pos])) listHorzInVertStIndex.Add(pos);
-                if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, AttrList[pos])) listHorzInVertExIndex.Add(pos);
-                SetFlag4Pos(listForceR270, pos, false);
-            }
+            // 縦中横（縦組みだけ。開始・終了位置も記録する）。強制270度回転のフラグは行の組版で設定する
+            // 両リストは改行と同じく横組みでも文字ごとに持つ（組版が文字位置で読む）
+            bool hinv = IsVert && pos < AttrList.Count && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT, AttrList[pos]);
+            SetFlag4Pos(listHorzInVert, pos, hinv);
+            if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_ST, AttrList[pos])) listHorzInVertStIndex.Add(pos);
+            if (hinv && IsExistAttr(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, AttrList[pos])) listHorzInVertExIndex.Add(pos);
+            SetFlag4Pos(listForceR270, pos, false);
             FontSizeEm = myParent.pointToScreen(sizePt);
             if (super || sub)
             {

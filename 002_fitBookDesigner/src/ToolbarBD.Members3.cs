@@ -39,7 +39,6 @@ namespace fit.BookDesigner
         {
             if (!ViewSpreadTwoPage || pageIdx < 0 || pageIdx >= PageDatas.GetPageCount()) return;
             PageData pd = PageDatas.GetPageData(pageIdx);
-            if (pd.IsEmptyPage) return;
             Canvas bkCanvasAreaX = CanvasAreaX;
             ChangeJustFitCanvas(pd.SpreadTwoPage, pageIdx);
             if (CanvasAreaX != bkCanvasAreaX)

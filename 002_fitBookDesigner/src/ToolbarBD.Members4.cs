@@ -33,6 +33,9 @@ namespace fit.BookDesigner
                 foreach (UIElement child in CanvasAreaX.Children)
                     if (child is ImageRect && ((ImageRect)child).ImageType == ImageRect.ImageTypes.Image && ((ImageRect)child).FileName != "")
                         usedFiles.Add(((ImageRect)child).FileName);
+            // 配置済み画像の一覧（画像一覧からの削除・リンク切れの確認で使う）
+            ImageFileNames.Clear();
+            foreach (string f in usedFiles) ImageFileNames[f] = "";
 
             foreach (object item in ImageListBox.Items)
             {
@@ -129,7 +132,7 @@ namespace fit.BookDesigner
         {
             image.FileName = fileName;
             image.OrgFileName = fileName;
-            image.RotateAngle = 0;
+            // 回転は枠の設定のまま（呼び出し側は単色化だけ画面を戻す）
             image.Monochrome = 0;
             image.RealPixelWidth = image.RealPixelHeight = 0;
             image.ImageResizeX = image.ImageResizeY = 0;
@@ -146,12 +149,15 @@ namespace fit.BookDesigner
 
         /// <summary>
         /// 画像の表示用（縮小）ビットマップの画素数を決める。表示中の枠を最大ズームで見ても粗くならない大きさ
-        /// src: 元画像（null なら image の RealPixelWidth/Height）、dst: 縮小して読み込むビットマップ（BeginInit 後、null なら計算のみ）
+        /// src: 元画像（null なら image の RealPixelWidth/Height、回転で 0 にされていれば回転前に取っておいた RealPixelWidthTemp/HeightTemp）、
+        /// dst: 縮小して読み込むビットマップ（BeginInit 後、null なら計算のみ）。元画像の画素数は RealPixelWidth/Height に入れる
+        /// （縮小したビットマップからは原寸が分からないため）
         /// </summary>
         private Size SetImageQualityCommon(ImageRect image, BitmapImage src, BitmapImage dst, bool OnlyCalc = false)
         {
-            double pw = src != null ? src.PixelWidth : image.RealPixelWidth;
-            double ph = src != null ? src.PixelHeight : image.RealPixelHeight;
+            double pw = src != null ? src.PixelWidth : (image.RealPixelWidth != 0 ? image.RealPixelWidth : image.RealPixelWidthTemp);
+            double ph = src != null ? src.PixelHeight : (image.RealPixelHeight != 0 ? image.RealPixelHeight : image.RealPixelHeightTemp);
+            if (src != null) { image.RealPixelWidth = src.PixelWidth; image.RealPixelHeight = src.PixelHeight; }
             if (pw <= 0 || ph <= 0) return new Size(pw, ph);
             double maxZoom = CanvasZoom != null ? CanvasZoom.Maximum : zoomRatio;
             double scale = Math.Max(image.Width / pw, image.Height / ph) * maxZoom;
@@ -398,18 +404,23 @@ namespace fit.BookDesigner
             {
                 if (dicFontName2FileName.Count == 0 || ReloadFonts)
                 {
+                    // PDF位置調整表：フォント検索（AddAllStyleFontNameDic）と動作確認済みの印が読む
+                    PdfAdjInfoInitialize();
                     // フォント名→フォントファイル（和文フォント一覧 fontListJpn もここで作られる）
                     dicFontName2FileName = LoadFontsFromDirectory();
+                    // プリセット見本の描画（GetDrawingFontByName）が使う、インストール済みフォントのファミリー
+                    ifcFamilies = new System.Drawing.Text.InstalledFontCollection().Families;
                     if (fontListEng != null) CreateFontName2ListKeyEN();
                     HashSet<string> jpnFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    // 和文フォント一覧のキーはファイル名（TTCは「名前.ttc#番号」）。フォント名→ファイルの値も TTC は「パス#番号」
                     if (fontListJpn != null)
-                        foreach (Uri uri in fontListJpn.Values) jpnFiles.Add(uri.LocalPath);
+                        foreach (string key in fontListJpn.Keys) jpnFiles.Add(key);
                     fontNameList.Clear(); fontNameListE.Clear();
                     foreach (KeyValuePair<string, string> font in dicFontName2FileName.OrderBy(f => f.Key))
                     {
                         if (IsCantUseFont(font.Key)) continue;
                         fontNameListE.Add(font.Key);
-                        if (jpnFiles.Contains(font.Value)) fontNameList.Add(font.Key);
+                        if (jpnFiles.Contains(Path.GetFileName(font.Value))) fontNameList.Add(font.Key);
                     }
                     // プロポーショナル判定とGlyphTypefaceは、使う時にフォントの番号の位置に入れる
                     ProportionalFlagsJ = new List<bool?>(new bool?[fontNameList.Count]);
