@@ -189,8 +189,7 @@ namespace fit.BookDesigner
                     else if (image.RotateAngle == 180) img.Rotation = Rotation.Rotate180;
                     else if (image.RotateAngle == 270) img.Rotation = Rotation.Rotate270;
 
-                    // The stream is not rewound. It is used a second time here after src has
-                    // already been decoded from it.
+                    stream.Seek(0, SeekOrigin.Begin);
                     img.StreamSource = stream;
                     img.EndInit();
                     img.Freeze();
