@@ -270,6 +270,7 @@ namespace fit.BookDesigner
             text.Drop += new DragEventHandler(TextArea_Drop);
             text.MouseUp += new MouseButtonEventHandler(ItemArea_MouseUp);
             text.MouseRightButtonDown += new MouseButtonEventHandler(ItemArea_MouseRDown);
+            text.TextInput += new TextCompositionEventHandler(TextArea_TextInput);
         }
 
         public void AddMouseEventHandler4ImageRect(ImageRect image)
@@ -300,6 +301,7 @@ namespace fit.BookDesigner
             text.Drop -= new DragEventHandler(TextArea_Drop);
             text.MouseUp -= new MouseButtonEventHandler(ItemArea_MouseUp);
             text.MouseRightButtonDown -= new MouseButtonEventHandler(ItemArea_MouseRDown);
+            text.TextInput -= new TextCompositionEventHandler(TextArea_TextInput);
         }
 
         public void RemoveMouseEventHandler4ImageRect(ImageRect image)
