@@ -454,7 +454,7 @@ namespace fit.PDFLib
                 strSb.Append("> <");
 
                 int gid = Convert.ToInt32(kvp.Value);
-                string z = gid.ToString("X4");
+                string z = string.Concat(char.ConvertFromUtf32(gid).Select(u => ((int)u).ToString("X4")));     // U+FFFFを超える文字はサロゲートペアで書く
                 strSb.Append(z);
                 Console.WriteLine(z);
                 strSb.Append(">\r");
@@ -572,7 +572,7 @@ namespace fit.PDFLib
             // ここで、各エリアを作成する
             Rect fMediaBox = new Rect(0, 0, MMtoPoint(210 + TomboLength * 2 + global.TrimLeft + global.TrimRight), MMtoPoint(297 + TomboLength * 2 + global.TrimTop + global.TrimBottom));
             Rect fCropBox = new Rect(0, 0, MMtoPoint(210 + TomboLength * 2 + global.TrimLeft + global.TrimRight), MMtoPoint(297 + TomboLength * 2 + global.TrimTop + global.TrimBottom));
-            Rect fTrimBox = new Rect(MMtoPoint(TomboLength + global.TrimLeft), MMtoPoint(TomboLength + global.TrimTop), MMtoPoint(210 + TomboLength + global.TrimRight), MMtoPoint(297 + TomboLength + global.TrimTop));
+            Rect fTrimBox = new Rect(MMtoPoint(TomboLength + global.TrimLeft), MMtoPoint(TomboLength + global.TrimBottom), MMtoPoint(210 + TomboLength + global.TrimLeft), MMtoPoint(297 + TomboLength + global.TrimBottom));
             Rect fBleedBox = new Rect(MMtoPoint(TomboLength), MMtoPoint(TomboLength), MMtoPoint(210 + TomboLength + global.TrimLeft + global.TrimRight), MMtoPoint(297 + TomboLength + global.TrimTop + global.TrimBottom));
 
             global.TrimPosX = fTrimBox.X;

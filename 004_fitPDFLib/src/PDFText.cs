@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using fit.PDFLib.FontLib;
 
 namespace fit.PDFLib
@@ -112,7 +113,8 @@ namespace fit.PDFLib
             {
                 if (string.IsNullOrEmpty(tc.Text)) continue;
                 TextState st = tc.State;
-                char c = tc.Text[0];
+                // サロゲートペアは1つのコードポイント、続く文字は異体字セレクタとしてグリフを引く
+                int c = char.ConvertToUtf32(tc.Text, 0), n = c > 0xFFFF ? 2 : 1;
                 // 欧文は欧文フォント、それ以外は和文フォント
                 bool latin = c < 0x250 && st.FontNameE + st.FontLoadNameE != "";
                 string name = latin ? st.FontNameE : st.FontNameJ;
@@ -120,7 +122,7 @@ namespace fit.PDFLib
                 bool vertical = st.Dir && !st.Rotation;
                 int fi = GetFont(name, load, vertical);
                 FontData fd = global.pdfPR.getFontData(fi);
-                int code = fd.AddChar(c);
+                int code = fd.AddChar(c, tc.Text.Length > n ? char.ConvertToUtf32(tc.Text, n) : 0);
 
                 string font = string.Format("/F{0} {1} Tf\r\n", global.pdfPR.getFontRefDataIndex(fi), Utility.GetNumStr(st.FontSize, "F3"));
                 if (font != lastFont) sb.Append(lastFont = font);
@@ -182,7 +184,8 @@ namespace fit.PDFLib
             frd.fontName = key;
             frd.fontNum = pr.getFontRefDataCount() + 1;
             frd.isEmbed = load != "";
-            frd.fontdata = frd.isEmbed ? new FontData(pr.getFontInfo().GetFontFile(load), name, vertical) : new FontData(name, vertical);
+            Match face = Regex.Match(load, @"^(.+)#(\d+)$");     // .ttcの書体は「ファイル名#番号」
+            frd.fontdata = frd.isEmbed ? new FontData(pr.getFontInfo().GetFontFile(face.Success ? face.Groups[1].Value : load), name, vertical, face.Success ? int.Parse(face.Groups[2].Value) : -1) : new FontData(name, vertical);
             pr.setFontRefData(frd);
             return pr.getFontRefDataCount() - 1;
         }

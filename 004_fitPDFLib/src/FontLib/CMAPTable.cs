@@ -147,7 +147,7 @@ namespace fit.PDFLib.FontLib
             {
                 int ret = getGlyphId14(c, varSelector, this.fCmap14);
      
-                if (ret != DEFAULT_UVS_GLYPH_INDEX) 
+                if (ret != DEFAULT_UVS_GLYPH_INDEX && ret != MISSING_GLYPH_INDEX) 
                 {
                     return (char)ret;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using WaterTrans.TypeLoader;
 
 namespace fit.PDFLib.FontLib
 {
@@ -76,6 +77,7 @@ namespace fit.PDFLib.FontLib
         private byte[] data;
         private Dictionary<string, long[]> tables = new Dictionary<string, long[]>();    // tag → {offset, length}
         private int unitsPerEm;
+        private SingleGlyphConverter vrt2, vert;     // 縦書きの字形（画面のTextAreaと同じく vrt2 → vert の順に置き換える）
 
         /// <summary>
         /// 埋め込まないフォント（名前で参照し、文字はUnicodeで書く）
@@ -94,9 +96,9 @@ namespace fit.PDFLib.FontLib
         }
 
         /// <summary>
-        /// フォントファイルを解析する。.ttcはfaceNameの書体（無ければ先頭）を使う
+        /// フォントファイルを解析する。.ttcはfaceIndex番目（-1ならfaceNameの書体、無ければ先頭）を使う
         /// </summary>
-        public FontData(byte[] fontFile, string faceName, bool vertical)
+        public FontData(byte[] fontFile, string faceName, bool vertical, int faceIndex = -1)
         {
             data = fontFile;
             EncodingName = vertical ? "Identity-V" : "Identity-H";
@@ -106,13 +108,12 @@ namespace fit.PDFLib.FontLib
                 if (tag == 0x74746366)  // 'ttcf'
                 {
                     int numFonts = (int)ReadU32(8);
-                    long selected = ReadU32(12);
-                    for (int i = 0; i < numFonts; i++)
+                    for (int i = 0; i < numFonts && faceIndex < 0; i++)
                     {
                         ReadTableDirectory(ReadU32(12 + 4 * i));
-                        if (faceName != null && GetNames().Contains(faceName)) { selected = ReadU32(12 + 4 * i); break; }
+                        if (faceName != null && GetNames().Contains(faceName)) faceIndex = i;
                     }
-                    ReadTableDirectory(selected);
+                    ReadTableDirectory(ReadU32(12 + 4 * Math.Max(faceIndex, 0)));
                 }
                 else if (tag == 0x00010000 || tag == 0x74727565)    // TrueType / 'true'
                     ReadTableDirectory(0);
@@ -121,6 +122,7 @@ namespace fit.PDFLib.FontLib
                 foreach (string t in new string[] { "head", "hhea", "hmtx", "maxp", "cmap", "loca", "glyf" })
                     if (!tables.ContainsKey(t)) throw new FontFileErrorException("フォントに" + t + "テーブルがありません");
                 ReadTables(faceName);
+                if (vertical) { TypefaceInfo ti = new TypefaceInfo(new MemoryStream(data), Math.Max(faceIndex, 0)); vrt2 = ti.GetAdvancedVerticalGlyphConverter(); vert = ti.GetVerticalGlyphConverter(); }
             }
             catch (FontFileErrorException) { throw; }
             catch (Exception e)
@@ -287,12 +289,13 @@ namespace fit.PDFLib.FontLib
         }
 
         /// <summary>
-        /// 文字を使用文字に登録し、テキストに書くコード（埋め込み時はグリフID、埋め込まない時はUnicode）を返す
+        /// 文字（コードポイントと異体字セレクタ）を使用文字に登録し、テキストに書くコード（埋め込み時はグリフID、埋め込まない時はUnicode）を返す
         /// </summary>
-        public int AddChar(char c)
+        public int AddChar(int c, int varSelector = 0)
         {
             if (data == null) return c;
-            int gid = cmap.getGlyphId((int)c);
+            int gid = cmap.getGlyphId(c, varSelector);
+            if (vert != null) gid = vert.Convert(vrt2.Convert((ushort)gid));
             if (!fGlyphTable.ContainsKey((char)gid)) fGlyphTable.Add((char)gid, c);
             return gid;
         }

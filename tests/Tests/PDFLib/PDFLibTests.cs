@@ -15,6 +15,7 @@ namespace Tests.PDFLib
     public class PDFLibTests
     {
         const string DejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        const string IpaGothic = "/usr/share/fonts/opentype/ipafont-gothic/ipag.ttf";
 
         static PDFLibrary NewPdf()
         {
@@ -46,6 +47,14 @@ namespace Tests.PDFLib
                 new PDFTextAttr(PDFTextAttr.Attribute.Color, "0,0,0,100") };
         }
 
+        static List<PDFTextAttr> Ipa(bool vertical)
+        {
+            return new List<PDFTextAttr> {
+                new PDFTextAttr(PDFTextAttr.Attribute.FontName_J, "IPAGothic"),
+                new PDFTextAttr(PDFTextAttr.Attribute.FontLoadName_J, IpaGothic),
+                new PDFTextAttr(PDFTextAttr.Attribute.Dir, vertical) };
+        }
+
         [Fact]
         public void InitWithoutIccGivesTheAreaBoxesAroundTheTrim()
         {
@@ -60,6 +69,19 @@ namespace Tests.PDFLib
             Assert.Contains("/TrimBox [" + PDFLibrary.MMtoPoint(13).ToString("F3").TrimEnd('0') + " ", boxes);
             Assert.Equal(PDFLibrary.MMtoPoint(13), pdf.global.TrimPosX, 6);
             Assert.Equal(PDFLibrary.MMtoPoint(297), pdf.global.PaperSizePtY, 6);
+        }
+
+        [Fact]
+        public void UnequalBleedsGiveATrimBoxOfThePaperSize()
+        {
+            PDFLibrary pdf = NewPdf();
+            pdf.createPage();
+            pdf.global.UseTombo = true;
+            pdf.global.TrimRight = pdf.global.TrimBottom = 6;
+            string boxes = pdf.GetSomeAreaBoxTexts(0);
+            pdf.close();
+            Func<double, string> pt = mm => Utility.GetNumStr(PDFLibrary.MMtoPoint(mm), "F3");
+            Assert.Contains("/TrimBox [" + pt(10) + " " + pt(16) + " " + pt(220) + " " + pt(313) + "]", boxes);
         }
 
         [Fact]
@@ -161,6 +183,68 @@ namespace Tests.PDFLib
             pdf.close();
             Assert.Equal(2, pdf.global.pdfPR.getFontRefDataCount());
             Assert.True(s.LastIndexOf("/F1 12 Tf") > s.IndexOf("/F2 12 Tf"), s);     // back to the first face
+        }
+
+        [Fact]
+        public void FaceOfACollectionGivenAsFileHashNumber()
+        {
+            // a .ttc of two faces, named as the editor's font table names them: "file.ttc#1" is the second
+            byte[][] faces = { File.ReadAllBytes(DejaVu), File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf") };
+            byte[] ttc = new byte[20 + faces[0].Length + faces[1].Length];
+            Encoding.ASCII.GetBytes("ttcf\0\u0001\0\0\0\0\0\u0002").CopyTo(ttc, 0);
+            Action<int, int> put = (at, v) => { for (int k = 0; k < 4; k++) ttc[at + k] = (byte)(v >> 24 - 8 * k); };
+            for (int f = 0, pos = 20; f < 2; pos += faces[f++].Length)
+            {
+                faces[f].CopyTo(ttc, pos);
+                put(12 + 4 * f, pos);
+                for (int i = 0; i < BE(faces[f], 4, 2); i++) put(pos + 20 + 16 * i, pos + BE(faces[f], 20 + 16 * i, 4));
+            }
+            string file = Path.Combine(Path.GetTempPath(), "pdflib" + Guid.NewGuid().ToString("N") + ".ttc");
+            File.WriteAllBytes(file, ttc);
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Attrs(file + "#1"));
+            text.Append("A", 0, 0, null);
+            page.append(text);
+            OutputPage(pdf, page);
+            pdf.close();
+            File.Delete(file);
+            Assert.Equal("DejaVuSansMono", pdf.global.pdfPR.getFontData(0).baseFontName);
+        }
+
+        [Fact]
+        public void VerticalTextTakesTheFontsVerticalGlyphs()
+        {
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Ipa(true));
+            text.Append("。", 0, 0, null);
+            page.append(text);
+            string s = OutputPage(pdf, page);
+            pdf.close();
+            FontData font = pdf.global.pdfPR.getFontData(0);
+            char gid = new List<char>(font.fGlyphTable.Keys)[0];
+            Assert.Equal("Identity-V", font.EncodingName);
+            Assert.NotEqual(font.cmap.getGlyphId('。'), gid);     // GSUB vert's form, not the horizontal one
+            Assert.Equal('。', font.fGlyphTable[gid]);            // the ToUnicode map gives the character back
+            Assert.Contains(string.Format("<{0:X4}> Tj", (int)gid), s);
+        }
+
+        [Fact]
+        public void CharacterBeyondU_FFFFWithASelectorTakesItsGlyph()
+        {
+            PDFLibrary pdf = NewPdf();
+            PDFPage page = pdf.createPage();
+            PDFText text = new PDFText(Ipa(false));
+            text.Append("\U0002000B\U000E0100", 0, 0, null);    // a surrogate pair and a selector the font has no sequence for
+            page.append(text);
+            string s = OutputPage(pdf, page);
+            pdf.close();
+            FontData font = pdf.global.pdfPR.getFontData(0);
+            int gid = font.cmap.getGlyphId(0x2000B);
+            Assert.NotEqual(0, gid);
+            Assert.Equal(0x2000B, font.fGlyphTable[(char)gid]);
+            Assert.Contains(string.Format("<{0:X4}> Tj", gid), s);
         }
 
         [Fact]
