@@ -82,6 +82,7 @@ namespace fit.BookDesigner
                     // 横組み・縦組みサムネールのエリアは隠しておく
                     CanvasAreaH.Visibility = Visibility.Hidden;
                     CanvasAreaV.Visibility = Visibility.Hidden;
+                    RulerOff.IsChecked = true;     // 定規は隠して始まるので「定規非表示」を選んでおく
 
                     // 3-0 2015.3.5 論理サイズ・切り抜きサイズ・印刷サイズ廃止予定
                     TemplatePaperAttrPanel.Visibility = Visibility.Hidden;

@@ -562,6 +562,8 @@ namespace fit.BookDesigner
                 butR.ToolTip = "ページを右へ移動します";
                 butR.Click += PageThumbRightMove_Click;
                 sp.Children.Add(butR);
+                int idx = int.Parse(MouseEnteredPageGrid.Name.Substring(PAGE_THUMB_PREFIX.Length)) - 1;
+                SetPageShiftButtonState(idx, PageDatas.GetPageData(idx).SpreadTwoPage, butL, butR);   // ツールバーの左右移動ボタンと同じ可否
 
                 PageThumbPopup = new System.Windows.Controls.Primitives.Popup();
                 PageThumbPopup.Child = sp;
@@ -585,43 +587,49 @@ namespace fit.BookDesigner
 
         private void SetPageShiftButtonState()
         {
+            SetPageShiftButtonState(CurrentPageIdx, SpreadTwoPage, LeftShiftPage, RightShiftPage);
+        }
+
+        /// <summary>ページ PageIdx の左右移動ボタン（ツールバー、またはサムネイルのポップアップ）の可否</summary>
+        private void SetPageShiftButtonState(int PageIdx, bool IsSpread, System.Windows.Controls.Button LeftBtn, System.Windows.Controls.Button RightBtn)
+        {
             // Left and right buttons swap roles when thumbnails run in the opposite direction.
-            System.Windows.Controls.Button LShift = LeftShiftPage;
-            System.Windows.Controls.Button RShift = RightShiftPage;
+            System.Windows.Controls.Button LShift = LeftBtn;
+            System.Windows.Controls.Button RShift = RightBtn;
             if (PageThumbOpositeDir)
             {
-                LShift = RightShiftPage;
-                RShift = LeftShiftPage;
+                LShift = RightBtn;
+                RShift = LeftBtn;
             }
 
             //ページはもともと未使用アイテムは挿入できない仕様なので、
             //最初のページは、前には挿入できない。
             if (actSettings.RestrictPageMovement)
             {
-                if (CurrentPageIdx > 2)
+                if (PageIdx > 2)
                     LShift.IsEnabled = true;
                 else
                     LShift.IsEnabled = false;
 
                 // Under restricted movement, pages before index 2 cannot move either way, and the
                 // left move needs index > 2.
-                if (CurrentPageIdx < 2)
+                if (PageIdx < 2)
                     LShift.IsEnabled = RShift.IsEnabled = false;
             }
             else
             {
                 LShift.IsEnabled = RShift.IsEnabled = true;
-                if (CurrentPageIdx <= 0) LShift.IsEnabled = false;
+                if (PageIdx <= 0) LShift.IsEnabled = false;
                 // A spread moves two pages, so right needs room for two more pages.
-                if (SpreadTwoPage && ((CurrentPageIdx + 2) >= PageDatas.GetPageCount())) RShift.IsEnabled = false;
-                if (!SpreadTwoPage && ((CurrentPageIdx + 1) >= PageDatas.GetPageCount())) RShift.IsEnabled = false;
+                if (IsSpread && ((PageIdx + 2) >= PageDatas.GetPageCount())) RShift.IsEnabled = false;
+                if (!IsSpread && ((PageIdx + 1) >= PageDatas.GetPageCount())) RShift.IsEnabled = false;
             }
 
             bool isLastOfGrid = false;
             bool bIsLastGrid = false;
 
             //ページ移動可不可、共通の分岐
-            Grid PageGrid = PageDatas.GetThumbnailGrid(CurrentPageIdx);
+            Grid PageGrid = PageDatas.GetThumbnailGrid(PageIdx);
             StackPanel spImg = (StackPanel)PageGrid.Parent;
             StackPanel spBase = (StackPanel)spImg.Parent;
             // Detects whether the page sits in the last row and in the last slot of that row.
@@ -638,13 +646,13 @@ namespace fit.BookDesigner
             // A final spread whose next two pages are both empty counts as the end, so right moves
             // are blocked.
             if (PageDatas.IsSpreadTwoPage(PageGrid) && bIsLastGrid)
-                if ((PageDatas.GetPageData(CurrentPageIdx + 2) != null) && PageDatas.GetPageData(CurrentPageIdx + 2).IsEmptyPage && 
-                    ((PageDatas.GetPageData(CurrentPageIdx + 3) != null) && PageDatas.GetPageData(CurrentPageIdx + 3).IsEmptyPage))
+                if ((PageDatas.GetPageData(PageIdx + 2) != null) && PageDatas.GetPageData(PageIdx + 2).IsEmptyPage && 
+                    ((PageDatas.GetPageData(PageIdx + 3) != null) && PageDatas.GetPageData(PageIdx + 3).IsEmptyPage))
                     bIsLastEmpty = true;
 
             if (actSettings.RestrictPageMovement)
             {
-                if ((CurrentPageIdx > 1) && !isLastOfGrid && !bIsLastEmpty)
+                if ((PageIdx > 1) && !isLastOfGrid && !bIsLastEmpty)
                     RShift.IsEnabled = true;
                 else
                     RShift.IsEnabled = false;
@@ -659,8 +667,8 @@ namespace fit.BookDesigner
             }
             //裏表紙は、左には挿入できない仕様なので、また左の挿入ボタンをdisableにする。
             if(actSettings.RestrictPageMovement)
-                if ((CurrentPageIdx % 4 == 2) && PageDatas.GetPageData(CurrentPageIdx).IsEmptyPage &&
-                   PageDatas.GetPageData(CurrentPageIdx + 1).IsEmptyPage)
+                if ((PageIdx % 4 == 2) && PageDatas.GetPageData(PageIdx).IsEmptyPage &&
+                   PageDatas.GetPageData(PageIdx + 1).IsEmptyPage)
                     LShift.IsEnabled = false;
         }
 

@@ -503,21 +503,23 @@ namespace fit.BookDesigner
 
                 StringBuilder sb = new StringBuilder();
                 List<BitmapSource> bmpSources = new List<BitmapSource>();
-                for (int i = 1, IName = 0; i < GroupBoxList[idx].Children.Count; i++,IName++) {
-                    if (GroupBoxList[idx].Children[i].GetType() == typeof(ImageRect) && ((ImageRect)GroupBoxList[idx].Children[i]).Source != null) {
-                        bmpSources.Add((BitmapSource)((ImageRect)GroupBoxList[idx].Children[i]).Source);
-                        ((ImageRect)GroupBoxList[idx].Children[i]).Source = null;
+                for (int i = 0, IName = 0; i < groupList[idx].list.Count; i++,IName++) {
+                    if (groupList[idx].list[i].GetType() == typeof(ImageRect) && ((ImageRect)groupList[idx].list[i]).Source != null) {
+                        bmpSources.Add((BitmapSource)((ImageRect)groupList[idx].list[i]).Source);
+                        ((ImageRect)groupList[idx].list[i]).Source = null;
                     }
                     else bmpSources.Add(null);
                 }
-                string s = XamlWriter.Save(GroupBoxList[idx]);
+                Canvas box = new Canvas();   // 貼り付け側が読む位置 (0,0) の見出し。メンバーはキャンバス上の位置のまま
+                Canvas.SetLeft(box, 0); Canvas.SetTop(box, 0);
+                string s = XamlWriter.Save(box);
                 sb.Append(s);
 
-                for (int i = 1, IName = 0; i < GroupBoxList[idx].Children.Count; i++,IName++) {
+                for (int i = 0, IName = 0; i < groupList[idx].list.Count; i++,IName++) {
                     sb.Append(COPY_DATA_SEPARATOR);
-                    if (GroupBoxList[idx].Children[i].GetType() == typeof(TextArea)) ((TextArea)GroupBoxList[idx].Children[i]).AttrListToString();
-                    string str = XamlWriter.Save(GroupBoxList[idx].Children[i]);
-                    if (bmpSources[IName] != null) ((ImageRect)GroupBoxList[idx].Children[i]).Source = bmpSources[IName];
+                    if (groupList[idx].list[i].GetType() == typeof(TextArea)) ((TextArea)groupList[idx].list[i]).AttrListToString();
+                    string str = XamlWriter.Save(groupList[idx].list[i]);
+                    if (bmpSources[IName] != null) ((ImageRect)groupList[idx].list[i]).Source = bmpSources[IName];
                     sb.Append(str);
                 }
 

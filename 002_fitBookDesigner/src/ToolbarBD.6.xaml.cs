@@ -302,25 +302,9 @@ namespace fit.BookDesigner
                 if (drawMode != DRAW_MODE.DRAW_MOVE_OP) {     //初めて移動させる場合はUndoに登録
                     drawMode = DRAW_MODE.DRAW_MOVE_OP;
                     moveStart = e.GetPosition(CanvasAreaX);
-                    
-                    //Undoリストに現在位置を書き込む
-                    List<Object> selectedListTmp = selectedList;
-                    if (selectedGroup != null) selectedList = selectedGroup.list;
-                    var saveItemArray = SaveItemsAttributeForMove();
-                    if (selectedGroup != null) {
-                        selectedList = selectedListTmp;
-                        selectedGroup.saveRectGroup = (Rectangle)DeepCopy(selectedGroup.selectRect);
-                    }
+                    AddUndoForMove();
                     // Reset so the next drag must pass the threshold again.
                     moveAvailable = false;
-                    int index = -1;
-                    object[] ArrayForUndoData = new object[saveItemArray.Length];
-                    for (int i = 0; i < saveItemArray.Length; i++)  //アンドゥデータ更新
-                        ArrayForUndoData[i] = GetObjectFromCanvasByName(((FrameworkElement)saveItemArray[i]).Name, true, ref index);
-                    if (UseCustomTemplate)
-                        AddToUndo(ArrayForUndoData, UndoManager.DataTypes.UPDATE, -1, index,
-                            UndoManager.UndoReason.MOVE_ITEM);   //アンドゥ登録
-                    else AddToUndo(ArrayForUndoData, UndoManager.DataTypes.UPDATE, -1, index);   //アンドゥ登録
 
                     if (RubberRect.Visibility == Visibility.Visible)        //グループ文字アイテム作成のラバーバンド表示中
                         RubberRect.Visibility = Visibility.Collapsed;
@@ -353,6 +337,28 @@ namespace fit.BookDesigner
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// 移動の前に、選択アイテム（グループ選択中はそのアイテム）の現在位置をアンドゥに登録する（マウス移動・矢印キー移動）
+        /// </summary>
+        private void AddUndoForMove() {
+            //Undoリストに現在位置を書き込む
+            List<Object> selectedListTmp = selectedList;
+            if (selectedGroup != null) selectedList = selectedGroup.list;
+            var saveItemArray = SaveItemsAttributeForMove();
+            if (selectedGroup != null) {
+                selectedList = selectedListTmp;
+                selectedGroup.saveRectGroup = (Rectangle)DeepCopy(selectedGroup.selectRect);
+            }
+            int index = -1;
+            object[] ArrayForUndoData = new object[saveItemArray.Length];
+            for (int i = 0; i < saveItemArray.Length; i++)  //アンドゥデータ更新
+                ArrayForUndoData[i] = GetObjectFromCanvasByName(((FrameworkElement)saveItemArray[i]).Name, true, ref index);
+            if (UseCustomTemplate)
+                AddToUndo(ArrayForUndoData, UndoManager.DataTypes.UPDATE, -1, index,
+                    UndoManager.UndoReason.MOVE_ITEM);   //アンドゥ登録
+            else AddToUndo(ArrayForUndoData, UndoManager.DataTypes.UPDATE, -1, index);   //アンドゥ登録
         }
 
         private void MoveItemCommonSub(object item, double distanceX, double distanceY, bool ForJustification) {

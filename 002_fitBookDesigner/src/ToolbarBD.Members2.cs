@@ -379,7 +379,7 @@ namespace fit.BookDesigner
                     {
                         replaceSelectedList(selectedShape = (Shape)sender);
                         if (selectedShape is MShape) { ((MShape)selectedShape).IsSelected = true; selectedShape.InvalidateVisual(); }
-                        ChangeAttribute2AttrAreaByShape(selectedShape);     // 線・塗り・矢印・角丸を属性エリアへ
+                        if (TemplateEditMode || UseCustomTemplate) ChangeAttribute2AttrAreaByShape(selectedShape);     // 線・塗り・矢印・角丸を属性エリアへ（編集するテンプレートのモードだけ）
                     }
                     else if (t == typeof(ImageRect) && ((ImageRect)sender).ImageType == ImageRect.ImageTypes.Image)
                     {
@@ -709,6 +709,18 @@ namespace fit.BookDesigner
                 else if (e.Key == Key.Escape)
                 {
                     CancelProcessByCanvasSpaceClick(CanvasAreaX, null);
+                    e.Handled = true;
+                }
+                else if (AllowArrowKeyToMove && selectedList.Count > 0 && e.Key >= Key.Left && e.Key <= Key.Down)
+                {
+                    // 矢印キーで選択アイテムを ArrowMoveUnit mm 動かす（アンドゥはマウス移動と同じ登録）
+                    double d = mmToDot(ArrowMoveUnit);
+                    AddUndoForMove();
+                    foreach (object item in selectedList)
+                        MoveItemCommonSub(item, e.Key == Key.Left ? d : e.Key == Key.Right ? -d : 0, e.Key == Key.Up ? d : e.Key == Key.Down ? -d : 0, true);
+                    ReDrawHandleChip();
+                    SetCurrentDataToUndoDatas(selectedList.ToArray());
+                    TouchTemplateFlag = true;
                     e.Handled = true;
                 }
             }

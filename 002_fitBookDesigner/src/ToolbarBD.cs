@@ -454,6 +454,7 @@ namespace fit.BookDesigner {
             CanvasAreaX = CanvasArea1;
             var w = Window.GetWindow(CanvasAreaX);
             w.KeyDown += CanvasArea_KeyDown;
+            CanvasBase.KeyDown += CanvasArea_KeyDown;   // 矢印キーは ScrollView がスクロールに使って止めるので、その手前（ページの親）でも受ける
             w.TextInput += win_TextInput;
             CanvasAreaX.Cursor = System.Windows.Input.Cursors.Hand;
 
