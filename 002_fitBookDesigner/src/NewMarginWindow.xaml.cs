@@ -35,6 +35,14 @@ namespace fit.BookDesigner
             toolbarBD.MarginCenter = CenterBox.Value;
             toolbarBD.MarginBottom = BottomBox.Value;
             toolbarBD.MarginIsVert = ParaVert.IsChecked == true;
+            // 段数が変わったら前の段組みテキストも消す(段落設定で作り直す)
+            if ((int)ParaCountBox.Value != toolbarBD.MarginParaCount)
+            {
+                foreach (TextArea ta in toolbarBD.MarginParaList) toolbarBD.CanvasAreaX.Children.Remove(ta);
+                foreach (TextArea ta in toolbarBD.MarginParaList2) toolbarBD.CanvasAreaX.Children.Remove(ta);
+                toolbarBD.MarginParaList.Clear();
+                toolbarBD.MarginParaList2.Clear();
+            }
             toolbarBD.MarginParaCount = (int)ParaCountBox.Value;
             toolbarBD.MarginSpacing = ParaSpaceBox.Value;
             toolbarBD.MarginSetRange = ParaWholePaper.IsChecked == true ? 1 : 0;

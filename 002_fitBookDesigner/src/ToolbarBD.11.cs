@@ -340,6 +340,7 @@ namespace fit.BookDesigner
                         {
                             listText[TextBlockIdx].Text = strWork.ToString();
                             listText[TextBlockIdx].setTextList();
+                            listText[TextBlockIdx].InvalidateLayout = true; listText[TextBlockIdx].InvalidateVisual();
                             // 1文字でもオーバーフっていると、見出し情報が全て入って居ない問題を解消
                             if (dicNumToHeading != null) AppendTextAttr4HeadingAttr(dicNumToHeading, listText[TextBlockIdx], 0);
                             WaitForDrawingFinish();
@@ -413,6 +414,7 @@ namespace fit.BookDesigner
                 List<TextArea> listText = ChangePageAndGetTextList4AutoTypesetting(CurrentPageIdx + 1, out NotUsedList);
                 listText[textIndex].Text = strSub.ToString();
                 listText[textIndex].setTextList();
+                listText[textIndex].InvalidateLayout = true; listText[textIndex].InvalidateVisual();
                 // Attributes carried over from the earlier text are cleared, so only heading
                 // attributes re-based by TotalTextOff apply on the new page.
                 listText[textIndex].AttrList.Clear();
@@ -422,7 +424,7 @@ namespace fit.BookDesigner
                 // original buffer onto each page's substring. For example, offsets of 150 and then
                 // 90 give a total of 240.
                 TotalTextOff += off;
-                AppendTextAttr4HeadingAttr(dicNumToHeading, listText[textIndex], TotalTextOff);
+                if (dicNumToHeading != null) AppendTextAttr4HeadingAttr(dicNumToHeading, listText[textIndex], TotalTextOff);
                 // This recurses onto the following page with the same frame index until nothing
                 // overflows or the pages run out.
                 CheckOverflowText4AutoTypesetting(listText[textIndex], strSub, textIndex, TotalTextOff, dicNumToHeading);

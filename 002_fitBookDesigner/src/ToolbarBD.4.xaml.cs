@@ -334,7 +334,7 @@ namespace fit.BookDesigner
                         currentTA.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_FONT_E, fontNameList[FontName.SelectedIndex]);
                     else
                         currentTA.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_FONT_E, fontNameListE[FontNameE.SelectedIndex - 1]);
-                    currentTA.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_COLOR, FontColorCmykStr);
+                    currentTA.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_COLOR, FontColor.GetSelectedCmykColor());
 
                     currentTA.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_DIR,
                         TextDirToggleBtn.IsChecked);

@@ -679,7 +679,7 @@ namespace fit.BookDesigner
                 // A transparent font colour would make new text invisible, so black is used
                 // instead.
                 if (FontColor.SelectedColor == Colors.Transparent)
-                    FontColor.SelectedColor = Colors.Black;
+                    FontColor.SetSelectedCmyk(FontColorCmykStr);
                 StartGaugeLabel();
             }
             catch (Exception ex)

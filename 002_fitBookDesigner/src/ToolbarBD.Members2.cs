@@ -45,6 +45,7 @@ namespace fit.BookDesigner
             //リンク関連
             Toolbar_TextAreaLink.IsEnabled = false;
             Toolbar_TextAreaUnlink.IsEnabled = false;
+            LineWrapSetting.IsEnabled = true;
             ChangeItemAttrAreaVisibility();
         }
 

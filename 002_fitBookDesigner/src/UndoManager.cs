@@ -151,9 +151,9 @@ namespace fit.BookDesigner
         /// </summary>
         private void AddToList(UndoData data)
         {
-            // With UndoIndex at -1 the record is always appended, even when older entries are
-            // still in the list.
-            if (UndoIndex < 0)
+            // With UndoIndex at -1 the record is appended only to an empty list; otherwise it
+            // takes slot 0 like any other slot.
+            if (UndoIndex < 0 && UndoList.Count == 0)
                 UndoList.Add(data);
             else
             {
@@ -1360,7 +1360,7 @@ namespace fit.BookDesigner
                     }
                     if (toolbarBD.TemplateEditMode==false && fe is MShape && ! toolbarBD.UseCustomTemplate)
                     {
-                        PageData pd = toolbarBD.PageDatas.GetPageData(data.PageNumber);
+                        PageData pd = toolbarBD.PageDatas.GetPageData(data.PageNumber != -1 ? data.PageNumber : toolbarBD.CurrentPageIdx);
                         string clr = "";
                         if (((MShape)fe).Stroke != null)
                             clr = ((MShape)fe).StrokeColor;
@@ -1571,6 +1571,7 @@ namespace fit.BookDesigner
                 ta.focusReady = false;
                 ta.keyInFinish = true;
                 ta.StringToAttrList();
+                ta.setTextList();
                 toolbarBD.AddMouseEventHandler4TextArea(ta);
             }
         }

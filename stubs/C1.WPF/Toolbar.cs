@@ -65,12 +65,15 @@ namespace C1.WPF.Toolbar
         }
     }
 
+    /// <summary>Like the ribbon's buttons, toolbar buttons take no keyboard focus from the frame being typed in.</summary>
     public partial class C1ToolbarButton : Button
     {
+        static C1ToolbarButton() { FocusableProperty.OverrideMetadata(typeof(C1ToolbarButton), new FrameworkPropertyMetadata(false)); }
     }
 
     public partial class C1ToolbarToggleButton : ToggleButton
     {
+        static C1ToolbarToggleButton() { FocusableProperty.OverrideMetadata(typeof(C1ToolbarToggleButton), new FrameworkPropertyMetadata(false)); }
     }
 
     /// <summary>A routed command of the toolbar; LabelTitle names the action it stands for.</summary>
