@@ -1772,7 +1772,7 @@ namespace fit.BookDesigner
             }
             else
             {
-                System.IO.File.Delete(strFileName);
+                if (toolbarBD.SaveTemplateThumb) System.IO.File.Delete(strFileName);
                 MemoryStream mem = new MemoryStream();
                 // In this case the XML goes into memory and is kept on the page as
                 // TemplateTextData. XmlTextWriter with a null encoding writes UTF-8, which the
