@@ -86,6 +86,16 @@ namespace Tests
         }
 
         [Fact]
+        public void EachWizardBookTypeFindsItsThemeAndCategory()
+        {
+            // SelectThemeFromWizard looks up these names; a miss leaves ThemeCategoryList null for ReMakeCategoryComboBox
+            var themes = Read<List<ThemeInfo>>("ThemeList.xml");
+            var categories = Read<List<CategoryOrder>>(Path.Combine("Template", "A4", "中紙", "CategoryList.xml"));
+            foreach (var name in new[] { "カタログ（左綴じ）", "パンフレット（右綴じ）", "記念誌", "社内報（右綴じ）" })
+                Assert.Contains(categories, c => c.Name.StartsWith(themes.Single(t => t.ThemeName == name).CategoryList[0]));
+        }
+
+        [Fact]
         public void IccSettingsNameTheProfile()
         {
             var icc = Read<List<IccInfo>>(Path.Combine("ICC", "IccSettings.xml"))[0];
