@@ -65,9 +65,9 @@ namespace fit.BookDesigner
             if (TextJustifyLeft.IsChecked == true)
                 justifyNum = 0;
             else if (TextJustifyCenter.IsChecked == true)
-                justifyNum = 1;
-            else if (TextJustifyRight.IsChecked == true)
                 justifyNum = 2;
+            else if (TextJustifyRight.IsChecked == true)
+                justifyNum = 1;
             else if (TextJustifyLastLeft.IsChecked == true)
                 justifyNum = 3;
             else if (TextJustifyFill.IsChecked == true)
@@ -78,9 +78,9 @@ namespace fit.BookDesigner
                 if (TextJustifyUp.IsChecked == true)
                     justifyNum = 0;
                 else if (TextJustifyCenterV.IsChecked == true)
-                    justifyNum = 1;
-                else if (TextJustifyDown.IsChecked == true)
                     justifyNum = 2;
+                else if (TextJustifyDown.IsChecked == true)
+                    justifyNum = 1;
                 else if (TextJustifyLastUp.IsChecked == true)
                     justifyNum = 3;
                 else if (TextJustifyFillV.IsChecked == true)

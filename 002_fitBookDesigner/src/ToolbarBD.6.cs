@@ -156,23 +156,23 @@ namespace fit.BookDesigner
 		    KernManualCB.IsEnabled = false;	//マニュアル文字詰めは、選択文字だけなのでインスペクタで変えられない→ツールバーからも変更不可に
 		    KernManualCB.Text = "0";
 
-			// Justify codes are 0 start, 1 center, 2 end, 3 last-line start, and anything else
+			// Justify codes are 0 start, 1 end, 2 center, 3 last-line start, and anything else
 			// fill. The buttons are mapped by direction, so Up stands in for Left in vertical
 			// text.
 			int justifyNum = (int)TextArea.GetObjectAttr(TextArea.TEXTATTR.TEXTATTR_JUSTIFY, selectedTA.DefAttr);
 			if (!selectedTA.Dir)
 			{
 				if (justifyNum==0) TextJustifyLeft.IsChecked = true;
-				else if (justifyNum==1) TextJustifyCenter.IsChecked = true;
-				else if (justifyNum==2) TextJustifyRight.IsChecked = true;
+				else if (justifyNum==2) TextJustifyCenter.IsChecked = true;
+				else if (justifyNum==1) TextJustifyRight.IsChecked = true;
 				else if (justifyNum==3) TextJustifyLastLeft.IsChecked = true;
 				else TextJustifyFill.IsChecked = true;
 			}
 			else
 			{
 				if (justifyNum==0) TextJustifyUp.IsChecked = true;
-				else if (justifyNum==1) TextJustifyCenterV.IsChecked = true;
-				else if (justifyNum==2) TextJustifyDown.IsChecked = true;
+				else if (justifyNum==2) TextJustifyCenterV.IsChecked = true;
+				else if (justifyNum==1) TextJustifyDown.IsChecked = true;
 				else if (justifyNum==3) TextJustifyLastUp.IsChecked = true;
 				else TextJustifyFillV.IsChecked = true;
 			}

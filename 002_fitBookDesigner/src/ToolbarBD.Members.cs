@@ -96,7 +96,7 @@ namespace fit.BookDesigner
         public string[] PageAttrLabels = { "共通", "表紙", "中紙" };
 
         // プリセットのツールチップ用の揃えラベル（揃えコード順）
-        public static string[] HorzJustifyLabels = { "左揃え", "中央揃え", "右揃え", "均等割付(最終行左揃え)", "両端揃え" };
+        public static string[] HorzJustifyLabels = { "左揃え", "右揃え", "中央揃え", "均等割付(最終行左揃え)", "両端揃え" };
         public static string[] VertJustifyLabels = { "上揃え", "中央揃え", "下揃え" };
 
         // テーマカラー（CMYK文字列→RGB）

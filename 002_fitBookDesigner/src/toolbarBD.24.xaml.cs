@@ -593,7 +593,7 @@ namespace fit.BookDesigner
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_SIZE, 7.0);
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_BASELINE, 0.0);          //ベースライン
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_LINE_SPACING, 100);   //行送り
-            dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_JUSTIFY, IsLeft ? 1 : 0); //0:Left, 1:center, 2:right
+            dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_JUSTIFY, IsLeft ? 1 : 0); //0:Left, 1:right, 2:center
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_JUSTIFY_V, 0);        //上下ｾﾝﾀｰ"□"
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_INDENT_ST, 0.0);
             dtp.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_INDENT_EX, 0.0);
