@@ -802,7 +802,7 @@ namespace fit.BookDesigner
 									else if (textArea.listAlphabet[i] && (!textArea.AutoHtoV || textArea.listForceR270[i]) && !textArea.listHorzInVert[i])
 									{
 										if (!typeSetting.IsMatchCharType(TypeSetting.CharTypes.IsKatakanaH, textArea.TextList[i][0]))
-											TomboWidths += textArea.listFontSizeEm[i] * dicName2FontPosInfo[textArea.listFontNameE[i]].HankakuAdjustY / 100 / 2;
+											TomboWidths += textArea.GetAdjustVertPos(textArea.listFontNameE[i], true, textArea.listFontSizeEm[i], false) / 2;
 										else
 											TomboWidths += nInTateHAdj;
 										nTateVAdj = nInTateHAdj;
@@ -813,14 +813,12 @@ namespace fit.BookDesigner
 										PdfAdjustVart = textArea.listFontSizeEm[i] * dicName2FontPosInfo[textArea.listFontName[i]].ZenkakuVAdjustY / 100;
 									else if (textArea.listHorzInVert[i])
 									{
-										PdfAdjustHorzInVert = textArea.listFontSizeEm[i] * dicName2FontPosInfo[textArea.listFontNameE[i]].HankakuAdjustY / 100;
+										PdfAdjustHorzInVert = textArea.GetAdjustVertPos(textArea.listFontNameE[i], true, textArea.listFontSizeEm[i], false);
 										nTateHAdj = nTateVAdj_Out;
 									}
 									if (textArea.listAlphabet[i] && textArea.AutoHtoV && !textArea.listForceR270[i] && !textArea.listHorzInVert[i])
 									{
-										if (!dicName2FontPosInfo.ContainsKey(fontNameForAdjInfo)) PdfAdjustVart = textArea.listFontSizeEm[i] * dicName2FontPosInfo[dicFontNameToLocalFontName[fontNameForAdjInfo]].HankakuAdjustY / 100;
-										else
-											PdfAdjustVart = textArea.listFontSizeEm[i] * dicName2FontPosInfo[fontNameForAdjInfo].HankakuAdjustY / 100;
+										PdfAdjustVart = textArea.GetAdjustVertPos(fontNameForAdjInfo, true, textArea.listFontSizeEm[i], false);
 									}
 
 									if (!textArea.listAlphabet[i] && !textArea.listHorzInVert[i])
