@@ -96,7 +96,7 @@ namespace fit.BookDesigner
         }
 
         /// <summary>
-        /// 画面なしでブックを読み込み、PDFを作成する（InitializeComponent、Loaded は実行されない）
+        /// 画面なしでブックを読み込み、PDFを作成する（/ForOrder ではアップロードまで。InitializeComponent、Loaded は実行されない）
         /// </summary>
         private void PrintBookFor32()
         {
@@ -112,7 +112,9 @@ namespace fit.BookDesigner
             if (OrderModeFor32)
             {
                 string zipFileName = "";
-                toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, toolbarBD.OrderLastEmail, toolbarBD.OrderLastName, toolbarBD.OrderLastCompany);
+                // 作成したPDFを OrderWindow と同じくアップロードし、消して結果を知らせる
+                if (toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, toolbarBD.OrderLastEmail, toolbarBD.OrderLastName, toolbarBD.OrderLastCompany))
+                    toolbarBD.UploadOrderFile(zipFileName, Path.GetFileName(zipFileName), true);
             }
             else
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Windows;
 using System.Windows.Input;
 using Ionic.Zip;
@@ -54,16 +53,11 @@ namespace fit.BookDesigner
                     return;
                 }
                 string upName = strUploadFileName != "" ? strUploadFileName : Path.GetFileName(zipFile);
-                using (WebClient client = new WebClient())
-                {
-                    client.Credentials = new NetworkCredential(myParent.UploadUserName, myParent.UploadPasswd);
-                    client.UploadFile(new Uri(new Uri(myParent.UploadURI), upName), zipFile);
-                }
+                // 作業フォルダに自動命名したzip(strUploadZipFile が空)は、成否によらずアップロード後に消す
+                if (!myParent.UploadOrderFile(zipFile, upName, strUploadZipFile == "")) return;
                 // ブックに記録し(WriteBookData)、タイトルに【アップロード済み】を出す
                 myParent.IsUploaded = true;
                 myParent.SetCanvasTitle(ToolbarBD.CANVAS_EDIT_TYPE.BOOK, ToolbarBD.CANVAS_EDIT_MODE.OPEN, myParent.strBookFileName);
-                MessageBox2.ShowOK("データのアップロードが完了しました。" + Environment.NewLine +
-                    "届いたメールに記載のURLから、印刷のご注文手続きをお願いいたします。", "注文", "確認(_O)", MessageBoxImage.Information);
                 DialogResult = true;
             }
             catch (Exception ex)

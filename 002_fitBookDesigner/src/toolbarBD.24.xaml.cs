@@ -12,6 +12,7 @@ using System.Windows.Media;
 using fit.PDFLib;
 using Ionic.Zip;
 using System.IO;
+using System.Net;
 using System.Xml.Serialization;
 using WinForm = System.Windows.Forms;
 using IO = System.IO;
@@ -104,6 +105,35 @@ namespace fit.BookDesigner
                 // caller-supplied name is returned unchanged.
                 ZipFileName = AppDataDir + "\\" + ZipFileName;
             }
+            return true;
+        }
+
+        /// <summary>
+        /// 注文データ(OrderWindow のzip、/Print /ForOrder のPDF)を UploadURI に upName でアップロードし、
+        /// deleteFile なら成否によらず消して、結果を知らせる
+        /// </summary>
+        /// <returns>true アップロード完了、false 失敗</returns>
+        public bool UploadOrderFile(string fileName, string upName, bool deleteFile)
+        {
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    client.Credentials = new NetworkCredential(UploadUserName, UploadPasswd);
+                    client.UploadFile(new Uri(new Uri(UploadURI), upName), fileName);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.ShowOK("データのアップロードに失敗しました。" + Environment.NewLine + ex.Message, "注文", "確認(_O)", MessageBoxImage.Error);
+                return false;
+            }
+            finally
+            {
+                if (deleteFile) IO.File.Delete(fileName);
+            }
+            MessageBox2.ShowOK("データのアップロードが完了しました。" + Environment.NewLine +
+                "届いたメールに記載のURLから、印刷のご注文手続きをお願いいたします。", "注文", "確認(_O)", MessageBoxImage.Information);
             return true;
         }
 
