@@ -32,7 +32,7 @@ namespace fit.BookDesigner
         public static double Win32Height = 0;
         // -auto 自動組版用テキストファイル
         public static string TextFileName = "";
-        // 以下は起動パラメータなし（既定値のまま）
+        // 以下はフラグと同名の起動パラメータ（/TemplateEditMode、/FontName=フォント名 など）
         public static bool TemplateEditMode = false;
         public static bool UseEPS = false;
         public static bool PdfMarginCreateMode = false;
@@ -63,6 +63,16 @@ namespace fit.BookDesigner
                 else if (arg == "/ForOrder") OrderModeFor32 = true;
                 else if (arg.StartsWith("/mgr:")) ForManager = true;
                 else if (arg == "/ReStart") ReStartFor32 = true;
+                else if (arg == "/TemplateEditMode") TemplateEditMode = true;
+                else if (arg == "/UseEPS") UseEPS = true;
+                else if (arg == "/PdfMarginCreateMode") PdfMarginCreateMode = true;
+                else if (arg.StartsWith("/FontName=")) FontName = arg.Substring("/FontName=".Length);
+                else if (arg == "/ReplaceSameFontJ") ReplaceSameFontJ = true;
+                else if (arg == "/FontIsHankaku") FontIsHankaku = true;
+                else if (arg == "/FontIsVert") FontIsVert = true;
+                else if (arg == "/FontCheckMode") FontCheckMode = true;
+                else if (arg == "/SameJapanFont") SameJapanFont = true;
+                else if (arg == "/FontScanIsRight") FontScanIsRight = true;
                 else if (arg.StartsWith("/CurPageIdx=")) CurPageIdxFor32 = int.Parse(arg.Substring("/CurPageIdx=".Length));
                 else if (arg.StartsWith("/Window="))
                 {

@@ -243,7 +243,7 @@ namespace fit.BookDesigner
 
         public bool ReadTemplateFile(string strFileName, Canvas SpecificCanvas, bool ReadForPrint, PageData page, int pageIndex, string strSpecificTempData)
         {
-            return ReadTemplateFile(strFileName, SpecificCanvas, ReadForPrint, page, pageIndex, null, false);
+            return ReadTemplateFile(strFileName, SpecificCanvas, ReadForPrint, page, pageIndex, strSpecificTempData, false);
         }
 
         /// <summary>

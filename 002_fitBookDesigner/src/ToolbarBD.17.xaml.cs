@@ -113,6 +113,7 @@ namespace fit.BookDesigner
                 AllClearItemAndETC();
                 double marginMm = mmToDot(DEFAULT_MARGIN);
                 SetMarginRect(marginMm, marginMm, marginMm, marginMm);
+                TemplateFileName = null; TouchTemplateFlag = false;
 
                 SetCanvasTitle(CANVAS_EDIT_TYPE.TEMPLATE, CANVAS_EDIT_MODE.NEW, "");
             }
