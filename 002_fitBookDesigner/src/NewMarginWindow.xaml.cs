@@ -38,8 +38,8 @@ namespace fit.BookDesigner
             // 段数が変わったら前の段組みテキストも消す(段落設定で作り直す)
             if ((int)ParaCountBox.Value != toolbarBD.MarginParaCount)
             {
-                foreach (TextArea ta in toolbarBD.MarginParaList) toolbarBD.CanvasAreaX.Children.Remove(ta);
-                foreach (TextArea ta in toolbarBD.MarginParaList2) toolbarBD.CanvasAreaX.Children.Remove(ta);
+                for (int i = toolbarBD.CanvasAreaX.Children.Count - 1; i >= 0; i--)    // 開き直したテンプレートの段落枠も名前で探す
+                    if (toolbarBD.CanvasAreaX.Children[i] is TextArea ta && ta.Name.StartsWith(ToolbarBD.PARAGRAPH_NAME)) toolbarBD.CanvasAreaX.Children.RemoveAt(i);
                 toolbarBD.MarginParaList.Clear();
                 toolbarBD.MarginParaList2.Clear();
             }

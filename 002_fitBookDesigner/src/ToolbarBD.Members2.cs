@@ -712,15 +712,24 @@ namespace fit.BookDesigner
                     CancelProcessByCanvasSpaceClick(CanvasAreaX, null);
                     e.Handled = true;
                 }
-                else if (AllowArrowKeyToMove && selectedList.Count > 0 && e.Key >= Key.Left && e.Key <= Key.Down)
+                else if (AllowArrowKeyToMove && (selectedList.Count > 0 || selectedGroup != null) && e.Key >= Key.Left && e.Key <= Key.Down)
                 {
-                    // 矢印キーで選択アイテムを ArrowMoveUnit mm 動かす（アンドゥはマウス移動と同じ登録）
+                    // 矢印キーで選択アイテム（グループ選択中はそのアイテムと枠）を ArrowMoveUnit mm 動かす（アンドゥはマウス移動と同じ登録）
                     double d = mmToDot(ArrowMoveUnit);
+                    double dx = e.Key == Key.Left ? d : e.Key == Key.Right ? -d : 0, dy = e.Key == Key.Up ? d : e.Key == Key.Down ? -d : 0;
+                    for (int i = 0; i < selectedList.Count; i++)    // アンドゥで置き換わったアイテムは、キャンバス上の同名のものを動かす
+                        selectedList[i] = GetObjectFromCanvasByName(((FrameworkElement)selectedList[i]).Name) ?? selectedList[i];
+                    List<object> items = selectedGroup != null ? selectedGroup.list : selectedList;
                     AddUndoForMove();
-                    foreach (object item in selectedList)
-                        MoveItemCommonSub(item, e.Key == Key.Left ? d : e.Key == Key.Right ? -d : 0, e.Key == Key.Up ? d : e.Key == Key.Down ? -d : 0, true);
+                    foreach (object item in items)
+                        MoveItemCommonSub(item, dx, dy, true);
+                    if (selectedGroup != null && selectedGroup.selectRect != null)
+                    {
+                        Canvas.SetLeft(selectedGroup.selectRect, Canvas.GetLeft(selectedGroup.selectRect) - dx);
+                        Canvas.SetTop(selectedGroup.selectRect, Canvas.GetTop(selectedGroup.selectRect) - dy);
+                    }
                     ReDrawHandleChip();
-                    SetCurrentDataToUndoDatas(selectedList.ToArray());
+                    SetCurrentDataToUndoDatas(items.ToArray());
                     TouchTemplateFlag = true;
                     e.Handled = true;
                 }
