@@ -122,9 +122,13 @@ namespace fit.BookDesigner
             if (OrderModeFor32)
             {
                 string zipFileName = "";
-                // 作成したPDFを OrderWindow と同じくアップロードし、消して結果を知らせる
-                if (toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, toolbarBD.OrderLastEmail, toolbarBD.OrderLastName, toolbarBD.OrderLastCompany))
-                    toolbarBD.UploadOrderFile(zipFileName, Path.GetFileName(zipFileName), true);
+                // 作成したPDFを OrderWindow と同じくアップロードし、消して結果を知らせる。成功したらアップロード済みをブックに記録する
+                if (toolbarBD.MakeUploadPDFandETCfor32BitOS(ref zipFileName, toolbarBD.OrderLastEmail, toolbarBD.OrderLastName, toolbarBD.OrderLastCompany)
+                    && toolbarBD.UploadOrderFile(zipFileName, Path.GetFileName(zipFileName), true))
+                {
+                    toolbarBD.IsUploaded = true;
+                    toolbarBD.fileMgr.WriteBookData(BookFileName);
+                }
             }
             else
             {

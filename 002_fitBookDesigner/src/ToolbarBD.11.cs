@@ -295,6 +295,7 @@ namespace fit.BookDesigner
                 List<TextArea> listText = null;
                 List<ImageRect> listImages = null;
                 int TextBlockIdx = 0;
+                int BlockPageIdx = 0;   // 最後の "Np" 行で選んだページ
                 int localFrameIndex = 0;
                 StringBuilder strWork = new StringBuilder();
                 Dictionary<int, HeadingTextAttr> dicNumToHeading = null;
@@ -306,7 +307,7 @@ namespace fit.BookDesigner
                     // image frame lists for that page. A non-numeric prefix makes int.Parse throw.
                     if (data.Length > 1 && data[data.Length - 1] == 'p')
                     {
-                        listText = ChangePageAndGetTextList4AutoTypesetting(int.Parse(data.Substring(0, data.Length - 1)) - 1, out listImages);
+                        listText = ChangePageAndGetTextList4AutoTypesetting(BlockPageIdx = int.Parse(data.Substring(0, data.Length - 1)) - 1, out listImages);
                     }
                     else if (data.Length > 1 && data[0] == '#')
                     {
@@ -347,7 +348,9 @@ namespace fit.BookDesigner
                             WaitForDrawingFinish();
                             // The overflow is only checked once drawing has finished, because
                             // OverflowArea and OverflowIndex are computed during layout.
-                            CheckOverflowText4AutoTypesetting(listText[TextBlockIdx], strWork, TextBlockIdx, 0, dicNumToHeading);
+                            // オーバーフローで後のページに移ったら、ブロックのページに戻る（次の "#N" が外れた枠に入らないように）
+                            if (CheckOverflowText4AutoTypesetting(listText[TextBlockIdx], strWork, TextBlockIdx, 0, dicNumToHeading))
+                                listText = ChangePageAndGetTextList4AutoTypesetting(BlockPageIdx, out listImages);
                         }
                         else
                         {
@@ -419,13 +422,13 @@ namespace fit.BookDesigner
                 // Attributes carried over from the earlier text are cleared, so only heading
                 // attributes re-based by TotalTextOff apply on the new page.
                 listText[textIndex].AttrList.Clear();
-                WaitForDrawingFinish();
 
                 // TotalTextOff accumulates across pages, mapping heading positions recorded in the
                 // original buffer onto each page's substring. For example, offsets of 150 and then
                 // 90 give a total of 240.
                 TotalTextOff += off;
                 if (dicNumToHeading != null) AppendTextAttr4HeadingAttr(dicNumToHeading, listText[textIndex], TotalTextOff);
+                WaitForDrawingFinish(); // 見出し属性を入れてから待つ（/End と同じ。オーバーフロー判定に大きい見出しを反映する）
                 // This recurses onto the following page with the same frame index until nothing
                 // overflows or the pages run out.
                 CheckOverflowText4AutoTypesetting(listText[textIndex], strSub, textIndex, TotalTextOff, dicNumToHeading);
@@ -643,9 +646,14 @@ namespace fit.BookDesigner
         {
             // A non-null argument selects BookThemeName, not the argument's own value.
             string theme = SpecificTheme == null ? bookWizard.ThemeName : BookThemeName;
+            // SelectThemeFromWizard と同じく、短いテーマ名は綴じ方向付きの名前にも当てる
+            string themeR = theme;
+            if (theme == "カタログ") themeR = "カタログ（左綴じ）";
+            else if (theme == "パンフレット") themeR = "パンフレット（右綴じ）";
+            else if (theme == "社内報") themeR = "社内報（右綴じ）";
             for (int i = 0; i < ThemeList.Count; i++)
             {
-                if (ThemeList[i].ThemeName == theme)
+                if (ThemeList[i].ThemeName == theme || ThemeList[i].ThemeName == themeR)
                 {
                     PageThumbOpositeDir = ThemeList[i].IsRightBinding;
                     return;
