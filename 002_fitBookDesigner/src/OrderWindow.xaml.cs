@@ -55,7 +55,7 @@ namespace fit.BookDesigner
                 string upName = strUploadFileName != "" ? strUploadFileName : Path.GetFileName(zipFile);
                 // 作業フォルダに自動命名したzip(strUploadZipFile が空)は、成否によらずアップロード後に消す
                 if (!myParent.UploadOrderFile(zipFile, upName, strUploadZipFile == "")) return;
-                // ブックに記録し(WriteBookData)、タイトルに【アップロード済み】を出す
+                // アップロード済みにし(ブックには次の保存で WriteBookData が記録する)、タイトルに【アップロード済み】を出す
                 myParent.IsUploaded = true;
                 myParent.SetCanvasTitle(ToolbarBD.CANVAS_EDIT_TYPE.BOOK, ToolbarBD.CANVAS_EDIT_MODE.OPEN, myParent.strBookFileName);
                 DialogResult = true;
