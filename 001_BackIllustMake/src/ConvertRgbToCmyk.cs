@@ -109,7 +109,10 @@ namespace BackIllustMake
                 // 圧縮して保存する
                 JpegBitmapEncoder compressEncoder = new JpegBitmapEncoder();
                 compressEncoder.Frames.Add(BitmapFrame.Create(destBitmap));
-                compressEncoder.QualityLevel = JpegQualityLevel;
+                if (JpegQualityLevel > 0)
+                {
+                    compressEncoder.QualityLevel = JpegQualityLevel;
+                }
 
                 // メモリのストリームにセーブする
                 MemoryStream ms = new MemoryStream();
