@@ -72,6 +72,7 @@ namespace BackIllustMake
                     Bitmap bmp = null;
                     // The System.Drawing bitmap is built from the same in-memory copy that WPF
                     // already decoded.
+                    str.Position = 0;
                     bmp = new Bitmap(orgBitmapImage.StreamSource);
 
                     // 描画用
