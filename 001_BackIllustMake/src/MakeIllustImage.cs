@@ -148,11 +148,11 @@ namespace BackIllustMake
             WriteableBitmap writable;
             Color ChgColor = CmykStringToColor(ChgColorCmyk);
             if (image.GetType() == typeof(Image))
-                writable = new WriteableBitmap((BitmapSource)((Image)image).Source);
+                writable = new WriteableBitmap(new FormatConvertedBitmap((BitmapSource)((Image)image).Source, PixelFormats.Bgra32, null, 0));
             else
-                writable = new WriteableBitmap((BitmapSource)image);
-            // Assumes 32 bits per pixel, one int each: alpha in the top byte, then red, green and
-            // blue.
+                writable = new WriteableBitmap(new FormatConvertedBitmap((BitmapSource)image, PixelFormats.Bgra32, null, 0));
+            // Converted to 32-bit BGRA, so each pixel is one int: alpha in the top byte, then red,
+            // green and blue.
             int[] pixels = new int[writable.PixelWidth * writable.PixelHeight];
 
             // Convert external Images to Writable Bitmap
@@ -257,7 +257,7 @@ namespace BackIllustMake
             Dictionary<int, ushort[]> dictionay = new Dictionary<int,ushort[]>();
 
             // Convert external Images to Writable Bitmap
-            bitmap = new WriteableBitmap(imageSource);
+            bitmap = new WriteableBitmap(new FormatConvertedBitmap(imageSource, PixelFormats.Bgra32, null, 0));
             int[] pixels = new int[bitmap.PixelWidth * bitmap.PixelHeight];
             
             // Copy WritableBitmap to an integer buffer
@@ -333,7 +333,7 @@ namespace BackIllustMake
             WriteableBitmap bitmap = null;
 
             // Convert external Images to Writable Bitmap
-            bitmap = new WriteableBitmap(imageSource);
+            bitmap = new WriteableBitmap(new FormatConvertedBitmap(imageSource, PixelFormats.Bgra32, null, 0));
             int[] pixels = new int[bitmap.PixelWidth * bitmap.PixelHeight];
 
             // Copy WritableBitmap to an integer buffer
