@@ -107,10 +107,12 @@ namespace BackIllustMake
                 // before the second decode.
                 ms.Seek(0, System.IO.SeekOrigin.Begin);
                 newimg.StreamSource = ms;
-                // With ReSizeX and ReSizeY left at -1 the cast gives -1, which is not a valid
-                // decode size; callers must set both to positive pixel counts.
-                newimg.DecodePixelWidth = (int)ReSizeX;
-                newimg.DecodePixelHeight = (int)ReSizeY;
+                // A size that is not positive (the -1 default, or 0 when App gets no /ReSizeX or
+                // /ReSizeY) is not applied, so that dimension keeps the original size.
+                if (ReSizeX > 0)
+                    newimg.DecodePixelWidth = (int)ReSizeX;
+                if (ReSizeY > 0)
+                    newimg.DecodePixelHeight = (int)ReSizeY;
                 // OnLoad decodes fully during EndInit, so the stream can be disposed when the
                 // using block ends.
                 newimg.CacheOption = BitmapCacheOption.OnLoad;
