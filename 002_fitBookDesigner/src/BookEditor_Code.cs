@@ -171,14 +171,16 @@ namespace fit.BookDesigner
         /// <summary>XmlSerializer.Deserialize メソッドによって呼び出されます</summary>
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            // Any failure while reading is only written to the debug output, so the list keeps
-            // whatever items were read before the error and the caller sees no exception.
+            // Any failure while reading is written to the debug output and then passed on to the
+            // caller.
             try
             {
+                bool isEmpty = reader.IsEmptyElement;
                 // ReadXml expects an ItemList wrapper element, while WriteXml writes only the
                 // ItemData elements; the wrapper comes from the enclosing field name when the list
                 // is a member such as TemplateData.ItemList.
                 reader.ReadStartElement("ItemList");
+                if (isEmpty) return;
                 while (reader.IsStartElement("ItemData"))
                 {
                     // 要素の属性"AssemblyQualifiedName"から型情報を取得してシリアライザを作成
@@ -207,6 +209,7 @@ namespace fit.BookDesigner
             {
                 if (null != ex.InnerException) System.Diagnostics.Debug.WriteLine(ex.InnerException.StackTrace);
                 System.Diagnostics.Debug.WriteLine(ex.StackTrace);
+                throw;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Text;
 using System.Xml.Serialization;
 using fit.BookDesigner;
@@ -40,6 +41,17 @@ namespace Tests
             Assert.True(read.MarginIsVert && read.MarginExist1);
             Assert.Equal(2, read.MarginParaCount);
             Assert.Equal(1, read.MarginSetRange);
+        }
+
+        [Fact]
+        public void TemplateWithNoItemsEndsAtItsOwnElement()
+        {
+            // an item-less template writes <ItemList />; reading it must not take the enclosing end tag
+            var serializer = new XmlSerializer(typeof(List<TemplateData>));
+            var sw = new StringWriter();
+            serializer.Serialize(sw, new List<TemplateData> { new TemplateData { FileName = null }, new TemplateData { FileName = "second" } });
+            var read = (List<TemplateData>)serializer.Deserialize(new StringReader(sw.ToString()));
+            Assert.Equal("second", read[1].FileName);
         }
     }
 }
