@@ -509,6 +509,7 @@ namespace fit.BookDesigner
                     if (NewPage.DesignItemNames.Contains(CurPage.DesignItemNames[j]))
                     {
                         int order = NewPage.DesignItemNames.IndexOf(CurPage.DesignItemNames[j]);
+                        while (NewPage.DesignItemColors.Count <= order) NewPage.DesignItemColors.Add("");
                         NewPage.DesignItemColors[order] = CurPage.DesignItemColors[j];
                     }
                     else
@@ -719,7 +720,7 @@ namespace fit.BookDesigner
                 // The inner i++ skips the second slot of a spread so realIndex counts nodes rather
                 // than pages.
                 for (int i = 0; i < Index; i++, realIndex++)
-                    if (IsSpreadTwoPage((Grid)((StackPanel)panel.Children[i]).Children[0])) i++;
+                    if (IsSpreadTwoPage((Grid)((StackPanel)panel.Children[realIndex]).Children[0])) i++;
                 return realIndex;
             }
         }   // GetRealGridChildrenIndex
@@ -1053,7 +1054,7 @@ namespace fit.BookDesigner
         public bool IsIncludeSpreadTwoPageAfterPage(int StartIndex)
         {
             bool FlagSpreadTwo = false;
-            // j counts page slots over all blocks, with an extra step for each single page.
+            // j counts page slots over all blocks, with an extra step for each spread.
             for (int i = 0, j = 0; i < toolbarBD.PagePanel.Children.Count; i++)
             {
                 Grid gridP4 = (Grid)toolbarBD.PagePanel.Children[i];
@@ -1062,7 +1063,7 @@ namespace fit.BookDesigner
                 {
                     StackPanel panel2 = (StackPanel)panelP4.Children[k];
                     Grid gridDel = (Grid)panel2.Children[0];
-                    if (!IsSpreadTwoPage(gridDel))
+                    if (IsSpreadTwoPage(gridDel))
                     {
                         if (j >= StartIndex) { FlagSpreadTwo = true; break; }
                         j++;
