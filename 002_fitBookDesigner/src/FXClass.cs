@@ -214,8 +214,9 @@ namespace fit.BookDesigner
 				// 設定済みの場合、分離して再設定
 				int i = DesignItemNames.IndexOf(strName);
 				this.DesignItemNames[i] = strName;
-				// Indexes the colour list directly. If an opacity was recorded for this name
-				// before any colour, the list can be shorter than i and this throws.
+				// If an opacity was recorded for this name before any colour, the list can be
+				// shorter than i, so it is padded with empty entries before indexing.
+				while (this.DesignItemColors.Count <= i) this.DesignItemColors.Add("");
 				this.DesignItemColors[i] = ColorToString(color);
 			}
 			else
@@ -237,6 +238,7 @@ namespace fit.BookDesigner
 				// 設定済みの場合、分離して再設定
 				int i = DesignItemNames.IndexOf(strName);
 				this.DesignItemNames[i] = strName;
+				while (this.DesignItemColors.Count <= i) this.DesignItemColors.Add("");
 				this.DesignItemColors[i] = strColor;
 			}
 			else
