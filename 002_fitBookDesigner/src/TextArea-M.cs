@@ -197,9 +197,10 @@ namespace fit.BookDesigner
                 // The space accumulates across the line, so each character is shifted by the sum
                 // of every delta up to and including itself.
                 inlineSpace = inlineSpace - delta;
-                // pos is a copy of the Point struct, so this change is not written back to
+                // pos is a copy of the Point struct, so the change is written back to
                 // posList.
                 pos.Y -= inlineSpace;
+                posList[i] = pos;
             }
         }
 
@@ -401,9 +402,9 @@ namespace fit.BookDesigner
                 // With justified alignment every gap is paddable. Otherwise only gaps between two
                 // kana, kanji-numeral or other characters are. The last character never gets a
                 // gap, so i + 1 is only read when i < endIndex.
-                if (((justify == ToolbarBD.JustifyOneLine.JUSTIFIED) ||
-                    (IsSpacePaddableChar(i) && IsSpacePaddableChar(i + 1)))
-                    && (i < endIndex))
+                if ((i < endIndex) &&
+                    ((justify == ToolbarBD.JustifyOneLine.JUSTIFIED) ||
+                    (IsSpacePaddableChar(i) && IsSpacePaddableChar(i + 1))))
                 {
                     IsPaddableChar = true;
                     // Full-width alphanumerics take half a share. For example, 4 normal gaps and 2
