@@ -753,6 +753,19 @@ namespace fit.BookDesigner
         public string FontName;
         public double fontSizeEm;
         public Color color;
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int h = Text.GetHashCode();
+                h = h * 31 + Bold.GetHashCode();
+                h = h * 31 + Italic.GetHashCode();
+                h = h * 31 + fontSizeEm.GetHashCode();
+                h = h * 31 + color.GetHashCode();
+                return h;
+            }
+        }
     }
 
     /// <summary>
