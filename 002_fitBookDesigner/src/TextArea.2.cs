@@ -316,7 +316,7 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 						if (IsExistAttrType(AttrList[currentPos - 1], TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX)) {
 							IsRemoveHerfKakko = true;
 							RemoveAttribute(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, currentPos - 1);
-							SetAttribute(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, true, currentPos + TextContent.Length - 1);
+							SetAttribute(TEXTATTR.TEXTATTR_HORZ_IN_VERT_EX, true, currentPos + si.LengthInTextElements - 1);
 						}
 					}
 				}
@@ -391,7 +391,7 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 					for (int i = 0; i < si.LengthInTextElements; i++) {
 						if (this.insertMode) {
 							TextList.Insert(currentPos, "");
-							if (currentPos > 0 && TextContent[i] == '\r' && AttrList.Count >= currentPos && settingpos > 0 && !IsInsertTAAttrList) {
+							if (currentPos > 0 && byTextElements[i] == "\r" && AttrList.Count >= currentPos && settingpos > 0 && !IsInsertTAAttrList) {
 								copyattrs = new List<Attr>();
 								AttrList.Insert(currentPos, copyattrs);
 								CopyAttribute( settingpos - 1, currentPos);
@@ -403,9 +403,9 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 							if (!this.Dir && myParent.actSettings.TextDispTuning) listFT.Insert(currentPos, null);
 							if (this.Dir && myParent.actSettings.TextDispTuningV) listTextGeom.Insert(currentPos, null);
 						}
-						// This compares the element counter with the UTF-16 length. With surrogate
-						// pairs, the counter can stop short of the end.
-						if (i + 1 >= TextContent.Length) StopUpdateTextArray2String = false;
+						// The flag is cleared before the last text element is set, so the string
+						// is rebuilt once at the end.
+						if (i + 1 >= si.LengthInTextElements) StopUpdateTextArray2String = false;
 						setText(si.SubstringByTextElements(i, 1), currentPos++);
 					}
 				} else {
@@ -415,7 +415,7 @@ ToolbarBD.DispExceptionMessage(ex, null, "TextArea::OnTextInput", "");
 					for (int i = 0; i < si.LengthInTextElements; i++) {
 						if (this.insertMode) {
 							tmp.TextList.Insert(tmp.currentPos, "");
-							if (currentPos > 0 && TextContent[i] == '\r' && AttrList.Count >= currentPos && !IsInsertTAAttrList) {
+							if (currentPos > 0 && byTextElements[i] == "\r" && AttrList.Count >= currentPos && !IsInsertTAAttrList) {
 								copyattrs = new List<Attr>();
 								AttrList.Insert(currentPos, copyattrs);
 								CopyAttribute(settingpos - 1, currentPos);
