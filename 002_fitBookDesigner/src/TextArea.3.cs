@@ -672,6 +672,8 @@ namespace fit.BookDesigner
 								if (Dir == true)
 									listFTv.Clear();
 							}
+							if (Dir == true && myParent.actSettings.TextDispTuningV)
+								listTextGeom.Clear();
 							InvalidateLayout = true;
 							InvalidateVisual();
 							ClearAllSelectMode();
@@ -708,6 +710,8 @@ namespace fit.BookDesigner
 										if (Dir == true)
 											listFTv.RemoveAt(begin);
 									}
+									if (Dir == true && myParent.actSettings.TextDispTuningV)
+										listTextGeom.RemoveAt(begin);
 									ExistMojiTsumeList.RemoveAt(begin);
 									RBearingList.RemoveAt(begin);
 									LBearingList.RemoveAt(begin);
@@ -753,6 +757,8 @@ namespace fit.BookDesigner
 										if (Dir == true)
 											listFTv.RemoveAt(currentPos - 1);
 									}
+									if (Dir == true && myParent.actSettings.TextDispTuningV)
+										listTextGeom.RemoveAt(currentPos - 1);
 									ExistMojiTsumeList.RemoveAt(currentPos - 1);
 									RBearingList.RemoveAt(currentPos - 1);
 									LBearingList.RemoveAt(currentPos - 1);
@@ -773,7 +779,7 @@ namespace fit.BookDesigner
 								// the earlier boxes.
 								if (LinkTextStringIndex != -1 && RootTextArea != null && RootTextArea != this)
 								{
-									SendInvalidateForLinkedText(currentPos, currentPos);
+									SendInvalidateForLinkedText(-1, -1);
 									LinkTextStringIndex = -1;
 									PastTextArea = null;
 									RootTextArea = this;
