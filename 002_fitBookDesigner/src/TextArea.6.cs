@@ -108,6 +108,7 @@ namespace fit.BookDesigner {
       while(listParagraphIndex.Count < TextList.Count) listParagraphIndex.Add(0);
 
       if(listOutline.Count > 0) listOutline.Clear();
+      if(listLineSp.Count > 0) listLineSp.Clear();
       if(listColor.Count > 0) listColor.Clear();
       if(listShift.Count > 0) listShift.Clear();
       if(NoDispCharList.Count > 0) NoDispCharList.Clear();
@@ -630,7 +631,7 @@ namespace fit.BookDesigner {
       if(LinkTextStringIndex != -1 && PastTextArea != null && PastTextArea.AllSelectMode && !AllSelectMode) {
         AllSelectMode = true;
         selectRangeBegin = 0;
-        selectRangeEnd = LinkTextStringIndex != -1 ? LinkTextStringIndex : TextList.Count;
+        selectRangeEnd = (NextTextArea != null && NextTextArea.LinkTextStringIndex != -1) ? NextTextArea.LinkTextStringIndex - LinkTextStringIndex : TextList.Count;
       }
       // 次の欄の情報＝マニュアル設定があったらもとに戻す
       if(NextTextArea != null && RootTextArea != null && RootTextArea == this) {
