@@ -244,9 +244,9 @@ namespace fit.BookDesigner
 
                 listHorzInVertPos.Add(new Point());
                 if (listHorzInVert[m])
-                    listHorzInVertPos[m2] = new Point(posList[m2].X, posList[m2].Y);
+                    listHorzInVertPos[m2] = new Point(posList[m].X, posList[m].Y);
 
-                listLineIdx.Add(LineIndexList[m2]);
+                listLineIdx.Add(LineIndexList[m]);
             }
 
             // Example: 10 characters over 2 lines give partCount 9.
@@ -309,7 +309,7 @@ namespace fit.BookDesigner
                             // A horizontal-in-vertical character keeps its own X offset. If it was
                             // recorded in another column, it is moved by the difference between
                             // the two columns' X.
-                            if (listLineIdx[m2] != n && n > 0)
+                            if (listLineIdx[m2 - StartIndex] - listLineIdx[0] != n && n > 0)
                                 posList[m2] = new Point(listHorzInVertPos[m2 - StartIndex].X - listXpos[n - 1] + listXpos[n], yPos + listFontSizeEm[m2]);
                             else
                                 posList[m2] = new Point(listHorzInVertPos[m2 - StartIndex].X, yPos + listFontSizeEm[m2]);
