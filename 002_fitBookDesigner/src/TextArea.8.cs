@@ -365,9 +365,9 @@ namespace fit.BookDesigner
                             //VGlyph処理
                             gIndex = GetVertGlyphIndexFromHorzGid(gIndex, name);
 
-                            // The advance height here is in em units, while the bearings
-                            // subtracted below are already scaled by the font size and ratio.
-                            if (listProportional[i]) heightList[i] = this.myParent.FontName2TypefaceList[fontTypefaceIndex].AdvanceHeights[gIndex];
+                            // The advance height is scaled by the font size, like the bearings
+                            // subtracted below.
+                            if (listProportional[i]) heightList[i] = fontEm * this.myParent.FontName2TypefaceList[fontTypefaceIndex].AdvanceHeights[gIndex];
 
                             if (mojitumeRatio4EvenSpacingTemp > 0 && TextList[i][0] != (char)0x3000)
                             {
