@@ -40,7 +40,8 @@ namespace fit.BookDesigner
                 {
                     if (i > 0) sb.Append(", ");
                     int tmpType = (int)charTypes[i];
-                    if(tmpType == -1) sb.Append( typeLabels[34]);
+                    if(tmpType == -1) sb.Append( typeLabels[typeLabels.Length - 1]);
+                    else if(tmpType >= typeLabels.Length) sb.Append(charTypes[i].ToString());
                     else sb.Append(typeLabels[(int)charTypes[i]]);                
                 }
 
