@@ -390,13 +390,14 @@ namespace fit.BookDesigner
                 //カテゴリ一覧を作成
                 string[] dirs = System.IO.Directory.GetDirectories(this.IllustBaseDir + "\\Background", "*", System.IO.SearchOption.AllDirectories);
                 // Every folder under Background, at any depth, becomes a category that shows only
-                // its last path part. Two folders with the same name would show as the same
-                // category.
+                // its last path part. Two folders with the same name show the same label, and
+                // each lists its own folder.
                 for (int i = 0; i < dirs.Length; i++)
                 {
                     ComboBoxItem cbitem = new ComboBoxItem();
                     int iLen = dirs[i].LastIndexOf('\\');
                     cbitem.Content = dirs[i].Substring(iLen + 1);
+                    cbitem.Tag = dirs[i];
 
                     BackIllustView.IllustCategory.Items.Add(cbitem);
                     if (orgCategoryName == (string)cbitem.Content)
@@ -467,7 +468,7 @@ namespace fit.BookDesigner
 
                 // Only files directly in the category folder are listed; subfolders are not
                 // searched.
-                string[] files = System.IO.Directory.GetFiles(this.IllustBaseDir + "\\Background\\" + (string)cbItem.Content);
+                string[] files = System.IO.Directory.GetFiles((string)cbItem.Tag);
                 foreach (string fileName in files)
                 {
                     // Only .pngx files are listed. The extension check is case-sensitive.
