@@ -413,7 +413,7 @@ namespace fit.BookDesigner {
             }
             if (this.SpreadTwoPage == false && ViewSpreadTwoPage == true)
             {
-                if ((PageIndex % 2) == 0)
+                if (OpositeDir == false)
                 {
                     CropLineV1.X1 = CropLineV1.X2 = System.Windows.Controls.Canvas.GetLeft(this.CanvasFrame) + this.mmToDot(this.PaperOuter / 2);
                 }
