@@ -101,6 +101,7 @@ namespace fit.BookDesigner
 						catch (Exception ex)
 						{
 							DispExceptionMessage(ex, null, "LoadFontsFromDirectory -> (AddFontFile) FullName=[" + fInfo.FullName + "]", "", true);
+							continue;
 						}
 
 						// Debug-only hook. It has no effect on the result.
