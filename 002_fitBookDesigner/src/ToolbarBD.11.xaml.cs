@@ -527,8 +527,8 @@ namespace fit.BookDesigner
             {
                 if (GetPresetSelectIndex() == 0)
                     return;
-                List<TextArea.Attr> list = TextAttrPresets[GetPresetSelectIndex() - 1];
-                list.Clear();
+                List<TextArea.Attr> slot = TextAttrPresets[GetPresetSelectIndex() - 1];
+                List<TextArea.Attr> list = new List<TextArea.Attr>();
                 AppendTextAttrToLocalList(TextArea.TEXTATTR.TEXTATTR_FONT_J, fontNameList[FontName.SelectedIndex], ref list);
                 // Index 0 in the Latin font combo means "same as the Japanese font", so the
                 // Japanese font name is stored. Other indexes are shifted by one into
@@ -563,6 +563,9 @@ namespace fit.BookDesigner
                 else if (double.TryParse(KernAutoCB.Text, out Kern))
                     Kern = double.Parse(KernAutoCB.Text);
                 AppendTextAttrToLocalList(TextArea.TEXTATTR.TEXTATTR_KERNING_AUTO, Kern, ref list);
+                slot.Clear();
+                slot.AddRange(list);
+                list = slot;
                 SetPresetTextAttrListToScreen(list);
                 SetPresetTextButtonsEnableState();
             }
