@@ -97,7 +97,7 @@ namespace fit.BookDesigner
                 if (CantUpdAttr2SelectText) return;
                 if (currentTA == null || currentTA.selectRangeBegin == -1)
                 {
-                    if (!(FontNameE.SelectedIndex < fontNameListE.Count))
+                    if (!(FontNameE.SelectedIndex <= fontNameListE.Count))
                     {
                         FontNameE.SelectedIndex = LastFontNameCBIndexE;
                         FontNameE.InvalidateVisual();
@@ -130,7 +130,7 @@ namespace fit.BookDesigner
                 if (CantUpdAttr2SelectText) return;
                 if (currentTA == null || currentTA.selectRangeBegin == -1)
                 {
-                    if (!((sender as ComboBox).SelectedIndex < fontNameListE.Count))
+                    if (!((sender as ComboBox).SelectedIndex <= fontNameListE.Count))
                     {
                         (sender as ComboBox).SelectedIndex = LastFontNameCBIndexE;
                         (sender as ComboBox).InvalidateVisual();
