@@ -446,6 +446,8 @@ namespace fit.BookDesigner
                 PathFigure f = figures[i];
                 PathFigure fNew = new PathFigure();
                 fNew.StartPoint = new System.Windows.Point(f.StartPoint.X, f.StartPoint.Y);
+                fNew.IsClosed = f.IsClosed;
+                fNew.IsFilled = f.IsFilled;
 
                 pathGeom.Figures.Add(fNew);
 
