@@ -216,18 +216,19 @@ namespace fit.BookDesigner
                 aTextUpdata.ForNumbleOrTitle = true;
                 // This holds the number of slot pairs to allocate, not the combo index. Index 0
                 // gives 1 pair, or 2 in a spread. Index 1 always gives 2. Index 2 gives page count
-                // minus 2, one pair per page from index 2 onward.
+                // minus 1: one pair per page index from 2 onward plus the current page's pair, the
+                // most needed being when the current page is index 0 or 1.
                 int SelectedRange = 0;
                 if (NumbleApplyRange.SelectedIndex == 0)
                     SelectedRange = SpreadTwoPage == true ? 2 : 1;
                 else if (NumbleApplyRange.SelectedIndex == 1)
                     SelectedRange = SpreadTwoPage == true ? 2 : 2;      // 適用ボタンを押したときは2にしているので注意
                 else
-                    SelectedRange = PageDatas.GetPageCount() - 2;
+                    SelectedRange = PageDatas.GetPageCount() - 1;
 
                 aTextUpdata.Names = new string[] { currentTA.Name };
                 // Each pair holds a page-number slot and a title slot. For example, 10 pages with
-                // "all" gives 8 pairs and 16 slots.
+                // "all" gives 9 pairs and 18 slots.
                 aTextUpdata.PageIndexes = new int[SelectedRange * 2];
                 aTextUpdata.TextContents = new string[SelectedRange * 2];
                 aTextUpdata.Attibutes = new string[SelectedRange * 2];
@@ -253,6 +254,7 @@ namespace fit.BookDesigner
                 // Slots 0 and 1 take the before-state of the current page's number and title.
                 SaveTextToUndoTextByIndex(aTextUpdata, 0, CurrentPageIdx, aTextNumbleInCanvas);
                 SaveTextToUndoTextByIndex(aTextUpdata, 1, CurrentPageIdx, aTextTitleInCanvas);
+                TextArea aCurrentNumbleInCanvas = aTextNumbleInCanvas;
 
                 // With auto numbering, the CUSTOM_PG default attribute is turned off on every
                 // page-number box in scope, including the stored data of the facing page when only
@@ -267,8 +269,7 @@ namespace fit.BookDesigner
                     if (SpreadTwoPage == true)
                     {
                         // aTextNumbleInCanvas now points to the opposite-side box. From here on,
-                        // its after-state and its attributes are what get copied into slot 0 and
-                        // to other pages.
+                        // its attributes are what get copied to other pages.
                         aTextNumbleInCanvas = (TextArea)GetObjectFromCanvasByName(SaveNumberFlag == 1 ? "PTEXT_NUMBLE2" : "PTEXT_NUMBLE1");
                         aTextNumbleInCanvas.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_CUSTOM_PG, false);
                         if (actSettings.TextDispTuning) aTextNumbleInCanvas.listFT.Clear();
@@ -294,7 +295,7 @@ namespace fit.BookDesigner
                 }
                 // Slots 0 and 1 take the after-state once the attribute changes above are in
                 // place.
-                SaveTextToUndoTextByIndex4After(aTextUpdata, 0, CurrentPageIdx, aTextNumbleInCanvas);
+                SaveTextToUndoTextByIndex4After(aTextUpdata, 0, CurrentPageIdx, aCurrentNumbleInCanvas);
                 SaveTextToUndoTextByIndex4After(aTextUpdata, 1, CurrentPageIdx, aTextTitleInCanvas);
                 {
                     TextArea aOppositeTextNumbleInCanvas;
@@ -373,7 +374,6 @@ namespace fit.BookDesigner
                             if (SpreadTwoPage == true)
                             {
                                 i++;
-                                undoIndex -= 2;
                             }
                             undoIndex -= 2;
                         }
@@ -396,7 +396,7 @@ namespace fit.BookDesigner
 
                             // A stored spread page takes both indexes, so the loop skips its
                             // partner.
-                            if (pd.SpreadTwoPage == true) i++;
+                            if (pd.SpreadTwoPage == true) { i++; undoIndex += 2; }
                         }
                         undoIndex += 2;
                     }
