@@ -669,14 +669,17 @@ namespace fit.BookDesigner
                             selectedIllust.Frame.Stroke = null;
                         else
                         {
-                            // Unlike images, a new illustration frame gets no stroke brush or
-                            // colour here.
+                            // A new illustration frame gets its stroke brush and colour from the
+                            // toolbar, as images do.
                             ImageRect image = selectedIllust;
                             image.Frame.Type = MShape.ShapeType.Box;	        	// 枠初期化
                             image.Frame.StrokeThickness = mmToDot(CImageLineWidthSpinner.Value);
                             image.Frame.SType = CImageLineTypeCombo.SelectedIndex;
 
                             SetLineDashArray(image.Frame, CImageLineTypeCombo.SelectedIndex);
+                            string colorStr = ImageLineColor.GetSelectedCmykColor();
+                            image.Frame.StrokeColor = colorStr;
+                            image.Frame.Stroke = new SolidColorBrush(CmykStringToColor(colorStr));
                         }
                         ChangeEnableStateForStrokeDrawState(selectedIllust.Frame.Stroke);
                         selectedIllust.InvalidateVisual();
