@@ -804,7 +804,7 @@ namespace fit.BookDesigner
                 for (int i = 0; i < openFileDialog.FileNames.Length; i++)
                     {
                     // The whole PNG is read into memory in one call before it is encrypted.
-                    FileStream fst = new FileStream(openFileDialog.FileNames[i], FileMode.Open);
+                    FileStream fst = new FileStream(openFileDialog.FileNames[i], FileMode.Open, FileAccess.Read);
                     byte[] buffer = new byte[fst.Length];
                     fst.Read(buffer, 0, (int)fst.Length);
                     fst.Close();
