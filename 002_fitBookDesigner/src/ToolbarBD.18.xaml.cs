@@ -119,11 +119,11 @@ namespace fit.BookDesigner
                 // A style suffix in the name picks weight and slant, and is then cut off together
                 // with the one character before '(' to give the family name. DestFontName keeps
                 // the full name as the table key.
-                if (FontName.Contains('(')) // "丸ゴシック(Bold Italic)"
+                if (DestFontName.Contains('(')) // "丸ゴシック(Bold Italic)"
                 {
-                    if (FontName.Contains("(Bold")) fw = FontWeights.Bold;
-                    if (FontName.Contains("Italic)")) fs = FontStyles.Italic;
-                    FontName = FontName.Substring(0, FontName.IndexOf('(') - 1);
+                    if (DestFontName.Contains("(Bold")) fw = FontWeights.Bold;
+                    if (DestFontName.Contains("Italic)")) fs = FontStyles.Italic;
+                    FontName = DestFontName.Substring(0, DestFontName.IndexOf('(') - 1);
                 }
                 formattedText = new System.Windows.Media.FormattedText(
                     TypeSetting.cWideAlphaNum[idx0].ToString(),
