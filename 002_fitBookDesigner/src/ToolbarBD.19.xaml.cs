@@ -258,14 +258,13 @@ namespace fit.BookDesigner {
             // 2-byte big-endian segment length, then skips the segment body.
             fs.Seek(2, System.IO.SeekOrigin.Begin);
 
-            // The loop has no end-of-stream check. Read results are ignored, and once the stream
-            // runs out the buffers stay zero, so the loop relies on one of the break markers
-            // turning up.
+            // The loop stops when a read comes up short at the end of the stream, or when one of
+            // the break markers turns up.
             while (true) {
                 byte[] buffMarker = new byte[2];
                 byte[] buffSize = new byte[2];
-                fs.Read(buffMarker, 0, 2);
-                fs.Read(buffSize, 0, 2);
+                if (fs.Read(buffMarker, 0, 2) < 2) break;
+                if (fs.Read(buffSize, 0, 2) < 2) break;
                 // Only a progressive SOF (0xC2) is rejected. A baseline SOF, EOI or SOS stops the
                 // scan and the file is accepted, so a marker that comes after SOS is never
                 // examined.
@@ -730,7 +729,7 @@ namespace fit.BookDesigner {
                     WrapPanel wrapPanel = (WrapPanel)gridPhotoBoxItem.Children[0];
                     Label lbl = (Label)wrapPanel.Children[2];
                     DeletePhotoFromList((string)lbl.Content);
-                    listBox.Items.Remove(gridPhotoBoxItem);
+                    listBox.Items.Remove(gridPhotoBoxItem.Parent is StackPanel ? gridPhotoBoxItem.Parent : gridPhotoBoxItem);
                 }
             }
             catch (Exception ex)
