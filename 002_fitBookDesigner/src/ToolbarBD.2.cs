@@ -62,9 +62,9 @@ namespace fit.BookDesigner
             dicPageAttr2Categories.Add(1, new List<string>());
             dicPageAttr2Categories.Add(2, new List<string>());
 
-            // Only PaperLabels[0] is checked at this level, although the folders listed next come
-            // from the label for the current TemplateSize.
-            if ((strDrs != null) && (strDrs.Length != 0) && IsContainsStrArray(strDrs, PaperLabels[0]))
+            // The label for the current TemplateSize is checked at this level, matching the
+            // folders listed next.
+            if ((strDrs != null) && (strDrs.Length != 0) && IsContainsStrArray(strDrs, PaperLabels[(int)TemplateSize]))
             {
                 strDrs = System.IO.Directory.GetDirectories(baseLayout, "*", System.IO.SearchOption.TopDirectoryOnly);
                 for (int i = 0; i < 3; i++)
