@@ -329,18 +329,20 @@ namespace fit.BookDesigner
             if (page.TextDataList.Count > textCounter && page.TextItemNameList.Count > 0)
             {
                 int totalt = page.TextDataList.Count - textCounter;
-                // textCounter is not advanced, so each pass looks at the same index. If that item
-                // is a page number or title, the remaining passes find the same protected item and
-                // nothing further is removed.
+                int pos = textCounter;
+                // A page number or title at the current index is kept, and the index moves past it
+                // so the items after it are still examined.
                 for (int tt = 0; tt < totalt; tt++)
                 {
                     // ページ番号とページタイトルは解放しては駄目
-                    if (!page.TextItemNameList[textCounter].StartsWith("PTEXT_NUMBLE") &&
-                        !page.TextItemNameList[textCounter].StartsWith("PTEXT_TITLE"))
+                    if (!page.TextItemNameList[pos].StartsWith("PTEXT_NUMBLE") &&
+                        !page.TextItemNameList[pos].StartsWith("PTEXT_TITLE"))
                     {
-                        page.TextDataList.RemoveAt(textCounter);
-                        page.TextItemNameList.RemoveAt(textCounter);
+                        page.TextDataList.RemoveAt(pos);
+                        page.TextItemNameList.RemoveAt(pos);
                     }
+                    else
+                        pos++;
                 }
             }
         }
