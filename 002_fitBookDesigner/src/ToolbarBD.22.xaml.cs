@@ -775,9 +775,9 @@ namespace fit.BookDesigner
 
                     fileMgr.ClearCanvasArea2();
                     if (Is32BitOs) this.ExecGarbageCollect();
-                    // The following page is loaded onto CanvasArea2 when the page count is above
-                    // the current index.
-                    if (PageDatas.GetPageCount() > CurrentPageIdx)
+                    // The following page is loaded onto CanvasArea2 when the page count shows that
+                    // such a page exists.
+                    if (PageDatas.GetPageCount() > CurrentPageIdx + 1)
                     {
                         PageData pdLeft = PageDatas.GetPageData(CurrentPageIdx + 1);
                         if (File.Exists(pdLeft.TemplateName) || pdLeft.TemplateTextData != null) fileMgr.ReadTemplateFile(pdLeft.TemplateName, CanvasArea2, false, pdLeft, CurrentPageIdx + 1);
