@@ -263,20 +263,18 @@ namespace fit.BookDesigner
         {
             ListBox LB = (ListBox)sender;
 
-            // Every subfolder at any depth becomes a group, named by its last path segment;
-            // folders under a Background folder are left out.
+            // Every subfolder at any depth becomes a group, named by its path relative to
+            // IllustBaseDir; folders under a Background folder are left out.
             string[] dirs = System.IO.Directory.GetDirectories(IllustBaseDir, "*", System.IO.SearchOption.AllDirectories);
 
             for (int i = 0; i < dirs.Length; i++)
             {
                 if (dirs[i].Contains("\\Background\\")) continue;
 
-                int index = dirs[i].LastIndexOf('\\');
-
                 ComboBoxItem item = new ComboBoxItem();
-                // Only the leaf name is kept, and ReLoadIllustListBox joins it straight to
-                // IllustBaseDir, so nested groups resolve to a different path.
-                item.Content = dirs[i].Substring(index + 1);
+                // The path relative to IllustBaseDir is kept, and ReLoadIllustListBox joins it
+                // straight to IllustBaseDir.
+                item.Content = dirs[i].Substring(IllustBaseDir.Length + 1);
 
                 IllustGroup.Items.Add(item);
             }
