@@ -717,7 +717,7 @@ namespace fit.BookDesigner
                     }
                     currConv.MouseUp -= new System.Windows.Input.MouseButtonEventHandler(ItemArea_MouseUp);
                 }
-                else if (currType == typeof(Shape))
+                else if (currType.IsSubclassOf(typeof(Shape)))
                 {
                     if (currType == typeof(Path) && ((FrameworkElement)CanvasAreaX.Children[i]).Name.StartsWith(PATH_NAME_PREFIX) == false) continue;
                     Shape currConv = (Shape)CanvasAreaX.Children[i];
