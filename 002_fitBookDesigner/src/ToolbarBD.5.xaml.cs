@@ -89,8 +89,6 @@ namespace fit.BookDesigner
 
             if (selectedTA != null && currentTA == null)
             {
-                selectedTA.TextList.Clear();
-                selectedTA.currentPos = 0;
                 pasteTa = selectedTA;
             }
 
@@ -100,6 +98,12 @@ namespace fit.BookDesigner
             }
 
             AddTextAndAttrToUndoData(pasteTa, false);
+
+            if (selectedTA != null && currentTA == null)
+            {
+                selectedTA.TextList.Clear();
+                selectedTA.currentPos = 0;
+            }
 
             if (currentTA != null)
             {
@@ -233,7 +237,7 @@ namespace fit.BookDesigner
                     TA = (TextArea)(obj);
                     TA.AttrListToString();
                     if (TA.LinkTextStringIndex == -1) {
-                        (TA).AttrListToString();
+                        (TA).TextListToStringText();
                         UndoTextWork.AfterTexts[i] = string.Copy(TA.Text);
                         UndoTextWork.AfterAttrs[i] = string.Copy(TA.Attrib);
                     }
