@@ -21,6 +21,7 @@ namespace fit.BookDesigner
             // Page-number and page-title frames hide the paragraph-only controls: horizontal
             // justify, indents, sub/superscript, horizontal-in-vertical and line spacing.
             bool bSelected = selectedTA.PageNumber || selectedTA.PageTitle;
+            CantUpdAttr2SelectText = true;
 
             // Visibility is only changed outside template edit mode and when no custom template is
             // in use. Otherwise the panels keep whatever state they already had.
