@@ -102,9 +102,9 @@ namespace fit.BookDesigner
                         var Y1 = 0.0;
                         var X2 = 0.0;
                         var Y2 = 0.0;
-                        // The endpoints are saved only in adjust-result mode, because only that
-                        // mode puts them back.
-                        if (GetAdjustResult)
+                        // The endpoints are saved in adjust-result mode and with moveWithoutOverflow,
+                        // because only those put them back.
+                        if (GetAdjustResult || moveWithoutOverflow)
                         {
                             X1 = path.X1;
                             Y1 = path.Y1;
@@ -869,11 +869,12 @@ namespace fit.BookDesigner
                 }
                 else
                 {
-                    // Justification shifts the current points of the first figure in place, with
+                    // Justification shifts the current points of every figure in place, with
                     // no snapping and no paper check.
                     PathGeometry pathGeometory = (PathGeometry)path.Data;
                     var figuresP = pathGeometory.Figures;
-                    PathFigure fig = figuresP[0];
+                    foreach (PathFigure fig in figuresP)
+                    {
 
                     checkPos = new(fig.StartPoint.X - distanceX, fig.StartPoint.Y - distanceY);
                     fig.StartPoint = new(checkPos.X, checkPos.Y);
@@ -900,6 +901,15 @@ namespace fit.BookDesigner
                             }
                             continue;
                         }
+                        if (fig.Segments[j].GetType() == typeof(BezierSegment))
+                        {
+                            BezierSegment seg = (BezierSegment)fig.Segments[j];
+                            seg.Point1 = new(seg.Point1.X - distanceX, seg.Point1.Y - distanceY);
+                            seg.Point2 = new(seg.Point2.X - distanceX, seg.Point2.Y - distanceY);
+                            seg.Point3 = new(seg.Point3.X - distanceX, seg.Point3.Y - distanceY);
+                            continue;
+                        }
+                    }
                     }
                 }
                 // A path is not invalidated here. Changing the geometry points is what gets it
