@@ -122,7 +122,7 @@ namespace fit.BookDesigner
 
                 if (UseCustomTemplate)
                 {
-                    TE_FillColor_Panel.Visibility = Toolbar_TE_Sepa20.Visibility = Visibility.Collapsed;
+                    TE_FillColor_Panel.Visibility = Toolbar_TE_Sepa20.Visibility = Visibility.Visible;
                     TE_FillColorBorder.Background = new SolidColorBrush(CmykStringToColor(cmyk));
                 }
                 else FillColorBorder.Background = new SolidColorBrush(CmykStringToColor(cmyk));
