@@ -358,8 +358,8 @@ namespace fit.BookDesigner
         {
             // The kill only runs once a backup has been made. It first looks for the process by
             // the name "BookEditor" and falls back to the ".vshost" name, which is used when
-            // running under the debugger host. Every matching process is killed, including this
-            // one.
+            // running under the debugger host. Of the matching processes, only this one is
+            // killed.
             if (AlreadyBackup)
             {
                 // ここで、強制的にEXEを強制終了しておく（応急処置）。
@@ -367,7 +367,8 @@ namespace fit.BookDesigner
                 if (p == null || p.Length == 0)
                     p = Process.GetProcessesByName("BookEditor.vshost");
                 foreach (Process item in p)
-                    item.Kill();
+                    if (item.Id == Process.GetCurrentProcess().Id)
+                        item.Kill();
             }
         }
 
