@@ -421,7 +421,7 @@ namespace fit.BookDesigner
                     currentRect.Height = mmToDot(PaperSizeY - 5) - Canvas.GetTop(currentRect);
                 }
                 if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0)
-                    currentRect.Height = currentRect.Width = Math.Min(meWc, meHc);
+                    currentRect.Height = currentRect.Width = Math.Min(Math.Min(meWc, meHc), Math.Min(currentRect.Width, currentRect.Height));
                 currentRect.UpdateToolTip();
                 currentRect.Uid = DateTime.Now.ToString(ITEM_UID_DATE_FORMAT);
                 SetGuideMessage(
@@ -856,7 +856,7 @@ namespace fit.BookDesigner
                 double meHc = Math.Max(pos.Y, startPoint.Y) - top;
 
                 // Each edge is kept where it was when it would enter the caution area. Width and
-                // height are tested by size alone, not by their far edge.
+                // height are tested by their far edge.
                 if (!IsIntersectAttentionArea(null, false, ref num2, 0, top)) Canvas.SetTop(RubberRect, top);
                 if (!IsIntersectAttentionArea(null, true, ref num2, left)) Canvas.SetLeft(RubberRect, left);
                 if (!IsIntersectAttentionArea(null, true, ref num2, 0, 0, meWc)) RubberRect.Width = meWc;
