@@ -376,9 +376,15 @@ namespace fit.BookDesigner {
                     image.Source = bitmap;
                     TemplateListBox.InvalidateVisual();
                     r = true;
-                    // The cache is updated too, so later rebuilds show the new image instead of
-                    // the stale one.
+                    // The image and data caches and TemplateList are updated too, so later rebuilds
+                    // and sorts show the new template instead of the stale one.
                     if (dicTemplateName2Image.ContainsKey(fileName)) dicTemplateName2Image[fileName] = bitmap;
+                    if (dicTemplateName2Data.ContainsKey(fileName)) {
+                        tdata.FileName = fileName;
+                        int listIndex = TemplateList.IndexOf(dicTemplateName2Data[fileName]);
+                        if (listIndex != -1) TemplateList[listIndex] = tdata;
+                        dicTemplateName2Data[fileName] = tdata;
+                    }
                 }
                 // Only the first item with a matching file name is handled. The method returns
                 // false if no item matches or the file cannot be read.
