@@ -40,7 +40,8 @@ namespace fit.BookDesigner
         #endregion
 
         #region 追加
-        public struct LOGFONT
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        public class LOGFONT
         {
             public int lfHeight;
             public int lfWidth;
@@ -55,6 +56,7 @@ namespace fit.BookDesigner
             public byte lfClipPrecision;
             public byte lfQuality;
             public byte lfPitchAndFamily;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
             public char[] lfFaceName;
         }
         /// <summary>
@@ -62,7 +64,7 @@ namespace fit.BookDesigner
         /// selected into a device context, or each call leaks a GDI object.
         /// </summary>
         [DllImport("gdi32.dll", EntryPoint = "CreateFontIndirect", CharSet = CharSet.Auto)]
-        static extern IntPtr CreateFontIndirect([In, MarshalAs(UnmanagedType.LPStruct)] LOGFONT lplf);
+        static extern IntPtr CreateFontIndirect([In] LOGFONT lplf);
         [DllImport("gdi32", EntryPoint = "DeleteObject")]
         static extern int DeleteObject(IntPtr o);
 
