@@ -344,9 +344,9 @@ namespace fit.BookDesigner
                         Toolbar_TE_Sepa20.Visibility = TE_LineStyle_Panel.Visibility = Visibility.Visible;
                     }
 
-                    if (((MShape)selectedShape).Type == MShape.ShapeType.Box)
+                    if (selectedShape is MShape && ((MShape)selectedShape).Type == MShape.ShapeType.Box)
                         TE_ConerR_Panel.Visibility = Toolbar_TE_Sepa20.Visibility = Visibility.Visible;
-                    else if (((MShape)selectedShape).Type == MShape.ShapeType.Line)
+                    else if (selectedShape is MShape && ((MShape)selectedShape).Type == MShape.ShapeType.Line)
                         TE_LineStyle_Panel2.Visibility = Toolbar_TE_Sepa20.Visibility = Visibility.Visible;
                 }
 
