@@ -271,6 +271,7 @@ namespace fit.BookDesigner
                     else
                         oppPageIdx = -1;
 
+                    toolbarBD.SavePageContents(toolbarBD.CurrentPageIdx);
                     PageData op = toolbarBD.PageDatas.GetPageData(toolbarBD.CurrentPageIdx + oppPageIdx);
                     toolbarBD.ChangeJustFitCanvas(op.SpreadTwoPage, toolbarBD.CurrentPageIdx + oppPageIdx);
                     // Each page that is not current is drawn by loading it onto the shared canvas,
@@ -1234,14 +1235,14 @@ namespace fit.BookDesigner
                 default: break;
             }
 
-            // At the end of the redo range, redo is turned off; otherwise it moves to the next
-            // entry. UndoIndex follows, so the next undo reverses this redo.
+            // UndoIndex takes the entry just redone, so the next undo reverses this redo. At the
+            // end of the redo range, redo is turned off; otherwise it moves to the next entry.
+            UndoIndex = RedoIndex;
             if (RedoIndex < RedoEndIndex == false)
                 CanRedo = false;
             else
                 RedoIndex++;
             CanUndo = true;//リドゥ操作後は履歴の限界点であってもアンドゥ操作できるはず
-            UndoIndex = RedoIndex;
             ReflectMenuEnableState();
         }
 
