@@ -311,6 +311,8 @@ namespace fit.BookDesigner
             }
             else
             {
+                if (shape.Fill == null)
+                    return; //Strok == null && Fill == null : 出力なし
                 GetWpfFillTypeToPdfFillInfo(shape, out fillType, out fillColor);
                 Debug.WriteLine("<outputEllipse> Fill=[" + shape.Fill + "], FillColor=[" + fillColor + "], Fill(Class)=[" + shape.Fill.GetType() + "]");
                 circle = new PDFEllipse(px, py, (shape.Width / 2), (shape.Height / 2), -1, shape.StrokeThickness, shape.StrokeColor, fillType, shape.FillColor);
@@ -409,7 +411,7 @@ namespace fit.BookDesigner
                         num = 0;
                         y += pitg;  //垂直方向offset値加算
                         //最終行ではないのでペケ印の右線を出力
-                        if (y + pitg <= text.Height)
+                        if (y - sy + pitg <= text.Height)
                         {
                             pline = new PDFLine(sx, y, x, y, 0, dlineWidth, 0, 0, strGridColor);
                             page.append(pline);
