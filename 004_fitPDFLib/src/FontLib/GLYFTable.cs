@@ -104,21 +104,13 @@ namespace fit.PDFLib.FontLib
 
         public byte[] getOffsetShortGlyphData(uint id)
         {
-            MemoryStream bytes = new MemoryStream(); 
-
-            byte[] tmp = BitConverter.GetBytes(fOffsets[id] / 2);
-            Array.Reverse(tmp);
-            // read ntohs
-            bytes.WriteByte(tmp[1]);
-            bytes.WriteByte(tmp[0]);
-
             if (fOffsets[id + 1] < fOffsets[id] || Raw == null || fOffsets[id + 1] / 2 > (uint)Raw.Length)
             {
                 throw new InvalidDataException("Glyph offsets are outside the glyf table.");
             }
             uint length = (fOffsets[id + 1] - fOffsets[id]);
             byte[] ret = new byte[length / 2];
-            int offset = int.Parse(bytes.ToString());
+            int offset = (int)(fOffsets[id] / 2);
             Array.Copy(Raw, offset, ret, 0, ret.Length);
             return ret;
         }
