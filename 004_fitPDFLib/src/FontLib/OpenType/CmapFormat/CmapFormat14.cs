@@ -51,9 +51,9 @@ namespace fit.PDFLib.FontLib.OpenType.CmapFormat
         }
         public CmapFormat14(FontDataReader reader)
         {
-            // Set after the format field has already been read, and used as the start of the bytes
-            // copied into Raw.
-            long beginPosition = reader.getPosition();
+            // The format field has already been read, so the start of the bytes copied into Raw
+            // is moved back over its two bytes.
+            long beginPosition = reader.getPosition() - 2;
 
             this.format = (ushort)formatnum;
 
@@ -108,15 +108,14 @@ namespace fit.PDFLib.FontLib.OpenType.CmapFormat
                 }//for
                 // Throws on a duplicate variation selector.
                 format14.Add(varSelector[i].Value, sub14);
-                //Raw修改为用于存储CMAP Format14原始数据，后面的程序用得着
-                if (beginPosition < 0 || this.length > reader.GetRaw.Length - beginPosition)
-                    throw new InvalidDataException("cmap format 14 length exceeds the font data.");
-                // Raw and size are filled only when at least one selector is stored; otherwise Raw
-                // stays null and size stays 0.
-                this.Raw = new byte[this.length];
-                Array.Copy(reader.GetRaw, beginPosition, this.Raw, 0, this.Raw.Length);
-                this.size = (int)this.length;
             }//for i
+            //Raw修改为用于存储CMAP Format14原始数据，后面的程序用得着
+            if (beginPosition < 0 || this.length > reader.GetRaw.Length - beginPosition)
+                throw new InvalidDataException("cmap format 14 length exceeds the font data.");
+            // Raw and size are filled once for the whole subtable.
+            this.Raw = new byte[this.length];
+            Array.Copy(reader.GetRaw, beginPosition, this.Raw, 0, this.Raw.Length);
+            this.size = (int)this.length;
         }//ctor
 
         /// <summary>
