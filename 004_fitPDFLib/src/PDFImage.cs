@@ -125,13 +125,15 @@ namespace fit.PDFLib
             theta = Rotation / 180.0 * Math.PI;
             cosT = Math.Cos(theta);
             sinT = Math.Sin(theta);
+            double rotW = (IsBackIllust || ImageResizeX == -1) ? drawW : ImageResizeX;
+            double rotH = (IsBackIllust || ImageResizeX == -1) ? drawH : ImageResizeY;
             if (Rotation > 0)
             {
                 switch (Rotation)
                 {
                     case 90:
                         // Translate, then rotate, then scale. At 90 degrees the image scales by
-                        // ImageResizeY by -ImageResizeX, because width and height trade places.
+                        // the drawn height by the negated drawn width, because width and height trade places.
                         s = (@global.usePDFX ? "/GS0 gs\r\n" : "") + string.Format("1 0 0 1 {0} {1} cm\r\n{2} {3} {4} {5} 0 0 cm\r\n{6} 0 0 {7} 0 0 cm\r\n",
                                 (X + offsetX).ToString("F2"),
                                 (Y + offsetY).ToString("F2"),
@@ -139,31 +141,31 @@ namespace fit.PDFLib
                            sinT.ToString("F2"),
                            (-sinT).ToString("F2"),
                            cosT.ToString("F2"),
-                           ImageResizeY.ToString("F2"),
-                           (-ImageResizeX).ToString("F2")
+                           rotH.ToString("F2"),
+                           (-rotW).ToString("F2")
                            );
                         break;
                     case 180:
-                        // At 180 degrees the origin moves right by ImageResizeX, so the rotated
+                        // At 180 degrees the origin moves right by the drawn width, so the rotated
                         // image stays inside the frame.
-                        s = (@global.usePDFX ? "/GS0 gs\r\n" : "") + string.Format("1 0 0 1 {0} {1} cm\r\n{2} {3} {4} {5} 0 0 cm\r\n{6} 0 0 {7} 0 0 cm\r\n", (X + offsetX + ImageResizeX).ToString("F2"), (Y + offsetY).ToString("F2"),
+                        s = (@global.usePDFX ? "/GS0 gs\r\n" : "") + string.Format("1 0 0 1 {0} {1} cm\r\n{2} {3} {4} {5} 0 0 cm\r\n{6} 0 0 {7} 0 0 cm\r\n", (X + offsetX + rotW).ToString("F2"), (Y + offsetY).ToString("F2"),
                            cosT.ToString("F2"),
                            sinT.ToString("F2"),
                            (-sinT).ToString("F2"),
                            cosT.ToString("F2"),
-                           ImageResizeX.ToString("F2"),
-                           (-ImageResizeY).ToString("F2")
+                           rotW.ToString("F2"),
+                           (-rotH).ToString("F2")
                            );
                         break;
                     case 270:
-                        // At 270 degrees the origin moves by both resize values.
-                        s = (@global.usePDFX ? "/GS0 gs\r\n" : "") + string.Format("1 0 0 1 {0} {1} cm\r\n{2} {3} {4} {5} 0 0 cm\r\n{6} 0 0 {7} 0 0 cm\r\n", (X + offsetX + ImageResizeX).ToString("F2"), (Y + offsetY + ImageResizeY).ToString("F2"),
+                        // At 270 degrees the origin moves by both drawn sizes.
+                        s = (@global.usePDFX ? "/GS0 gs\r\n" : "") + string.Format("1 0 0 1 {0} {1} cm\r\n{2} {3} {4} {5} 0 0 cm\r\n{6} 0 0 {7} 0 0 cm\r\n", (X + offsetX + rotW).ToString("F2"), (Y + offsetY + rotH).ToString("F2"),
                                                                              cosT.ToString("F2"),
                                                                              sinT.ToString("F2"),
                                                                              (-sinT).ToString("F2"),
                                                                              cosT.ToString("F2"),
-                                                                             ImageResizeY.ToString("F2"),
-                                                                             (-ImageResizeX).ToString("F2")
+                                                                             rotH.ToString("F2"),
+                                                                             (-rotW).ToString("F2")
                                                                              );
                         break;
                     default:
@@ -227,10 +229,9 @@ namespace fit.PDFLib
                 X1 = this.MovePos.X;
                 Y1 = this.MovePos.Y;
                 SetImageClipRect(ref X1, ref Y1, Width96dpi, Height96dpi);
-                // Here DrawWidth and DrawHeight include the move offset. This differs from the
-                // other branches, where they hold only the size.
-                DrawWidth = Width96dpi + X1;
-                DrawHeight = Height96dpi + Y1;
+                // Here DrawWidth and DrawHeight hold only the size, as in the other branches.
+                DrawWidth = Width96dpi;
+                DrawHeight = Height96dpi;
             }
             else if (this.DrawMode == DrawModes.FitToFrame)
             {
