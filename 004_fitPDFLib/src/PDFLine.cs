@@ -215,14 +215,14 @@ namespace fit.PDFLib
             }
             if (OnOverLine)
                 return;
-            // Coordinates here are formatted without F2, so the culture and the precision follow
-            // the default double formatting.
-            strWork.Append(string.Format("[] 0 d {0} {1} m ", dots[0].X, dots[0].Y));
+            // Coordinates here are formatted with F2 in the invariant culture, so they are always
+            // plain decimal numbers.
+            strWork.Append(string.Format("[] 0 d {0} {1} m ", PdfNum(dots[0].X), PdfNum(dots[0].Y)));
             for (int i = 1; i < dots.Length; i++)
-                strWork.Append(string.Format("{0} {1} l ", dots[i].X, dots[i].Y));
+                strWork.Append(string.Format("{0} {1} l ", PdfNum(dots[i].X), PdfNum(dots[i].Y)));
             // Types 1 to 3 close back to the first point and fill. Types 4 and 5 are stroked.
             if (type <= 3)
-                strWork.Append(string.Format("{0} {1} l f\r\n", dots[0].X, dots[0].Y));
+                strWork.Append(string.Format("{0} {1} l f\r\n", PdfNum(dots[0].X), PdfNum(dots[0].Y)));
             else
             {
                 strWork.Append("S\r\n");
@@ -366,6 +366,10 @@ namespace fit.PDFLib
         double AngleToRadian(double Angle)
         {
             return Math.PI * Angle / 180;
+        }
+        private static string PdfNum(double v)
+        {
+            return v.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Returns degrees in [0, 360), counterclockwise, with y growing downward. Straight up on

@@ -21,16 +21,19 @@ namespace Tests
             // arrow 1: a filled head 2.7 line widths deep (5.4 for width 2)
             PDFLine line = new PDFLine(0, 50, 100, 50, 0, 2, 1, 0, "0,0,0,100");
             PDFLine shortLine = new PDFLine(0, 80, 5, 80, 0, 2, 1, 0, "0,0,0,100");
+            PDFLine upLine = new PDFLine(2.7, 0, 2.7, 100, 0, 1, 1, 0, "0,0,0,100");
             page.append(line);
             page.append(shortLine);
-            string s = Output(line), sShort = Output(shortLine);
+            page.append(upLine);
+            string s = Output(line), sShort = Output(shortLine), sUp = Output(upLine);
             pdf.close();
 
-            Assert.Contains("[] 0 d 0 50 m ", s);                   // the head's tip is the line's start
+            Assert.Contains("[] 0 d 0.00 50.00 m ", s);             // the head's tip is the line's start
             Assert.Contains(" l f\r\n", s);                          // filled
             Assert.Contains("5.40 50.00 m 100.00 50.00 l S", s);     // the line starts at the head's base
             Assert.DoesNotContain(" l f\r\n", sShort);               // 5.4 > 5: no head
             Assert.Contains("0.00 80.00 m 5.00 80.00 l S", sShort);
+            Assert.DoesNotContain("E-", sUp);                        // plain numbers, even where a cosine leaves 1E-16
         }
 
         static string Output(PDFLine line)
