@@ -105,7 +105,7 @@ namespace fit.PDFLib
             string resCatalog = string.Format("{0} 0 obj\r\n<< /Type /Catalog\r\n/Pages {1} 0 R{2}\r\n>>\r\nendobj\r\n",
                     global.catalogObj, global.pagesObj, strCatalog);
 
-            byte[] bStr = new byte[256];
+            byte[] bStr = new byte[resCatalog.Length];
 
             Utility.convertUnicode2ByteArray(resCatalog, ref bStr);
 
@@ -247,13 +247,12 @@ namespace fit.PDFLib
                         webreq.Method = "GET";
 
                         //サーバーからの応答を受信するためのHttpWebResponseを取得
-                        System.Net.HttpWebResponse webres = (System.Net.HttpWebResponse)webreq.GetResponse();
-
-                        System.IO.Stream st = webres.GetResponseStream();
-                        System.IO.StreamReader sr = new System.IO.StreamReader(st);
-
-                        //HTMLを文字列で取得
-                        string htmlcode = sr.ReadToEnd();
+                        string htmlcode;
+                        using (System.Net.HttpWebResponse webres = (System.Net.HttpWebResponse)webreq.GetResponse())
+                        using (System.IO.Stream st = webres.GetResponseStream())
+                        using (System.IO.StreamReader sr = new System.IO.StreamReader(st))
+                            //HTMLを文字列で取得
+                            htmlcode = sr.ReadToEnd();
                         // The reply is comma-separated text; fields 4, 5 and 6 hold red, green and
                         // blue.
                         var rgb = htmlcode.Split(',');

@@ -72,6 +72,19 @@ namespace Tests.PDFLib
         }
 
         [Fact]
+        public void PdfxCatalogNamesALongOutputProfile()
+        {
+            PDFLibrary pdf = NewPdf();
+            pdf.global.usePDFX = true;
+            pdf.global.IccProfile = "Japan Color 2011 Coated (JC2011) for sheet-fed offset printing";
+            pdf.global.IccReference = "Japan Color 2011 Coated";
+            pdf.global.resObj.out2Stream(pdf.global.binWriter);
+            pdf.close();
+            string s = File.ReadAllText(pdf.global.PdfFileName, Encoding.GetEncoding("ISO-8859-1"));
+            Assert.Contains("/Info(" + pdf.global.IccProfile + ")/OutputConditionIdentifier(" + pdf.global.IccReference + ")", s);
+        }
+
+        [Fact]
         public void UnequalBleedsGiveATrimBoxOfThePaperSize()
         {
             PDFLibrary pdf = NewPdf();
