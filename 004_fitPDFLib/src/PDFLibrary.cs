@@ -1266,7 +1266,7 @@ namespace fit.PDFLib
             WriteableBitmap bitmap = null;
 
             Dictionary<int, ushort[]> sameBitMapsCMYK = new Dictionary<int, ushort[]>();
-            bitmap = new WriteableBitmap(pdfImage.source);
+            bitmap = new WriteableBitmap(new FormatConvertedBitmap(pdfImage.source, PixelFormats.Bgra32, null, 0));
 
             // ビットマップバックエンドの配列を取得
             int[] oneLine = new int[bitmap.PixelWidth * bitmap.PixelHeight];
@@ -1358,7 +1358,7 @@ namespace fit.PDFLib
         private byte[] MakeGrayBitmap(PDFImage pdfImage) {
             WriteableBitmap bitmap = null;
 
-            bitmap = new WriteableBitmap(pdfImage.source);
+            bitmap = new WriteableBitmap(new FormatConvertedBitmap(pdfImage.source, PixelFormats.Bgra32, null, 0));
             // ビットマップバックエンドの配列を取得
             int[] oneLine = new int[bitmap.PixelWidth * bitmap.PixelHeight];
             bitmap.CopyPixels(oneLine, bitmap.BackBufferStride, 0);
