@@ -284,7 +284,10 @@ namespace fit.BookDesigner
             // -90度回転に対してはbmp.StreamSourceを使うと回転を相殺してまた反対に回転している
             //      結果としてそのまま表示されているので、ファイル名を直接渡して処理するようにした
             if (FileName == null && Rotate.SelectedIndex > 0) // -90度回転はここには来ない
+            {
+                bmp.StreamSource.Seek(0, SeekOrigin.Begin);
                 src = new System.Drawing.Bitmap(bmp.StreamSource);
+            }
             else if (FileName != null)
             {
                 src = new System.Drawing.Bitmap(FileName);
@@ -294,7 +297,10 @@ namespace fit.BookDesigner
                 src = new System.Drawing.Bitmap(((ImageRect)image).FileName);
             }
             else
+            {
+                bmp.StreamSource.Seek(0, SeekOrigin.Begin);
                 src = new System.Drawing.Bitmap(bmp.StreamSource);
+            }
             // The destination is the same pixel size as the source. The matrix changes colour
             // only, never geometry.
             System.Drawing.Bitmap dest = new System.Drawing.Bitmap(src.Width, src.Height);
