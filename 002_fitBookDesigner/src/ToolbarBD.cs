@@ -74,11 +74,10 @@ namespace fit.BookDesigner {
                             item.Content = categories[c];
                             TemplateCategoryCB.Items.Add(item);
                         }
-                        // Folder layout is base\paper\pageAttr\category. The paper index is used
-                        // as given, so TemplatePaperAttrCB must have a selection or
-                        // PaperLabels[-1] throws. The folder must exist: unlike the category
-                        // handler, there is no Directory.Exists check here.
-                        string fpath = string.Format("{0}\\{1}\\{2}\\{3}", TemplateBaseDir, PaperLabels[TemplatePaperAttrCB.SelectedIndex], PageAttrLabels[n], categories[c]);
+                        // Folder layout is base\paper\pageAttr\category. The paper label comes
+                        // from TemplateSize, as for the category list. The folder must exist:
+                        // unlike the category handler, there is no Directory.Exists check here.
+                        string fpath = string.Format("{0}\\{1}\\{2}\\{3}", TemplateBaseDir, PaperLabels[(int)TemplateSize], PageAttrLabels[n], categories[c]);
                         string[] fnames = System.IO.Directory.GetFiles(fpath);
                         foreach (string fname in fnames) {
                             // The match is a substring test, not an extension check. A name like
