@@ -751,15 +751,15 @@ namespace fit.BookDesigner
             {
                 ////●QShapeのバウンディングボックスを四角として計算すれば以下は不要だけど。　●ImageQShapeのバウンディングボックスを四角として計算すれば以下の判定も不要だけど。
                 System.Windows.Shapes.Path qShape = (System.Windows.Shapes.Path)element;
-                // Only the first figure is measured, and only line and quadratic segments are
-                // counted. For a quadratic segment the control point is included, so the box can
-                // be larger than the drawn curve.
+                // Every figure is measured, with line, quadratic and cubic segments. For a curve
+                // the control points are included, so the box can be larger than the drawn curve.
                 PathGeometry pg = (PathGeometry)qShape.Data;
                 PathFigureCollection collection = pg.Figures;
-                PathFigure pf = collection[0];
                 // The minimum starts at 9999 and the maximum at 0, so coordinates outside that
                 // range would not be measured correctly.
                 double minX = 9999, minY = 9999, maxX = 0, maxY = 0;
+                foreach (PathFigure pf in collection)
+                {
                 GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, pf.StartPoint.X, pf.StartPoint.Y);
 
                 for (int i = 0; i < pf.Segments.Count; i++)
@@ -775,6 +775,14 @@ namespace fit.BookDesigner
                         GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, segment.Point1.X, segment.Point1.Y);
                         GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, segment.Point2.X, segment.Point2.Y);
                     }
+                    else if (pf.Segments[i].GetType() == typeof(BezierSegment))
+                    {
+                        BezierSegment segment = (BezierSegment)pf.Segments[i];
+                        GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, segment.Point1.X, segment.Point1.Y);
+                        GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, segment.Point2.X, segment.Point2.Y);
+                        GetMinMaxXY(ref minX, ref minY, ref maxX, ref maxY, segment.Point3.X, segment.Point3.Y);
+                    }
+                }
                 }
 
                 boundingBox = new Rect(minX, minY, maxX - minX, maxY - minY);
