@@ -76,7 +76,7 @@ namespace fit.BookDesigner
                 else if (arg.StartsWith("/CurPageIdx=")) CurPageIdxFor32 = int.Parse(arg.Substring("/CurPageIdx=".Length));
                 else if (arg.StartsWith("/Window="))
                 {
-                    // Toolbar.xaml.cs の書き出し順（Top,Left,Width,Height）
+                    // ToolbarBD.BackgroundPopups.cs の書き出し順（Top,Left,Width,Height）
                     string[] win = arg.Substring("/Window=".Length).Split(',');
                     Win32Top = double.Parse(win[0]);
                     Win32Left = double.Parse(win[1]);

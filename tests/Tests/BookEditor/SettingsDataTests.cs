@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     // A settings file the editor writes and reads back itself: FontBearing.xml, written by
-    // SaveFontBearingInfo and read when a font's bearings are measured (ToolbarBD.18.xaml.cs).
+    // SaveFontBearingInfo and read when a font's bearings are measured (ToolbarBD.PhotoList.cs).
     public class SettingsDataTests
     {
         [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Opening and saving a book: the texts the open and save dialogs (ToolbarBD.16) take from the
+    // Opening and saving a book: the texts the open and save dialogs (ToolbarBD.OpenAndSave) take from the
     // editor's resources, found under the name Properties.Resources asks for.
     public class StartAndBookFileTests
     {

@@ -7,7 +7,7 @@ namespace Tests
 {
     // Templates, print and order run in ToolbarBD, FileManager and their windows, which hold WPF types
     // and do not load under Mono (the template files' reading is in DataFilesTests). What runs here is
-    // the cancel of a print as PrintToPDF (ToolbarBD.25) wires it: PrintDialog's ToBeStop answers
+    // the cancel of a print as PrintToPDF (ToolbarBD.PrintToPdf) wires it: PrintDialog's ToBeStop answers
     // fitPDFLib's ToBeOutputIsStopEvent, output() then stops without an error code and leaves a
     // partly written file, which PrintToPDF deletes and reports as not done through ToBeStop.
     public class TemplatePrintOrderTests

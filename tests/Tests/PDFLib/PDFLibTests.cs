@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.PDFLib
 {
-    // fitPDFLib as the editor's print code drives it (ToolbarBD.25/24): init, createPage, append, then
+    // fitPDFLib as the editor's print code drives it (ToolbarBD.PrintToPdf, ToolbarBD.PdfItemOutput): init, createPage, append, then
     // each page's output into the object store. PDFLibrary.output itself needs WPF (PDFImage), so the
     // tests call page.output(i) the way output() does, after numbering the page as output() does.
     public class PDFLibTests

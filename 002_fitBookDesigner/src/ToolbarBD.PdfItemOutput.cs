@@ -20,7 +20,7 @@ using IO = System.IO;
 namespace fit.BookDesigner
 {
     /// <summary>
-    /// Toolbar.xaml の相互作用ロジック
+    /// ToolbarBD.xaml の相互作用ロジック
     /// </summary>
     public partial class ToolbarBD : System.Windows.Controls.UserControl
     {

@@ -12,7 +12,7 @@ using Path = System.Windows.Shapes.Path;
 
 namespace fit.BookDesigner {
     /// <summary>
-    /// BookEditor.xaml の相互作用ロジック
+    /// ToolbarBD.xaml の相互作用ロジック
     /// </summary>
     public partial class ToolbarBD : UserControl {
         /// <summary>

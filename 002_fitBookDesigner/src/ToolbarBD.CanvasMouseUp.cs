@@ -19,7 +19,7 @@ using Path = System.Windows.Shapes.Path;
 namespace fit.BookDesigner
 {
     /// <summary>
-    /// Toolbar.xaml の相互作用ロジック
+    /// ToolbarBD.xaml の相互作用ロジック
     /// </summary>
     public partial class ToolbarBD : UserControl
     {
