@@ -2608,9 +2608,9 @@ namespace fit.BookDesigner
                     {
                         // Kills every process named BookEditor, trying the vshost name when none
                         // is found.
-                        Process[] malPg = Process.GetProcessesByName("BookEditor");
-                        if (malPg == null || malPg.Length == 0) malPg = Process.GetProcessesByName("BookEditor.vshost");
-                        foreach (Process proc in malPg) proc.Kill();
+                        Process[] ps = Process.GetProcessesByName("BookEditor");
+                        if (ps == null || ps.Length == 0) ps = Process.GetProcessesByName("BookEditor.vshost");
+                        foreach (Process proc in ps) proc.Kill();
                     }
                 }
                 LastReadBookFileName = strFileName;
@@ -2674,9 +2674,9 @@ namespace fit.BookDesigner
                 if (!ForBookMerge && pgIdx == 0 && bookPage.UseSystemFile)
                 {
                     MessageBox2.ShowOK("システムで使用しているファイルなため開けません。プログラムを終了します。", "読み込みエラー", "閉じる");
-                    Process[] malPg = Process.GetProcessesByName("BookEditor");
-                    if (malPg == null || malPg.Length == 0) malPg = Process.GetProcessesByName("BookEditor.vshost");
-                    foreach (Process proc in malPg) proc.Kill();
+                    Process[] ps = Process.GetProcessesByName("BookEditor");
+                    if (ps == null || ps.Length == 0) ps = Process.GetProcessesByName("BookEditor.vshost");
+                    foreach (Process proc in ps) proc.Kill();
                 }
                 if (bookPage.IsEmptyPage)
                     pgData = new PageData();

@@ -195,9 +195,9 @@ namespace fit.BookDesigner {
           listFontName.Add(fntname);
           listFontNameE.Add(fntname2);
           int ttno = 0;
-          bool fLatin = true;
+          bool isJapanFont = true;
           ttno = GetFontTypefaceInfoAndFontIndex(typeSetting, fntname, fntname2,
-                ci, ref fLatin);
+                ci, ref isJapanFont);
           listFontSizeEm.Add(orgFontSize);
 
           widthList[ci] = ft.Width;
@@ -215,7 +215,7 @@ namespace fit.BookDesigner {
               }
           }
 
-          if(!fLatin && ttno >= 0 && myParent.ProportionalFlagsE.Count > ttno) listProportional.Add(myParent.ProportionalFlagsE[ttno] == true);
+          if(!isJapanFont && ttno >= 0 && myParent.ProportionalFlagsE.Count > ttno) listProportional.Add(myParent.ProportionalFlagsE[ttno] == true);
           else if(ttno >= 0 && myParent.ProportionalFlagsJ.Count > ttno) {
             if(typeSetting.IsLatin(TextList[ci][0])) {
               GlyphTypeface orgGTface = null;
@@ -233,7 +233,7 @@ namespace fit.BookDesigner {
             double mojituRatio = LBRratio / 100.0;
             double LBearing = 0;
             double RBearing = 0;
-            GetBearingLeftAndRight(fLatin, ttno, ci, fntname2, ref LBearing, ref RBearing);
+            GetBearingLeftAndRight(isJapanFont, ttno, ci, fntname2, ref LBearing, ref RBearing);
             LBearingList[ci] = listFontSizeEm[ci] * LBearing * mojituRatio;
             RBearingList[ci] = listFontSizeEm[ci] * RBearing * mojituRatio;
             // Closing brackets and proportional glyphs keep their full width here. Closing
@@ -323,15 +323,15 @@ namespace fit.BookDesigner {
           } else if(TextList[posCount][0] != '\r' && posCount + 1 < TextList.Count && typeSetting.IsLineStartWrap(WrapIndex, TextList[posCount + 1][0])) {
             posCount--;
             modWrapAfter = modified = true; // 行頭にきたら改行有りでレイアウトし直す"！？?!　゛゜ヽヾゝゞ々仝〃，．・）］｝、。，.,) 	]};･・＞≫）］｝｢！？?! 　゛゜ヽヾゝゞ々仝〃ー
-            bool belt = false;
-            if(posCount + 1 < TextList.Count && myParent.typeSetting.IsLineStartWrap(WrapIndex, TextList[posCount + 1][0])) belt = true;
+            bool inLineStartWrapRun = false;
+            if(posCount + 1 < TextList.Count && myParent.typeSetting.IsLineStartWrap(WrapIndex, TextList[posCount + 1][0])) inLineStartWrapRun = true;
             for(int i = posCount; i > 0; i--)
               if(myParent.typeSetting.IsLineStartWrap(WrapIndex, TextList[i][0])) {
                 posCount--;
                 if(!Dir) remainWidth = maxPosX - (posList[posCount].X + widthList[posCount]);
-                belt = true;
+                inLineStartWrapRun = true;
               } else {
-                if(belt) {
+                if(inLineStartWrapRun) {
                   posCount--;
                   if(!Dir) remainWidth = maxPosX - (posList[posCount].X + widthList[posCount]);
                 }
@@ -369,8 +369,8 @@ namespace fit.BookDesigner {
             }
             #endregion
           } else if(posCount + 1 < TextList.Count) {
-            bool morg = CheckNoDevideStrings(ref posCount, lastPosCount);
-            if(morg) modified = modBackNextlineNoDevide = true;
+            bool movedForNoDevide = CheckNoDevideStrings(ref posCount, lastPosCount);
+            if(movedForNoDevide) modified = modBackNextlineNoDevide = true;
           }
 
           // If the rules would push every character off the line, the original break is kept, so
@@ -403,14 +403,14 @@ namespace fit.BookDesigner {
         // プロポーショナルでないフォントで行末が閉じ括弧の場合
         if(listProportional.Count > orgWidthCalcIndex && listTypes.Count > orgWidthCalcIndex && orgWidthCalcIndex >= 0 && !listProportional[orgWidthCalcIndex] && typeSetting.IsExistCharType(TypeSetting.CharTypes.IsExBracket, listTypes[orgWidthCalcIndex])) {
           double LB = 0;
-          int tatn = 0;
-          bool fdd = true;
-          tatn = GetFontTypefaceInfoAndFontIndex(typeSetting, listFontName[orgWidthCalcIndex], listFontNameE[orgWidthCalcIndex],
-                orgWidthCalcIndex, ref fdd);
-          if(tatn >= 0) {
+          int fontIdx = 0;
+          bool isJapanFont = true;
+          fontIdx = GetFontTypefaceInfoAndFontIndex(typeSetting, listFontName[orgWidthCalcIndex], listFontNameE[orgWidthCalcIndex],
+                orgWidthCalcIndex, ref isJapanFont);
+          if(fontIdx >= 0) {
             double LBr = 0;
             double RBr = 0;
-            GetBearingLeftAndRight(fdd, tatn, orgWidthCalcIndex, listFontNameE[orgWidthCalcIndex],
+            GetBearingLeftAndRight(isJapanFont, fontIdx, orgWidthCalcIndex, listFontNameE[orgWidthCalcIndex],
                     ref LBr, ref RBr);
             // A closing bracket at line end is shifted by its right bearing times the
             // bracket-justify percentage. For example, RBr 0.4 and 50 give 0.2 em.
@@ -704,15 +704,15 @@ namespace fit.BookDesigner {
             int ratio = GetMojitumeRatio4Pos(index);
             double ratioMF = 0.5;
             int ttno = 0;
-            bool fLatin = true;
+            bool isJapanFont = true;
             ttno = GetFontTypefaceInfoAndFontIndex(typeSetting, listFontName[index], listFontNameE[index],
-                index, ref fLatin);
+                index, ref isJapanFont);
             if(ttno >= 0) {
               double LB = 0;
               double RB = 0;
-              if(!Dir) GetBearingLeftAndRight(fLatin, ttno, index, listFontNameE[index],
+              if(!Dir) GetBearingLeftAndRight(isJapanFont, ttno, index, listFontNameE[index],
                       ref LB, ref RB);
-              else GetBearingLeftAndRightVert(fLatin, ttno, index,
+              else GetBearingLeftAndRightVert(isJapanFont, ttno, index,
                       ref LB, ref RB);
 
 

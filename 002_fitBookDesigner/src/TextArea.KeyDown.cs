@@ -85,7 +85,7 @@ namespace fit.BookDesigner
 						e.Handled = true;
 						break;
 					case KeyType.KEY_END:
-						int kone = TextList.Count;
+						int endIndex = TextList.Count;
 
 						// The next linked box is looked up by LinkName and cached on first use.
 						// When it takes over part of the text, End stops just before the index
@@ -93,7 +93,7 @@ namespace fit.BookDesigner
 						if (LinkName != "" && myParent.GetObjectFromCanvasByName(LinkName) != null && NextTextArea == null)
 							NextTextArea = (TextArea)myParent.GetObjectFromCanvasByName(LinkName);
 						if (NextTextArea != null && NextTextArea.LinkTextStringIndex != -1)
-							kone = NextTextArea.LinkTextStringIndex - 1;
+							endIndex = NextTextArea.LinkTextStringIndex - 1;
 
 						if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0)
 						{

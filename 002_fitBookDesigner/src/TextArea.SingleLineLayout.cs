@@ -202,16 +202,16 @@ namespace fit.BookDesigner
                 {
                     double rate = 0.5;  // デフォルトはJISで定められた値
                     int j = 0;
-                    bool exwk = true;
-                    j = GetFontTypefaceInfoAndFontIndex(typeSetting, listFontName[i], listFontNameE[i], i, ref exwk);
+                    bool isJapanFont = true;
+                    j = GetFontTypefaceInfoAndFontIndex(typeSetting, listFontName[i], listFontNameE[i], i, ref isJapanFont);
                     if (0 <= j)
                     {
                         double widthL = 0;
                         double widthR = 0;
                         if (!Dir)
-                            GetBearingLeftAndRight(exwk, j, i, listFontNameE[i], ref widthL, ref widthR);
+                            GetBearingLeftAndRight(isJapanFont, j, i, listFontNameE[i], ref widthL, ref widthR);
                         else
-                            GetBearingLeftAndRightVert(exwk, j, i, ref widthL, ref widthR);
+                            GetBearingLeftAndRightVert(isJapanFont, j, i, ref widthL, ref widthR);
                         double adjustFactor = myParent.BracketJustify4LineBE;
                         // A positive paragraph character pitch scales adjustFactor toward 100. For
                         // example, a factor of 50 with a pitch of 40 gives 50 + 50*40/100 = 70.

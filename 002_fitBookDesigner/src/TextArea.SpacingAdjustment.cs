@@ -29,11 +29,11 @@ namespace fit.BookDesigner
             int Mojitsume, bool NotEqStBracket)
         {
             int fontInfoIndex = 0;
-            bool IsEnglish = true;
+            bool IsJapanFont = true;
             bool IsAdjust = false;
             double tmpdbl = 0.0;
             //文字幅を調べるために文字のフォントのグリフを取得する
-            fontInfoIndex = GetFontTypefaceInfoAndFontIndex(ts, listFontName[index], listFontNameE[index], index, ref IsEnglish);
+            fontInfoIndex = GetFontTypefaceInfoAndFontIndex(ts, listFontName[index], listFontNameE[index], index, ref IsJapanFont);
             // A return of -1 means no glyph information for this character; the bearings are left
             // untouched and no adjustment is reported.
             if (fontInfoIndex == -1)
@@ -45,16 +45,16 @@ namespace fit.BookDesigner
                 // tmpdbl only absorbs the previous character's left bearing. RightBearing is
                 // overwritten with the previous character's value, so later steps see the gap
                 // after that character.
-                GetBearingLeftAndRight(IsEnglish, fontInfoIndex, index, listFontNameE[index], ref LeftBearing, ref RightBearing);
+                GetBearingLeftAndRight(IsJapanFont, fontInfoIndex, index, listFontNameE[index], ref LeftBearing, ref RightBearing);
                 //前文字の右側ベアリングを取得する
                 if ((!NotEqStBracket) && (!ts.IsExistCharType(TypeSetting.CharTypes.IsStBracket, listTypes[index])))
-                    GetBearingLeftAndRight(IsEnglish, fontInfoIndex, (index - 1), listFontNameE[index - 1], ref tmpdbl, ref RightBearing);
+                    GetBearingLeftAndRight(IsJapanFont, fontInfoIndex, (index - 1), listFontNameE[index - 1], ref tmpdbl, ref RightBearing);
             }
             else
             {
-                GetBearingLeftAndRightVert(IsEnglish, fontInfoIndex, index, ref LeftBearing, ref RightBearing);
+                GetBearingLeftAndRightVert(IsJapanFont, fontInfoIndex, index, ref LeftBearing, ref RightBearing);
                 if ((!NotEqStBracket) && (!ts.IsExistCharType(TypeSetting.CharTypes.IsStBracket, listTypes[index])))
-                    GetBearingLeftAndRightVert(IsEnglish, fontInfoIndex, (index - 1), ref tmpdbl, ref RightBearing);
+                    GetBearingLeftAndRightVert(IsJapanFont, fontInfoIndex, (index - 1), ref tmpdbl, ref RightBearing);
             }
             // ST括弧か
             if (ts.IsExistCharType(TypeSetting.CharTypes.IsStBracket, listTypes[index]))

@@ -529,10 +529,10 @@ namespace fit.BookDesigner
                     // placed.
                     if (ts.IsNoDevideChar(WrapIndex, TextList[posEndTemp][0]) && posEndTemp + 1 < TextList.Count && posEndTemp - 1 > 0)
                     {
-                        int hyppetama = posEndTemp;
+                        int groupMarkIdx = posEndTemp;
                         if (ts.IsNoDevideChar(WrapIndex, TextList[posEndTemp - 1][0]))
                         {
-                            hyppetama = posEndTemp - 1;
+                            groupMarkIdx = posEndTemp - 1;
                             int mojisu = 2;
                             // mojisu counts the run of unsplittable characters ending at
                             // posEndTemp, beginning at 2 for the pair already found.
@@ -558,7 +558,7 @@ namespace fit.BookDesigner
                         // If the group's marker character is the long vowel mark (0x30FC), one
                         // more character moves down so the mark does not stay at the line's end.
                         if (IsAdjustedNoDevide)
-                            if (TextList[hyppetama][0] == (char)0x30FC && posEndTemp > 1)
+                            if (TextList[groupMarkIdx][0] == (char)0x30FC && posEndTemp > 1)
                             {
                                 posEndTemp--;
                             }

@@ -426,9 +426,9 @@ namespace fit.BookDesigner
                 BackIllustView.popup.Placement = PlacementMode.Absolute;
                 // The popup is placed at absolute screen coordinates offset from the toolbar
                 // button, not at the mouse.
-                var bookumaBtn = ChangeBackIllust.PointToScreen(new System.Windows.Point(30, 40));
-                BackIllustView.popup.HorizontalOffset = bookumaBtn.X + 30;
-                BackIllustView.popup.VerticalOffset = bookumaBtn.Y + 55;
+                var buttonScreenPos = ChangeBackIllust.PointToScreen(new System.Windows.Point(30, 40));
+                BackIllustView.popup.HorizontalOffset = buttonScreenPos.X + 30;
+                BackIllustView.popup.VerticalOffset = buttonScreenPos.Y + 55;
 
                 BackIllustView.popup.IsOpen = true;
                 BackIllustView.toolbarBD = this;

@@ -302,9 +302,9 @@ namespace fit.BookDesigner
                     ) {
                         // テキストボックス中：選択時、テキスト文字列とみなす。入力時、クリップボードの中身を、１文字づつ入力する。
                         if( selectedTA != null || currentTA != null ) {
-                            var Currentole = selectedTA;
-                            if( currentTA != null) Currentole = currentTA;
-                            if (Currentole.keyInFinish) {
+                            var targetTA = selectedTA;
+                            if( currentTA != null) targetTA = currentTA;
+                            if (targetTA.keyInFinish) {
                                 System.Diagnostics.Debug.WriteLine("Paste 破棄! ...");
                                 return;
                             }

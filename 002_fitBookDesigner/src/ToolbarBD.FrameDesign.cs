@@ -780,7 +780,7 @@ namespace fit.BookDesigner
         {
             try
             {
-                bool Pur = TextGridDispAll.IsChecked == true;
+                bool showGrid = TextGridDispAll.IsChecked == true;
 
                 for (int i = 0; i < CanvasAreaX.Children.Count; i++)
                 {
@@ -790,9 +790,9 @@ namespace fit.BookDesigner
                         // Page title and page number text areas are excluded from the grid toggle.
                         if (ta.Name.StartsWith("PTEXT_TITLE") || ta.Name.StartsWith("PTEXT_NUMBLE")) continue;
 
-                        if (ta.GridDisp != Pur)
+                        if (ta.GridDisp != showGrid)
                         {
-                            ta.GridDisp = Pur;
+                            ta.GridDisp = showGrid;
                             ta.InvalidateVisual();
                         }
                     }

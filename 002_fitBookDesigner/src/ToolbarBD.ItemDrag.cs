@@ -313,11 +313,11 @@ namespace fit.BookDesigner
                 }
                 if (UseCustomTemplate && selectedGroup != null) { //オリジナルテンプレートの場合は
                    //テキスト行移動した場合は行頭にして調整する
-                    Point drdr = e.GetPosition(CanvasAreaX);
+                    Point mousePos = e.GetPosition(CanvasAreaX);
                     // The distance is measured from moveStart, not the previous event. Items are
                     // placed from their saved copies, so moves are absolute and do not build up.
-                    double distanceRX = moveStart.X - drdr.X;
-                    double distanceRY = moveStart.Y - drdr.Y;
+                    double distanceRX = moveStart.X - mousePos.X;
+                    double distanceRY = moveStart.Y - mousePos.Y;
                     double dummy1 = 0; double dummy2 = 0;
                     double MinDx = Double.MaxValue; double MinDy = Double.MaxValue;
                     for (int i = 0; i < selectedGroup.list.Count; i++) {

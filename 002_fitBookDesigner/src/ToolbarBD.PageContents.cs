@@ -64,20 +64,20 @@ namespace fit.BookDesigner
                         // image.
                         if (CanvasAreaX.Children[i].GetType() == typeof(ImageRect))
                         {
-                            ImageRect cargo = (ImageRect)CanvasAreaX.Children[i];
-                            ImageData ImgData = fileMgr.GetImageDataFromImageRect(cargo);
+                            ImageRect imageRect = (ImageRect)CanvasAreaX.Children[i];
+                            ImageData ImgData = fileMgr.GetImageDataFromImageRect(imageRect);
 
                             // Photos and illustrations go to separate lists with separate indices.
                             // Loading advances an image index or an illustration index depending
                             // on ImageType.
-                            if (cargo.ImageType == ImageRect.ImageTypes.Image)
+                            if (imageRect.ImageType == ImageRect.ImageTypes.Image)
                             {
-                                targetImageFileList.Add(cargo.FileName);
+                                targetImageFileList.Add(imageRect.FileName);
                                 targetImageDataList.Add(ImgData);
                             }
                             else
                             {
-                                targetIllustFileList.Add(cargo.FileName);
+                                targetIllustFileList.Add(imageRect.FileName);
                                 targetIllustDataList.Add(ImgData);
                             }
                         }
@@ -536,14 +536,14 @@ namespace fit.BookDesigner
                                 // full-width spaces and CR. In that case the saved per-character
                                 // attributes and the text list are not reapplied on a template
                                 // change.
-                                bool ForYonemojiInsertPigaigai = false;
+                                bool isBlankText = false;
                                 if (ForTemplateChange && pageData.TextDataList[TextStrIndex].Length > 0)
                                 {
-                                    ForYonemojiInsertPigaigai = true;
+                                    isBlankText = true;
                                     for (int k = 0; k < pageData.TextDataList[TextStrIndex].Length; k++)
                                         if (pageData.TextDataList[TextStrIndex][k] != ' ' && pageData.TextDataList[TextStrIndex][k] != '　' && pageData.TextDataList[TextStrIndex][k] != '\r')
                                         {
-                                            ForYonemojiInsertPigaigai = false;
+                                            isBlankText = false;
                                             break;
                                         }
                                 }
@@ -551,7 +551,7 @@ namespace fit.BookDesigner
                                 if (!DontLoadTextDefAttr)
                                 {
                                     text.DefAttrib = pageData.TextDefAttrList[TextStrIndex];
-                                    if (!ForYonemojiInsertPigaigai) text.Attrib = pageData.TextAttrList[TextStrIndex];
+                                    if (!isBlankText) text.Attrib = pageData.TextAttrList[TextStrIndex];
                                 }
 
                                 text.Text = pageData.TextDataList[TextStrIndex];
@@ -568,7 +568,7 @@ namespace fit.BookDesigner
                                 if (isLinked && ((TextArea)OutputCanvas.Children[j]).OverflowArea && (text.LinkName.Length <= 0 || text.OverflowArea))
                                     text.Text = "";
 
-                                if (!ForYonemojiInsertPigaigai) text.setTextList();
+                                if (!isBlankText) text.setTextList();
 
                                 text.StringToAttrList();
                                 // Link info uses SpecificCanvas, which may be null, rather than

@@ -499,11 +499,11 @@ namespace fit.BookDesigner
             for (int i = 0; i < PagePanel.Children.Count; i++)
             {
                 Grid g = (Grid)PagePanel.Children[i];
-                StackPanel spy = (StackPanel)g.Children[0];
-                for (int j = 0; j < spy.Children.Count; j++)
+                StackPanel thumbRow = (StackPanel)g.Children[0];
+                for (int j = 0; j < thumbRow.Children.Count; j++)
                 {
-                    StackPanel spyes = (StackPanel)spy.Children[j];
-                    ListPageThumbForBookSave.Add((Image)((Grid)spyes.Children[0]).Children[0]);
+                    StackPanel pageStack = (StackPanel)thumbRow.Children[j];
+                    ListPageThumbForBookSave.Add((Image)((Grid)pageStack.Children[0]).Children[0]);
                     if (PageDatas.GetPageData(pageIndex).SpreadTwoPage)              //2ページ分のとき 
                     {
                         ListPageThumbForBookSave.Add(null);

@@ -400,7 +400,7 @@ namespace fit.BookDesigner
                 HasInserted = true;
             }
 
-            bool AppendBIcames = false;
+            bool addBlankPageAfter = false;
             string strTitleS = "";
             string strTitleD = "";
             string strDesTdef = "";
@@ -488,12 +488,12 @@ namespace fit.BookDesigner
             //空白ページ⇒単ページ⇒空白ページの順番である
             //空白ページポジションの場合はいったんページ情報を削除するが、復元するページ情報には次のページ情報も含んでいるため
             //問題はない
-            bool NextGoodNextBad = false;
+            bool reusedNextBlankPage = false;
             if (bChg == false && this.SpreadTwoPage == true && this.CurrentPageIdx + 2 < this.PageDatas.GetPageCount())
             {
                 if (this.PageDatas.GetPageData(this.CurrentPageIdx + 1).IsEmptyPage == true)
                 {
-                    NextGoodNextBad = true;
+                    reusedNextBlankPage = true;
                     PageData nextpg = this.PageDatas.GetPageData(this.CurrentPageIdx + 1);
                     nextpg.SpreadTwoPage = page.SpreadTwoPage;
                     nextpg.TemplateName = page.TemplateName;
@@ -506,7 +506,7 @@ namespace fit.BookDesigner
                     stpnl.Children.RemoveAt(ChlIdx);
                 }
             }
-            if (bChg == false && this.SpreadTwoPage == true && NextGoodNextBad == false)
+            if (bChg == false && this.SpreadTwoPage == true && reusedNextBlankPage == false)
             {
                 //もし次ページが空白ページの場合は、空白ページで単ページ、空白ページを見開きで挿入する
                 //AddedClonePge4SpredTwoPageでは次のページの追加も行う
@@ -515,7 +515,7 @@ namespace fit.BookDesigner
                 // Only a page at an even index gets a cloned partner page for the spread.
                 if (this.CurrentPageIdx % 2 == 0)
                     this.PageDatas.AddClonePage4SpreadTwoPage(this.CurrentPageIdx);
-                if ((this.CurrentPageIdx % 4 == 0 && AppendBIcames == true))
+                if ((this.CurrentPageIdx % 4 == 0 && addBlankPageAfter == true))
                 {
                     this.DoBlankPageThumbnailImage(this.CurrentPageIdx + 2, BlankPageOperation.ADD);
                     PageData pg = new PageData();
