@@ -240,8 +240,7 @@ namespace BackIllustMake
                     cmykcomponents[2] = float.Parse(strValues[2]) / 100.0f;
                     cmykcomponents[3] = float.Parse(strValues[3]) / 100.0f;
 
-                    Color clr2 = Color.FromValues(cmykcomponents, new Uri(AppDataDirStatic + "\\ICC\\JapanColor2011Coated.icc"));
-                    return clr2;
+                    return Color.FromValues(cmykcomponents, new Uri(AppDataDirStatic + "\\ICC\\JapanColor2011Coated.icc"));
                 }
             }
         }

@@ -119,8 +119,7 @@ namespace fit.BookDesigner
         public void SetBackgroundColorPageAt(int pageIdx, string cmyk)
         {
             if (pageIdx < 0 || pageIdx >= PageDatas.GetPageCount()) return;
-            PageData pd = PageDatas.GetPageData(pageIdx);
-            pd.BackColor = cmyk;
+            PageDatas.GetPageData(pageIdx).BackColor = cmyk;
             Canvas canvas = GetCanvasOfSpreadPage(pageIdx);
             if (canvas != null && canvas != CanvasAreaX) canvas.Background = new SolidColorBrush(CmykStringToColor(cmyk));
             SetPageThumbnailUpdateState(PageDatas.GetThumbnailGrid(pageIdx), true);

@@ -516,8 +516,7 @@ namespace fit.BookDesigner
                 }
                 Canvas box = new Canvas();   // 貼り付け側が読む位置 (0,0) の見出し。メンバーはキャンバス上の位置のまま
                 Canvas.SetLeft(box, 0); Canvas.SetTop(box, 0);
-                string s = XamlWriter.Save(box);
-                sb.Append(s);
+                sb.Append(XamlWriter.Save(box));
 
                 for (int i = 0, IName = 0; i < groupList[idx].list.Count; i++,IName++) {
                     sb.Append(COPY_DATA_SEPARATOR);

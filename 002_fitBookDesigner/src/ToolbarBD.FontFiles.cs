@@ -744,8 +744,7 @@ namespace fit.BookDesigner
 			StreamReader sr = new StreamReader(fileName, new System.Text.UTF8Encoding(false));
 			List<KeyAndValue<TKey, TValue>> lst2 = (List<KeyAndValue<TKey, TValue>>)serializer.Deserialize(sr);
 			sr.Close();
-			Dictionary<TKey, TValue> dic = ConvertListToDictionary(lst2);
-			return dic;
+			return ConvertListToDictionary(lst2);
 		} // XmlDeserialize
 
 

@@ -150,7 +150,7 @@ namespace fit.BookDesigner
                     // Dragging an image that was fitted or maximised turns it into an as-is image,
                     // so the manual offset is kept. The toggle buttons above are cleared to match.
                     if (iri.DrawMode == ImageRect.DrawModes.FitToFrame || iri.DrawMode == ImageRect.DrawModes.MaxSize)
-                        ((ImageRect)iri).DrawMode = ImageRect.DrawModes.AsIs;
+                        iri.DrawMode = ImageRect.DrawModes.AsIs;
 
                     double x = ImageMoveOriginPos.X + dx;
                     double y = ImageMoveOriginPos.Y + dy;

@@ -522,7 +522,7 @@ namespace fit.BookDesigner
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_FONT_E, fontNameE);
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_COLOR, "0,0,0,100");
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_DIR, IsVert);
-				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_SIZE, (double)fontSize);
+				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_SIZE, fontSize);
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_BASELINE, 0.0);
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_LINE_SPACING, LineSpacing);
 				textArea.SetDefaultAttr(TextArea.TEXTATTR.TEXTATTR_JUSTIFY, 3);

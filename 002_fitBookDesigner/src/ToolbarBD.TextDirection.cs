@@ -346,8 +346,7 @@ namespace fit.BookDesigner
             String s = XamlWriter.Save(element);
             System.IO.StringReader stringReader = new System.IO.StringReader(s);
             System.Xml.XmlTextReader xmlReader = new System.Xml.XmlTextReader(stringReader);
-            object resultElement = XamlReader.Load(xmlReader);
-            return resultElement;
+            return XamlReader.Load(xmlReader);
         }
 
         /// <summary>

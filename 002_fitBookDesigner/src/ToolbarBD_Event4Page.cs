@@ -203,20 +203,20 @@ namespace fit.BookDesigner
 					if (!PageThumbOpositeDir)
 					{
 						CanvasAreaX = CanvasArea1;
-						SavePageContents(((int)CurrentPageIdx / 2) * 2);
+						SavePageContents((CurrentPageIdx / 2) * 2);
 						// 見開き後左右ページ
 						CanvasAreaX = CanvasArea2;
-						SavePageContents(((int)CurrentPageIdx / 2) * 2 + 1);
+						SavePageContents((CurrentPageIdx / 2) * 2 + 1);
 					}
 					else
 					{
 						CanvasAreaX = CanvasArea1R;
-						SavePageContents(((int)CurrentPageIdx / 2) * 2);
+						SavePageContents((CurrentPageIdx / 2) * 2);
 						// 見開き後左右ページ
-						if (!PageDatas.GetPageData(((int)CurrentPageIdx / 2) * 2 + 1).IsEmptyPage)
+						if (!PageDatas.GetPageData((CurrentPageIdx / 2) * 2 + 1).IsEmptyPage)
 						{
 							CanvasAreaX = CanvasArea2;
-							SavePageContents(((int)CurrentPageIdx / 2) * 2 + 1);
+							SavePageContents((CurrentPageIdx / 2) * 2 + 1);
 						}
 					}
 					CanvasAreaX = CanvasAreaOld;
@@ -236,7 +236,7 @@ namespace fit.BookDesigner
 				aTempTemplateChg.TemplateName = "";
 				if (TemplateCategoryCB.SelectedItem != null && TemplateCategoryCB.SelectedItem is ComboBoxItem)
 					aTempTemplateChg.TempCategoryName = (string)((ComboBoxItem)TemplateCategoryCB.SelectedItem).Content;
-				AddToUndo(new [] {aTempTemplateChg}, UndoManager.DataTypes.TEMPLATE_CHG, (int)CurrentPageIdx);
+				AddToUndo(new [] {aTempTemplateChg}, UndoManager.DataTypes.TEMPLATE_CHG, CurrentPageIdx);
 
 				int ii = 0;
 				for (int i = 0 ; i < PagePanel.Children.Count ; i ++)
@@ -271,28 +271,28 @@ namespace fit.BookDesigner
 						// The spread holds current and current + 1 and trades with the two pages
 						// after it. For example, with a spread at 4: old pages 6 and 7 move to 4
 						// and 5, the spread moves to 6 and 7, and the index rises by 2.
-						ListPageIndex[CurrentPageIdx + 2] = (int)CurrentPageIdx;
-						ListPageIndex[CurrentPageIdx + 3] = (int)CurrentPageIdx + 1;
-						ListPageIndex[CurrentPageIdx] = (int)CurrentPageIdx + 2;
-						ListPageIndex[CurrentPageIdx + 1] = (int)CurrentPageIdx + 3;
+						ListPageIndex[CurrentPageIdx + 2] = CurrentPageIdx;
+						ListPageIndex[CurrentPageIdx + 3] = CurrentPageIdx + 1;
+						ListPageIndex[CurrentPageIdx] = CurrentPageIdx + 2;
+						ListPageIndex[CurrentPageIdx + 1] = CurrentPageIdx + 3;
 						NumToIncCurPageIdx = 2;
 					}
-					else if (CurrentPageIdx + 1 < PageDatas.GetPageCount() && PageDatas.GetPageData((int)CurrentPageIdx + 1).SpreadTwoPage)
+					else if (CurrentPageIdx + 1 < PageDatas.GetPageCount() && PageDatas.GetPageData(CurrentPageIdx + 1).SpreadTwoPage)
 					{	// カレントページの次が２ページ見開きの場合
 						// The next page starts a spread at current + 1 and current + 2. The
 						// current page and its partner at current - 1 move behind it. For current
 						// 5: the spread lands at 4 and 5, and old 4 and 5 go to 6 and 7.
-						ListPageIndex[CurrentPageIdx + 1] = (int)CurrentPageIdx - 1;
-						ListPageIndex[CurrentPageIdx + 2] = (int)CurrentPageIdx;
-						ListPageIndex[(int)CurrentPageIdx - 1] = (int)CurrentPageIdx + 1;
-						ListPageIndex[CurrentPageIdx] = (int)CurrentPageIdx + 2;
+						ListPageIndex[CurrentPageIdx + 1] = CurrentPageIdx - 1;
+						ListPageIndex[CurrentPageIdx + 2] = CurrentPageIdx;
+						ListPageIndex[CurrentPageIdx - 1] = CurrentPageIdx + 1;
+						ListPageIndex[CurrentPageIdx] = CurrentPageIdx + 2;
 						NumToIncCurPageIdx = 2;
 					}
 					else
 					{
 						// A plain swap of two single pages.
-						ListPageIndex[CurrentPageIdx + 1] = (int)CurrentPageIdx;
-						ListPageIndex[CurrentPageIdx] = (int)CurrentPageIdx + 1;
+						ListPageIndex[CurrentPageIdx + 1] = CurrentPageIdx;
+						ListPageIndex[CurrentPageIdx] = CurrentPageIdx + 1;
 						NumToIncCurPageIdx = 1;
 					}
 				}
@@ -303,16 +303,16 @@ namespace fit.BookDesigner
 					{	// カレントページの前が２ページ見開きの場合 or カレントページが２ページ見開きの場合
 						// The pair at current and current + 1 trades places with the pair at
 						// current - 2 and current - 1, so a spread always moves as a whole.
-						ListPageIndex[CurrentPageIdx] = (int)CurrentPageIdx - 2;
-						ListPageIndex[(int)CurrentPageIdx + 1] = (int)CurrentPageIdx - 1;
-						ListPageIndex[(int)CurrentPageIdx - 2] = (int)CurrentPageIdx;
-						ListPageIndex[(int)CurrentPageIdx - 1] = (int)CurrentPageIdx + 1;
+						ListPageIndex[CurrentPageIdx] = CurrentPageIdx - 2;
+						ListPageIndex[CurrentPageIdx + 1] = CurrentPageIdx - 1;
+						ListPageIndex[CurrentPageIdx - 2] = CurrentPageIdx;
+						ListPageIndex[CurrentPageIdx - 1] = CurrentPageIdx + 1;
 						NumToIncCurPageIdx = -2;
 					}
 					else
 					{
-						ListPageIndex[CurrentPageIdx] = (int)CurrentPageIdx - 1;
-						ListPageIndex[(int)CurrentPageIdx - 1] = (int)CurrentPageIdx;
+						ListPageIndex[CurrentPageIdx] = CurrentPageIdx - 1;
+						ListPageIndex[CurrentPageIdx - 1] = CurrentPageIdx;
 						NumToIncCurPageIdx = -1;
 					}
 				}
@@ -328,8 +328,8 @@ namespace fit.BookDesigner
 
 				RebuildPageThumnailList(ListPageThumbImageNew);
 				
-				int CurPageIdxOld = (int)CurrentPageIdx;
-				CurrentPageIdx = CurrentPageIdx + (int)NumToIncCurPageIdx;
+				int CurPageIdxOld = CurrentPageIdx;
+				CurrentPageIdx = CurrentPageIdx + NumToIncCurPageIdx;
 				// Moves that start or end at index 0 or 1 change the bound order next to the
 				// cover, so the order warning is shown.
 				if (CurrentPageIdx <= 1 || CurPageIdxOld <= 1)
@@ -376,11 +376,11 @@ namespace fit.BookDesigner
 					if (EmptyIdx == CurrentPageIdx - 2)
 						CurrentPageIdx -= 2;
 					// 左テンプレートだったら右テンプレートへ移動
-					PageData PageDataNew = NewPageDataList[(int)CurrentPageIdx];
-					ChangeJustFitCanvas(PageDataNew.SpreadTwoPage, (int)CurrentPageIdx);
+					PageData PageDataNew = NewPageDataList[CurrentPageIdx];
+					ChangeJustFitCanvas(PageDataNew.SpreadTwoPage, CurrentPageIdx);
 					if (!PageDataNew.IsEmptyPage &&
 						(File.Exists(PageDataNew.TemplateName) || PageDataNew.TemplateTextData != null))
-						fileMgr.ReadTemplateFile(PageDataNew.TemplateName, null, false, PageDataNew, (int)CurrentPageIdx);
+						fileMgr.ReadTemplateFile(PageDataNew.TemplateName, null, false, PageDataNew, CurrentPageIdx);
 					else
 						SpreadTwoPage = false;
 					NeedRedrawFrame = true;	// 枠線描画し直しのため
@@ -394,18 +394,18 @@ namespace fit.BookDesigner
 					if (ViewPageCountOld != PageDatas.GetPageCount() && CurrentPageIdx >= PageDatas.GetPageCount())
 					{	// 最終ページが違うページを指していたら、背中テンプレートに移動してみる
 						CurrentPageIdx = PageDatas.GetPageCount() - 1;
-						PageData PageDataNew = PageDatas.GetPageData((int)CurrentPageIdx);
-						ChangeJustFitCanvas(PageDataNew.SpreadTwoPage, (int)CurrentPageIdx);
+						PageData PageDataNew = PageDatas.GetPageData(CurrentPageIdx);
+						ChangeJustFitCanvas(PageDataNew.SpreadTwoPage, CurrentPageIdx);
 						if (File.Exists(PageDataNew.TemplateName) || PageDataNew.TemplateTextData != null)
 							fileMgr.ReadTemplateFile(PageDataNew.TemplateName, null, false, PageDataNew,
-							                         (int)CurrentPageIdx);
+							                         CurrentPageIdx);
 		
 						LoadPageContents(CurrentPageIdx);
 						SelectedPageChg = true;
 					}
 				}
 				PageDatas.ReNumberingPageLabel();
-				SetPageThumbnailState(PageDatas.GetThumbnailGrid((int)CurrentPageIdx), true);
+				SetPageThumbnailState(PageDatas.GetThumbnailGrid(CurrentPageIdx), true);
 				SetPageShiftButtonState();
 				
 				if (!SpreadTwoPage)
@@ -415,9 +415,9 @@ namespace fit.BookDesigner
 					// In single-page mode the partner page is found by parity: an even index pairs
 					// with the next page, an odd index with the previous one.
 					if (CurrentPageIdx % 2 == 0)
-						CurPageData = PageDatas.GetPageData(CurPageIndex = (int)CurrentPageIdx + 1);
+						CurPageData = PageDatas.GetPageData(CurPageIndex = CurrentPageIdx + 1);
 					else
-						CurPageData = PageDatas.GetPageData(CurPageIndex = (int)CurrentPageIdx - 1);
+						CurPageData = PageDatas.GetPageData(CurPageIndex = CurrentPageIdx - 1);
 					if (!CurPageData.SpreadTwoPage && !CurPageData.IsEmptyPage
 					    && (CurPageData.FrameType == PageData.FrameTypes.OUTER || CurPageData.FrameType == PageData.FrameTypes.USHAPED))
 					{	// 右ページが見開きページじゃない場合、次が左ページの場合、次も単ページ用枠線を描き直す
@@ -428,7 +428,7 @@ namespace fit.BookDesigner
 								                         null, false, CurPageData, CurPageIndex);
 						// The partner page is made current only while its contents load. Selection
 						// then returns to the moved page.
-						int CurPageIndexOld = (int)CurrentPageIdx;
+						int CurPageIndexOld = CurrentPageIdx;
 						CurrentPageIdx = CurPageIndex;
 						LoadPageContents(CurPageIndex);
 						CurrentPageIdx = CurPageIndexOld;
@@ -438,7 +438,7 @@ namespace fit.BookDesigner
 					}
 				}
 				// 枠線描画が必要かどうか
-				PageData PageDataCur = PageDatas.GetPageData((int)CurrentPageIdx);
+				PageData PageDataCur = PageDatas.GetPageData(CurrentPageIdx);
 				// U-shaped frames are redrawn in every mode, and outer frames only in single-page
 				// mode, because both depend on the page position.
 				if (NeedRedrawFrame || (!SpreadTwoPage && (PageDataCur.FrameType == PageData.FrameTypes.OUTER))
@@ -447,7 +447,7 @@ namespace fit.BookDesigner
 					AllClearItemAndETC();
 					if (File.Exists(PageDataCur.TemplateName) || PageDataCur.TemplateTextData != null)
 						fileMgr.ReadTemplateFile(PageDataCur.TemplateName, 
-						                         null, false, PageDataCur, (int)CurrentPageIdx);
+						                         null, false, PageDataCur, CurrentPageIdx);
 					LoadPageContents(CurrentPageIdx);
 					WaitDrawFinishAndRemakePageThumb();
 				}
@@ -459,15 +459,15 @@ namespace fit.BookDesigner
 					// Redraw starts just before the new position so the page that traded places is
 					// redrawn as well. It steps back 2 when that earlier page is a spread, but
 					// only when the index is above 2.
-					int IdxStaPage2 = (int)CurrentPageIdx;
-					if (IdxStaPage2 > 2 && PageDatas.GetPageData((int)CurrentPageIdx - 1).SpreadTwoPage)
+					int IdxStaPage2 = CurrentPageIdx;
+					if (IdxStaPage2 > 2 && PageDatas.GetPageData(CurrentPageIdx - 1).SpreadTwoPage)
 						IdxStaPage2 -= 2;
 					else
 						IdxStaPage2 --;
 					ReDrawFrameDesignAfterAllPages(IdxStaPage2, true, true);
 				}
 				else
-					ReDrawFrameDesignAfterAllPages((int)CurrentPageIdx, true, true);
+					ReDrawFrameDesignAfterAllPages(CurrentPageIdx, true, true);
 				CanvasAreaX = CanvasAreaOld2;
 				
 				if (ViewSpreadTwoPage && !SpreadTwoPage)
@@ -494,7 +494,7 @@ namespace fit.BookDesigner
 					AllClearItemAndETC();
 					if (File.Exists(PageDataCur.TemplateName) || PageDataCur.TemplateTextData != null)
 						fileMgr.ReadTemplateFile(PageDataCur.TemplateName,
-						                         null, false, PageDataCur, (int)CurrentPageIdx);
+						                         null, false, PageDataCur, CurrentPageIdx);
 					LoadPageContents(CurrentPageIdx);
 				}
 				CanvasAreaX.Focus();
@@ -561,7 +561,7 @@ namespace fit.BookDesigner
 				if (ListPageThumb[i].Parent != null && ListPageThumb[i].Parent.GetType() == typeof(Grid))
 					((Grid)ListPageThumb[i].Parent).Children.Remove(ListPageThumb[i]);
 				// サムネイルを戻す
-				AddCanvasPageImage(Unit4Grid, (int)i, false, 0, PageDataNew.SpreadTwoPage, false,
+				AddCanvasPageImage(Unit4Grid, i, false, 0, PageDataNew.SpreadTwoPage, false,
 				                   PageDataNew.SpreadTwoPage, ListPageThumb[i], false, true, PageDatas.PageDataList[i].SpreadTwoPage);
 				j2 ++;
 				if (PageDatas.PageDataList[i].SpreadTwoPage)

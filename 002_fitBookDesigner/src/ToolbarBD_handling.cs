@@ -279,8 +279,7 @@ namespace fit.BookDesigner
                 }
             }
 
-            Rect rect = new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
-            return rect;
+            return new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
         }
 
 

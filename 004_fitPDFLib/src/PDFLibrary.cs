@@ -1258,8 +1258,7 @@ namespace fit.PDFLib
             vInputStream.Seek(0, System.IO.SeekOrigin.Begin);
             vInputStream.CopyTo(compressStream);
             compressStream.Close();
-            byte[] outBuffer = vOutputStream.ToArray();
-            return outBuffer;
+            return vOutputStream.ToArray();
         }
 
         private byte[] MakeBitmapCMYK(PDFImage pdfImage) {

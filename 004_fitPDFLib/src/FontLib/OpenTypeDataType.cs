@@ -211,40 +211,33 @@ namespace fit.PDFLib.FontLib
         /// </summary>
         public static uint ByteToInt(byte[] p_data, long p_offset)
         {
-            uint ret = ByteConverter.BEBytesToUint(p_data, p_offset, length_BYTE);
-            return ret;
+            return ByteConverter.BEBytesToUint(p_data, p_offset, length_BYTE);
         }////ByteToInt
         public static int CharToInt(byte[] p_data, long p_offset)
         {
-            int ret = ByteConverter.BEBytesToInt(p_data, p_offset, length_CHAR);
-            return ret;
+            return ByteConverter.BEBytesToInt(p_data, p_offset, length_CHAR);
         }////CharToInt
         public static uint UshortToUInt(byte[] p_data, long p_offset)
         {
-            uint ret = ByteConverter.BEBytesToUint(p_data, p_offset, length_USHORT);
-            return ret;
+            return ByteConverter.BEBytesToUint(p_data, p_offset, length_USHORT);
         }////UshortToUInt
         public static int ShortToInt(byte[] p_data, long p_offset)
         {
-            int ret = ByteConverter.BEBytesToInt(p_data, p_offset, length_SHORT);
-            return ret;
+            return ByteConverter.BEBytesToInt(p_data, p_offset, length_SHORT);
         }////ShortToInt
         public static int FwordToInt(byte[] p_data, long p_offset)
         {
-            int ret = ByteConverter.BEBytesToInt(p_data, p_offset, length_FWORD);
-            return ret;
+            return ByteConverter.BEBytesToInt(p_data, p_offset, length_FWORD);
         }////FwordToInt
         public static long UlongToLong(byte[] p_data, long p_offset)
         {
-            long ret = ByteConverter.BEBytesToLong(p_data, p_offset, length_ULONG);
-            return ret;
+            return ByteConverter.BEBytesToLong(p_data, p_offset, length_ULONG);
         }
         public static double FixedToDouble(byte[] p_data, long p_offset)
         {
             // Fixed is a 16.16 value: the upper two bytes are the integer part and the lower two
             // the fraction.
-            double ret = ByteConverter.BEBytesToDouble(p_data, p_offset, length_FIXED_UPPER, length_FIXED_LOWER);
-            return ret;
+            return ByteConverter.BEBytesToDouble(p_data, p_offset, length_FIXED_UPPER, length_FIXED_LOWER);
         }
         public static void IntToCharBytes(int p_value, byte[] p_data, long p_offset)
         {
