@@ -153,7 +153,7 @@ namespace fit.BookDesigner
                     else
                         undoData.OrgIllustNames = new string[1] { pagedataFocus.BackIllust.FileName };
 
-                    undoData.ApplyRange = 0;
+                    undoData.ApplyRange = (int)ApplyRanges.One;
                 }
                 else if (BackIllustView.ApplyRange2.IsChecked == true)
                 {
@@ -193,7 +193,7 @@ namespace fit.BookDesigner
                         }
                     }
 
-                    undoData.ApplyRange = 1;
+                    undoData.ApplyRange = (int)ApplyRanges.ForSpreadPages;
                 }
                 else
                 {
@@ -221,7 +221,7 @@ namespace fit.BookDesigner
                         else 
                             undoData.strColors[i] = undoData.OrgIllustNames[i] = "";
                     }
-                    undoData.ApplyRange = 2;
+                    undoData.ApplyRange = (int)ApplyRanges.ForAllPages;
                 }
                 // The focused page's illustration name is stored as well as the per-page names; it
                 // is read here, before the removal clears it.

@@ -167,8 +167,8 @@ namespace fit.BookDesigner {
     public UndoManager UnDoMgr = new UndoManager();
 
     // 用紙サイズ[mm]
-    public double PaperSizeX = PaperSizeXs[0];
-    public double PaperSizeY = PaperSizeYs[0];
+    public double PaperSizeX = PaperSizeXs[(int)PAPER_TYPES.A4];
+    public double PaperSizeY = PaperSizeYs[(int)PAPER_TYPES.A4];
     public PAPER_TYPES TemplateSize = PAPER_TYPES.A4;
 
     // ページ余白（罫線）の最大Blockの描画矩形（可能な場合はオブジェクトへのリンク）

@@ -636,7 +636,7 @@ namespace fit.BookDesigner {
                     pop.PlacementTarget = ReferPhotoLoad3;
                     pop.HorizontalOffset = 100;
                     pop.VerticalOffset = 25;
-                } else if (num == 2) {
+                } else if (num == WindowPane.ToolbarPane) {
                     pop.PlacementTarget = BookEditBtn;
                     pop.HorizontalOffset = 0;
                     pop.VerticalOffset = -40;
