@@ -777,7 +777,7 @@ namespace fit.BookDesigner
                             // The radius is cut to half the shorter side so the rounding fits the
                             // resized box.
                             mBoxGraMsg.RadiusY = mBoxGraMsg.RadiusX = Math.Min(tmpWidth, tmpHeight) / 2;    // 最大値を更新
-                                                                                                             // 角Rの最大値チェックJIRA:BK-164
+                                                                                                             // 角Rの最大値チェック
                                                                                                              // Tooltip表示に遅延を入れるタイマー
                             if (TE_CornerR_TooltipSave == null)
                             {

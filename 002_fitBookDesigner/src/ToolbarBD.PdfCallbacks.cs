@@ -624,7 +624,7 @@ namespace fit.BookDesigner
                               ToolbarBD.WindowPane.ToolbarPane);
             }
             SetupFontComboForTemplateEdit();
-            ToolbarTab_TextAttribute.Visibility = Visibility.Collapsed;        //phase2修正2
+            ToolbarTab_TextAttribute.Visibility = Visibility.Collapsed;
             DockForTemplateEdit.DockMode = DockMode.Docked;
             docs.DockMode = DockMode.Hidden;
         }

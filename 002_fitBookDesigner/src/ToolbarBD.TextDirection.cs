@@ -259,7 +259,6 @@ namespace fit.BookDesigner
 
                     SetTextDir4AllLinkedArea(selectedTA);
 
-                    //#15701 20180128 サポート不具合調査
                     selectedTA.Focus();
 
                 }
@@ -502,7 +501,7 @@ namespace fit.BookDesigner
             try
             {
                 ZoomRatioByBeforeZoom = CanvasZoom.Value;
-                // #17096 20180131 サポート速度改善で、テンプレート編集時のズーム拡大時に、処理がおかしい動作をすることがあったので修正
+                // サポート速度改善で、テンプレート編集時のズーム拡大時に、処理がおかしい動作をすることがあったので修正
                 if (CanvasZoom.Value <= 0.25) CanvasZoom.Value = 0.1;
                 else if (CanvasZoom.Value <= 0.5) CanvasZoom.Value = 0.25;
                 else if (CanvasZoom.Value <= 0.75) CanvasZoom.Value = 0.5;
@@ -564,7 +563,7 @@ namespace fit.BookDesigner
             try
             {
                 ZoomRatioByBeforeZoom = CanvasZoom.Value;
-                // #17096 20180131 サポート速度改善で、テンプレート編集時のズーム拡大時に、処理がおかしい動作をすることがあったので修正
+                // サポート速度改善で、テンプレート編集時のズーム拡大時に、処理がおかしい動作をすることがあったので修正
                 if (TemplateEditMode && CanvasZoom.Value >= 8) {
                     for (double comp = 39, val = 40; comp >= 8; comp--, val--) {
                         if (CanvasZoom.Value >= comp) {
@@ -737,7 +736,7 @@ namespace fit.BookDesigner
                     {
                         if (selectedList[0].GetType() == typeof(TextArea))
                         {
-                            // BKDBU-59: Inserted text in linked area will be back to linked area before the area links will be removed.
+                            // Inserted text in linked area will be back to linked area before the area links will be removed.
                             if (((TextArea)selectedList[0]).LinkName != "")
                             {
                                 TextArea ta = ((TextArea)GetObjectFromCanvasByName(((TextArea)selectedList[0]).LinkName));
