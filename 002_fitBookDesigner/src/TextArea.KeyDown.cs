@@ -88,8 +88,8 @@ namespace fit.BookDesigner
 						int endIndex = TextList.Count;
 
 						// The next linked box is looked up by LinkName and cached on first use.
-						// When it takes over part of the text, End stops just before the index
-						// where that box's text begins.
+						// endIndex, just before the index where that box's text begins, is not
+						// read below: End stops at OverflowIndex, which marks the same place.
 						if (LinkName != "" && myParent.GetObjectFromCanvasByName(LinkName) != null && NextTextArea == null)
 							NextTextArea = (TextArea)myParent.GetObjectFromCanvasByName(LinkName);
 						if (NextTextArea != null && NextTextArea.LinkTextStringIndex != -1)
