@@ -278,8 +278,9 @@ namespace fit.PDFLib.FontLib
                 def_uvs_table_pntr = (int)ReadUInt32(cmap, defNonUVSstart + OFFSET_DEFAULT_UVS_OFFSET);
                 nondef_uvs_table_pntr = (int)ReadUInt32(cmap, defNonUVSstart + OFFSET_NON_DEFAULT_UVS_OFFSET);
 
-                nondef_uvs_table = (int) ReadUInt32(cmap, cPos + nondef_uvs_table_pntr);
-                def_uvs_table = (int)ReadUInt32(cmap, cPos + def_uvs_table_pntr);
+                // An offset of 0 means that table is absent, so it has no entries.
+                nondef_uvs_table = nondef_uvs_table_pntr == 0 ? 0 : (int) ReadUInt32(cmap, cPos + nondef_uvs_table_pntr);
+                def_uvs_table = def_uvs_table_pntr == 0 ? 0 : (int)ReadUInt32(cmap, cPos + def_uvs_table_pntr);
                 nondef_uvs_table_pntr = cPos + nondef_uvs_table_pntr + 4;
                 def_uvs_table_pntr = cPos + def_uvs_table_pntr + 4;
                 int uvsmappingStart;

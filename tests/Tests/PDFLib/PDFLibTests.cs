@@ -261,6 +261,17 @@ namespace Tests.PDFLib
         }
 
         [Fact]
+        public void SelectorWithOnlyADefaultTableGivesTheDefaultGlyph()
+        {
+            // cmap format 14: one record for VS17 with a default table of U+20B9F and no non-default table (offset 0)
+            byte[] cmap = {
+                0, 14, 0, 0, 0, 29, 0, 0, 0, 1,
+                0x0E, 0x01, 0x00, 0, 0, 0, 21, 0, 0, 0, 0,
+                0, 0, 0, 1, 0x02, 0x0B, 0x9F, 0 };
+            Assert.Equal(CMAPTable.DEFAULT_UVS_GLYPH_INDEX, new CMAPTable().getGlyphId14(0x20B9F, 0xE0100, cmap));
+        }
+
+        [Fact]
         public void MissingFontFileStopsThePageWithFontFileNotFound()
         {
             PDFLibrary pdf = NewPdf();
