@@ -77,10 +77,10 @@ namespace fit.PDFLib.FontLib.OpenType.CmapFormat
             //读取字表，CMAP Format14包含若干对变化根选择器 (VSID or VS or VSIDs)
             for (int i = 0; i < numVarSelectorRecords; i++)
             {
-                // The reader is never moved to either offset; the default and non-default tables
-                // are read in order, straight after the records.
+                // Each table is read at its offset from the start of the subtable.
                 uint currOffset = this.defaultUVSOffset[i];
                 if (currOffset == 0) continue;//读取需要的字表
+                reader.Seek(beginPosition + currOffset);
                 sub14 = new CMAPSubtableVSRecord();
                 sub14.numUnicodeValueRanges = reader.ReadUInt32();
                 sub14.varSelector = varSelector[i];//记下VarSelector
@@ -97,6 +97,7 @@ namespace fit.PDFLib.FontLib.OpenType.CmapFormat
                 // When a selector has no non-default table, continue skips format14.Add, so the
                 // selector is not recorded in the dictionary.
                 if (currOffset == 0) continue;
+                reader.Seek(beginPosition + currOffset);
                 sub14.numUVSMappings = reader.ReadUInt32();
                 checkCount(reader, sub14.numUVSMappings, OpenTypeDataType.length_UINT24 + OpenTypeDataType.length_USHORT);
                 sub14.unicodeValue = new uint[sub14.numUVSMappings];
