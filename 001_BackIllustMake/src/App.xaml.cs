@@ -25,8 +25,8 @@ namespace BackIllustMake
             int JpegQualityLevel = 0;
             int Monochrome = 0;
             int RotationAngle = 0;
-            double ReSizeX = 0;
-            double ReSizeY = 0;
+            double ReSizeX = -1;
+            double ReSizeY = -1;
             bool forIllust = false;
             bool forRgbtoCMYK = false;
             bool forMonomro = false;

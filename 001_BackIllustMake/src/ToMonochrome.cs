@@ -107,8 +107,8 @@ namespace BackIllustMake
                 // before the second decode.
                 ms.Seek(0, System.IO.SeekOrigin.Begin);
                 newimg.StreamSource = ms;
-                // A size that is not positive (the -1 default, or 0 when App gets no /ReSizeX or
-                // /ReSizeY) is not applied, so that dimension keeps the original size.
+                // A size that is not positive (such as the -1 default) is not applied, so that
+                // dimension keeps the original size.
                 if (ReSizeX > 0)
                     newimg.DecodePixelWidth = (int)ReSizeX;
                 if (ReSizeY > 0)
