@@ -3192,7 +3192,8 @@ namespace fit.BookDesigner
         }
 
         /// <summary>
-        /// shape supplies the brush and dash array; item supplies the stored color and type.
+        /// shape supplies the brush and dash array; item, when given, supplies the stored color
+        /// and type.
         /// </summary>
         private void SetStrokeData(Shape shape, ref StrokeData stroke, MShape item)
         {
@@ -3203,7 +3204,9 @@ namespace fit.BookDesigner
             else
             {
                 stroke.Existing = true;
-                stroke.Color = item.StrokeColor;
+                // A fill path has no MShape, so its brush colour is stored in the form that
+                // ReadTemplateFile parses with StringToColor.
+                stroke.Color = item != null ? item.StrokeColor : ToolbarBD.ColorToString(((SolidColorBrush)shape.Stroke).Color);
                 // → UNDO領域（worddata.backinfo）から取得した場合、鎖線に変更してUNDOした場合、
                 //　  UNDO領域から取得した線の情報により、直線に固定化されてしまっていたため、修正
                 // → でも、直線に改まったものが、SetLineDashArrayで、鎖線・点線になってしまう（ロックの処理で鎖線の状態で、ロックをかけて、テンプレ保存したら、点線で保存された。）
