@@ -2248,7 +2248,7 @@ namespace fit.BookDesigner
                 //------------------------------------------
                 // フォント情報を取得し、書店ファイルに書き込む要素にコピー
                 //------------------------------------------
-                if (ForUpload)
+                if (ForUpload && Forfnt32Mode)
                 {
                     // 64ビット専用フォント一覧
                     List<string> listFontsX = new List<string>();
@@ -2369,7 +2369,7 @@ namespace fit.BookDesigner
                 }
 
                 // フォントファイルをコピー
-                if (!ForBackup)
+                if (!ForBackup && Forfnt32Mode)
                 {
                     string strFontFolder = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
                     List<string> listAppendedFont = new List<string>();
