@@ -354,8 +354,8 @@ namespace fit.BookDesigner
                 // The radius is rounded to whole mm before it is compared, like the integer
                 // newRadius.
                 int mmRadius = (int)Math.Round(DotToMM(image.Radius));
-                double mmLineW = DotToMM(image.Stroke.Thickness);
                 if (image.Stroke == null || mmRadius == 0) return false;
+                double mmLineW = DotToMM(image.Stroke.Thickness);
                 if (mmLineW <= mmRadius) return false;
                 int newRadius = (int)(mmLineW * 0.5 + 1);
                 if (newRadius > mmRadius)
