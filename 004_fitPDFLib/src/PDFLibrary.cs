@@ -162,7 +162,7 @@ namespace fit.PDFLib
                             outputDescendantFonts(i);
                             outputFontDescriptor(i);
                             outputToUnicode(i);
-                            outputFontFile2(i);
+                            if (outputFontFile2(i) == -1) return -1;
                         }
                         catch (Exception e) {
                             string st = e.ToString();
