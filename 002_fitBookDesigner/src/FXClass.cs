@@ -190,9 +190,9 @@ namespace fit.BookDesigner
 				// 設定済みの場合、分離して再設定
 				int i = DesignItemNames.IndexOf(strName);
 				this.DesignItemNames[i] = strName;
-				// If a colour was set first, the opacity list can end before i. Add then appends
-				// at the end, so the value lands at index i only when the list is exactly one
-				// short.
+				// If a colour was set first, the opacity list can end before i, so it is padded
+				// with 0 up to i before the value is set or appended there.
+				while (DesignItemOpacities.Count < i) DesignItemOpacities.Add(0);
 				if (DesignItemOpacities.Count > i)	DesignItemOpacities[i] = Transparent;
 				else								DesignItemOpacities.Add(Transparent);
 			}
