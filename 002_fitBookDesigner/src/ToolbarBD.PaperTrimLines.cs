@@ -191,7 +191,7 @@ namespace fit.BookDesigner
                     PaperFrame2H2.X1 = Canvas.GetLeft(CanvasArea2) - 0.5 + CanvasArea2.Width + 1;
                 else
                     PaperFrame2H2.X1 = Canvas.GetLeft(CanvasArea1R) - 0.5 + CanvasArea2.Width + 1;
-                PaperFrame2H2.X2 = PaperFrameH1.X1 + CanvasArea2.Width + 1;
+                PaperFrame2H2.X2 = PaperFrame2H2.X1 - CanvasArea2.Width - 1;
                 PaperFrame2H2.Y1 = PaperFrame2H2.Y2 = Canvas.GetTop(CanvasArea2) - 0.5 + CanvasArea2.Height + 1;
                 PaperFrame2H2.Visibility = Visibility.Visible;
 
